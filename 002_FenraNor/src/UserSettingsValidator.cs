@@ -1,0 +1,1008 @@
+using FenraNor.CustomControls;
+using PhoneNumbers;
+using System;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Controls;
+
+namespace FenraNor
+{
+    public class UserSettingsValidator
+    {
+        private static string FieldErrorRequired(string arg1)
+        {
+            return arg1 + " cannot be empty.";
+        }
+
+        private static string FieldErrorWhitespaces(string arg1)
+        {
+            return arg1 + " cannot only contain whitespaces.";
+        }
+
+        private static string FieldErrorPrefix(string arg1)
+        {
+            return arg1 + " already has a prefix.";
+        }
+
+        private static string FieldErrorInvalid(string arg1)
+        {
+            return arg1 + " is invalid.";
+        }
+
+        private static string FieldErrorLarge(string arg1, int arg2)
+        {
+            return string.Format("{0} exceeds {1} characters.", arg1, arg2);
+        }
+
+        private static string FieldErrorSmall(string arg1, int arg2)
+        {
+            return string.Format("{0} is under the minimum character limit of {1}.", arg1, arg2);
+        }
+
+        private static string FieldErrorExists(string arg1)
+        {
+            return arg1 + " already exists.";
+        }
+
+        private static string FieldErrorLength(string arg1, int arg2, int arg3)
+        {
+            return string.Format("{0} must be between {1}-{2} characters.", arg1, arg2, arg3);
+        }
+
+        private static string FieldErrorDoubleSpaces(string arg1)
+        {
+            return arg1 + " must not contain double spaces.";
+        }
+
+        private static string FieldErrorInUse(string arg1)
+        {
+            return arg1 + " is already in use.";
+        }
+
+        private static string FieldErrorRange(string arg1, string arg2, string arg3)
+        {
+            return arg1 + " must be within [" + arg2 + ", " + arg3 + "] range.";
+        }
+
+        public static void InitializeComboBox(ComboBox box)
+        {
+            if (box.ItemsSource == null)
+            {
+                box.ItemsSource = new ObservableCollection<string>();
+            }
+        }
+
+        public static void AddMonths(ComboBox box)
+        {
+            // The year is only a base for month names. Starting on day 1 means AddMonths never
+            // clamps the day.
+            DateTime dateTime = new DateTime(2000, 1, 1);
+            // The cast assumes InitializeComboBox has already set an ObservableCollection<string>
+            // as the ItemsSource. Any other source throws here.
+            ObservableCollection<string> observableCollection = (ObservableCollection<string>)box.ItemsSource;
+            observableCollection.Clear();
+            observableCollection.Add("Month");
+            for (int i = 0; i < 12; i++)
+            {
+                observableCollection.Add(dateTime.ToString("MMM"));
+                dateTime = dateTime.AddMonths(1);
+            }
+        }
+
+        public static void AddDays(ComboBox box, int total)
+        {
+            ObservableCollection<string> observableCollection = (ObservableCollection<string>)box.ItemsSource;
+            observableCollection.Clear();
+            // Index 0 holds the placeholder, so each day number equals its index in the list.
+            observableCollection.Add("Day");
+            for (int i = 1; i <= total; i++)
+            {
+                observableCollection.Add(i.ToString() ?? "");
+            }
+        }
+
+        public static void AddYears(ComboBox box)
+        {
+            DateTime now = DateTime.Now;
+            ObservableCollection<string> observableCollection = (ObservableCollection<string>)box.ItemsSource;
+            observableCollection.Clear();
+            observableCollection.Add("Year");
+            int year = now.Year;
+            // The list runs from the current year back 150 years inclusive, which is 151 entries
+            // after the placeholder.
+            for (int i = year; i >= year - 150; i--)
+            {
+                observableCollection.Add(i.ToString() ?? "");
+            }
+        }
+
+        private static bool IsIPv4(string value)
+        {
+            string[] array = value.Split('.');
+            if (array.Length != 4)
+            {
+                return false;
+            }
+            string[] array2 = array;
+            foreach (string text in array2)
+            {
+                int result;
+                if (int.TryParse(text, out result))
+                {
+                    // Comparing the parsed value's length with the text rejects forms like "01" or
+                    // "+1", which int.TryParse accepts. The 0..255 bound keeps each octet in byte
+                    // range.
+                    if (result.ToString().Length.Equals(text.Length) && result >= 0 && result <= 255)
+                    {
+                        continue;
+                    }
+                }
+                return false;
+            }
+            return true;
+        }
+
+        public static string ValidateIpAddress(string text)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorRequired("IP Address");
+            }
+            if (text.Split('.').Length != 4)
+            {
+                return FieldErrorInvalid("IP Address");
+            }
+            if (!IsIPv4(text))
+            {
+                return FieldErrorInvalid("IP Address");
+            }
+            return null;
+        }
+
+        public static string ValidateIpAddress(InputField field)
+        {
+            return ValidateIpAddress(field.Text);
+        }
+
+        public static string ValidateRange(InputField field, string minValue, string maxValue, string title)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired(title);
+            }
+            // Non-numeric input, or bounds that are not integers, get the range message rather
+            // than an invalid message. Both bounds are inclusive.
+            if (int.TryParse(text, out var result) && int.TryParse(minValue, out var result2) && int.TryParse(maxValue, out var result3))
+            {
+                if (result < result2 || result > result3)
+                {
+                    return FieldErrorRange(title, minValue, maxValue);
+                }
+            }
+            else
+            {
+                return FieldErrorRange(title, minValue, maxValue);
+            }
+            return null;
+        }
+
+        public static string ValidateString(InputField field, string title)
+        {
+            return string.IsNullOrEmpty(field.Text) ? (title + " cannot be empty.") : null;
+        }
+
+        public static bool ValidateIPv4(string ipString)
+        {
+            if (string.IsNullOrWhiteSpace(ipString))
+            {
+                return false;
+            }
+            string[] array = ipString.Split('.');
+            if (array.Length != 4)
+            {
+                return false;
+            }
+            // byte.TryParse gives the same 0..255 range but, unlike IsIPv4, it accepts octets with
+            // leading zeros such as "010".
+            return array.All((string r) => byte.TryParse(r, out var _));
+        }
+
+        public static string ValidatePort(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return "Port cannot be empty.";
+            }
+            // Both ends are inclusive, so 0 is rejected and 65535 is accepted.
+            if (int.TryParse(text, out var result))
+            {
+                if (result < 1 || result > 65535)
+                {
+                    return "Please enter a valid port within [1, 65535] range.";
+                }
+            }
+            else
+            {
+                return "Please enter a valid port within [1, 65535] range.";
+            }
+            return null;
+        }
+
+        public static string ValidatePort(InputField field)
+        {
+            return ValidatePort(field.Text);
+        }
+
+        public static string ValidateIpAndPortOutput(InputField field)
+        {
+            string text = field.Text;
+            // An empty field is accepted, which makes this output address optional.
+            if (text.Length == 0)
+            {
+                return null;
+            }
+            string[] array = text.Split(':');
+            if (array.Length != 2)
+            {
+                return "Invalid format, please refer to this example: 127.0.0.1:56000";
+            }
+            string text2 = ValidateIpAddress(array[0]);
+            if (text2 != null)
+            {
+                return text2;
+            }
+            text2 = ValidatePort(array[1]);
+            return text2;
+        }
+
+        public static string ValidateFirstName(InputField field)
+        {
+            // Trimming first means a whitespace-only entry becomes empty and gets the required
+            // message, not the whitespace message.
+            string text = field.Text.Trim();
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("First Name");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("First Name");
+            }
+            text = text.Trim();
+            if (!Regex.IsMatch(text, "^[a-zA-Z-' ]+$"))
+            {
+                return "Only letters, hyphens, apostrophes and spaces are allowed.";
+            }
+            if (!Regex.IsMatch(text, "^.{1,45}$"))
+            {
+                return FieldErrorLarge("First Name", 45);
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("First Name");
+            }
+            return null;
+        }
+
+        public static string ValidateSecondName(InputField field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Last Name");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Last Name");
+            }
+            text.Trim();
+            if (!Regex.IsMatch(text, "^[a-zA-Z-' ]+$"))
+            {
+                return "Only letters, hyphens, apostrophes and spaces are allowed.";
+            }
+            if (!Regex.IsMatch(text, "^.{1,45}$"))
+            {
+                return FieldErrorLarge("Last Name", 45);
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Last Name");
+            }
+            return null;
+        }
+
+        public static string ValidateEmail(InputField field, bool isEmailInUse)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Email");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Email");
+            }
+            text.Trim();
+            if (!Regex.IsMatch(text, "^.{6,128}$"))
+            {
+                return FieldErrorLength("Email", 6, 128);
+            }
+            // The final label after the last dot must be 2 to 4 word characters. Length is checked
+            // before the format.
+            if (!Regex.IsMatch(text, "^[\\w-\\.]+@([\\w-]+\\.)+[\\w-]{2,4}$"))
+            {
+                return "Please enter your email address in format: yourname@example.com";
+            }
+            if (isEmailInUse)
+            {
+                return FieldErrorInUse("Email");
+            }
+            return null;
+        }
+
+
+        public static string ValidateMobileNumber(InputField field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text.Trim()))
+            {
+                return FieldErrorRequired("Contact Number");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Contact Number");
+            }
+            text.Trim();
+            // Parse is called with no default region, so the number must carry its own country
+            // code after a leading plus.
+            if (!text.StartsWith("+"))
+            {
+                return "Contact number should start with a + sign followed by country code.";
+            }
+            // The 8..16 bounds count the plus sign and any other characters typed.
+            if (text.Length < 8 || text.Length > 16)
+            {
+                return FieldErrorLength("Contact Number", 8, 16);
+            }
+            PhoneNumberUtil instance = PhoneNumberUtil.GetInstance();
+            try
+            {
+                PhoneNumber number = instance.Parse(text, null);
+                if (instance.IsValidNumber(number))
+                {
+                    return null;
+                }
+            }
+            catch (NumberParseException ex)
+            {
+                // Only an unknown country code gets its own message. Every other parse failure,
+                // and a parsed number that IsValidNumber rejects, falls through to the generic
+                // invalid message.
+                if (ex.ErrorType == ErrorType.INVALID_COUNTRY_CODE)
+                {
+                    return "Invalid country code.";
+                }
+            }
+            return FieldErrorInvalid("Contact Number");
+        }
+
+        public static string ValidateCompany(InputField field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return null;
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Company");
+            }
+            if (!Regex.IsMatch(text, "^[a-zA-Z0-9 ]+$"))
+            {
+                return "Only letters, numbers and spaces are allowed.";
+            }
+            if (!Regex.IsMatch(text, "^.{1,45}$"))
+            {
+                return FieldErrorLarge("Company", 45);
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Company");
+            }
+            return null;
+        }
+
+        public static string ValidatePosition(InputField field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return null;
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Position");
+            }
+            if (!Regex.IsMatch(text, "^[a-zA-Z0-9- ]+$"))
+            {
+                return "Only letters, numbers, hyphens and spaces are allowed.";
+            }
+            if (!Regex.IsMatch(text, "^.{1,45}$"))
+            {
+                return FieldErrorLarge("Position", 45);
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Position");
+            }
+            return null;
+        }
+
+        public static string ValidateUriInput(InputField field)
+        {
+            string[] prefixes = { "testsource", "testpattern", "smpte", "colourbars", "idle" };
+            string[] allPrefixes = { "rtsp://", "rtp://", "mp2ts://", "mpg://", "mp2ps://", "Trtsp://", "Trtp://", "Tmp2ts://", "Tmp2ps://", "Tmpg://", "rtspt://", "rtpt://", "mp2tst://", "mp2pst://", "mpgt://", "sdp://", "udp://", "http://", "https://", "tcp://", "csi://", "file://", "HDMI", "SDI", "HDI", "USB", "COMP", "/dev/video", "WEBCAM", "testsource", "testpattern", "colourbars" };
+            if (string.IsNullOrEmpty(field.Text))
+            {
+                return FieldErrorRequired("URI Input");
+            }
+            if (string.IsNullOrWhiteSpace(field.Text))
+            {
+                return FieldErrorWhitespaces("URI Input");
+            }
+            if (field.Text.Length > 400)
+            {
+                return FieldErrorLarge("URI Input", 400);
+            }
+
+            // Split() with no arguments splits on any whitespace. Two spaces in a row produce an
+            // empty token, which then fails the prefix check.
+            var totalInputs = field.Text.Trim().Split();
+            if (totalInputs.Length == 0)
+            {
+                return FieldErrorRequired("URI Input");
+            }
+            if (totalInputs.Length > 4)
+            {
+                return "URI Input must have up to 4 inputs.";
+            }
+
+            // An exact keyword such as "idle" ends validation with success, so any tokens after it
+            // are not checked.
+            foreach (var t in totalInputs)
+            {
+                if (prefixes.Any(e => t.Equals(e)))
+                {
+                    return null;
+                }
+
+                if (!allPrefixes.Any(e => t.StartsWith(e)))
+                {
+                    return "URI Input must start with a valid prefix.";
+                }
+
+                if (!allPrefixes.Any(e => t.StartsWith(e) && t.Length > e.Length))
+                {
+                    return "URI Input must be valid.";
+                }
+
+                if (t.Length > 100)
+                {
+                    return FieldErrorLarge("URI Input", 100);
+                }
+            }
+
+            return null;
+        }
+
+        public static string ValidateUriNickname(InputField field)
+        {
+            // The field is optional. The trimmed length must be 5..25, and surrounding spaces do
+            // not count.
+            var text = field.Text.Trim();
+            if (string.IsNullOrEmpty(text))
+            {
+                return null;
+            }
+            if (string.IsNullOrWhiteSpace(field.Text))
+            {
+                return FieldErrorWhitespaces("Nickname");
+            }
+            return text.Length < 5 || text.Length > 25 ? FieldErrorLength("Nickname", 5, 25) : null;
+        }
+
+        public static string ValidateUriPresetName(InputField field)
+        {
+            if (string.IsNullOrEmpty(field.Text))
+            {
+                return FieldErrorRequired("Preset Name");
+            }
+            if (string.IsNullOrWhiteSpace(field.Text))
+            {
+                return FieldErrorWhitespaces("Preset Name");
+            }
+            return (field.Text.Length < 5 || field.Text.Length > 25) ? FieldErrorLength("Preset Name", 5, 25) : null;
+        }
+
+        /// <summary>
+        /// The checks run in a fixed order and only the first failing rule is shown. The result is
+        /// ShowError's, so it is true when there is no error, or when the template has no error
+        /// block.
+        /// </summary>
+        public static bool ValidatePassword(PasswordBox field)
+        {
+            string text = field.Password.Trim();
+            string error = null;
+            if (string.IsNullOrEmpty(text))
+            {
+                error = FieldErrorRequired("Password");
+            }
+            else if (!Regex.IsMatch(text, "[a-z]+"))
+            {
+                error = "At least one lower case letter is required.";
+            }
+            else if (!Regex.IsMatch(text, "[A-Z]+"))
+            {
+                error = "At least one upper case letter is required.";
+            }
+            else if (Regex.IsMatch(text, "[_+=.,]"))
+            {
+                error = "_+=., are not allowed.";
+            }
+            else if (!Regex.IsMatch(text, "[!@#$%^&*()\\[{\\]};:<>|/?-]"))
+            {
+                error = "At least one special character is required.";
+            }
+            else if (!Regex.IsMatch(text, "[0-9]+"))
+            {
+                error = "At least one numeric value is required.";
+            }
+            else if (!Regex.IsMatch(text, "^.{8,45}$"))
+            {
+                error = FieldErrorLength("Password", 8, 45);
+            }
+            return ShowError(field, error);
+        }
+
+        /// <summary>
+        /// Unlike the PasswordBox overload, the password is not trimmed and the length is checked
+        /// first, so the message shown for a given input can differ between the two forms.
+        /// </summary>
+        public static string ValidatePassword(CustomPasswordBox field)
+        {
+            var password = field.Password;
+            if (string.IsNullOrEmpty(password))
+            {
+                return FieldErrorRequired("Password");
+            }
+            if (!Regex.IsMatch(password, "^.{8,45}$"))
+            {
+                return FieldErrorLength("Password", 8, 45);
+            }
+            if (!Regex.IsMatch(password, "[A-Z]+"))
+            {
+                return "At least one uppercase letter is required.";
+            }
+            if (!Regex.IsMatch(password, "[a-z]+"))
+            {
+                return "At least one lowercase letter is required.";
+            }
+            if (!Regex.IsMatch(password, "[0-9]+"))
+            {
+                return "At least one numeric value is required.";
+            }
+            if (Regex.IsMatch(password, "[_+=.,]"))
+            {
+                return "_+=., are not allowed.";
+            }
+            if (!Regex.IsMatch(password, "[!@#$%^&*()\\[{\\]};:<>|/?-]"))
+            {
+                return "At least one special character is required.";
+            }
+            return null;
+        }
+
+        public static string ValidateConfirmPassword(CustomPasswordBox field, string otherPassword)
+        {
+            if (string.IsNullOrEmpty(field.Password))
+            {
+                return "Password needs to be confirmed.";
+            }
+            if (otherPassword != field.Password)
+            {
+                return "Passwords do not match.";
+            }
+            return null;
+        }
+
+        public static string ValidateDeviceName(InputField field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Displayed Name");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Displayed Name");
+            }
+            text.Trim();
+            if (!Regex.IsMatch(text, "^[A-Za-z0-9 ]*$"))
+            {
+                return "Only letters, numbers and spaces are allowed.";
+            }
+            if (!Regex.IsMatch(text, "^.{1,16}$"))
+            {
+                return FieldErrorLarge("Displayed Name", 16);
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Displayed Name");
+            }
+            return null;
+        }
+
+        public static string ValidateDeviceName(TextBox field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Displayed Name");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Displayed Name");
+            }
+            text.Trim();
+            if (!Regex.IsMatch(text, "^[A-Za-z0-9 ]*$"))
+            {
+                return "Only letters, numbers and spaces are allowed.";
+            }
+            if (!Regex.IsMatch(text, "^.{1,16}$"))
+            {
+                return FieldErrorLarge("Displayed Name", 16);
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Displayed Name");
+            }
+            return null;
+        }
+
+        public static string ValidateServerName(TextBox field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Server Name");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Server Name");
+            }
+            text.Trim();
+            if (!Regex.IsMatch(text, "^[A-Za-z0-9 ]*$"))
+            {
+                return "Only letters, numbers and spaces are allowed.";
+            }
+            if (!Regex.IsMatch(text, "^.{1,32}$"))
+            {
+                return FieldErrorLarge("Server Name", 32);
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Server Name");
+            }
+            return null;
+        }
+
+        public static string ValidateDeviceNameOnChange(InputField field, bool isEmptyAcceptable)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                if (!isEmptyAcceptable)
+                {
+                    return FieldErrorRequired("Device Name");
+                }
+                return null;
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Device Name");
+            }
+            text.Trim();
+            if (!Regex.IsMatch(text, "^[A-Za-z0-9 ]*$"))
+            {
+                return "Only letters, numbers and spaces are allowed.";
+            }
+            if (!Regex.IsMatch(text, "^.{1,16}$"))
+            {
+                return FieldErrorLarge("Device Name", 16);
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Device Name");
+            }
+            return null;
+        }
+
+        public static string ValidateSoftwareKey(InputField field, bool isKeyInvalid, bool isKeyInUse)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Software Key");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Software Key");
+            }
+            // 19 is 16 key characters plus 3 hyphens, as in "ABCD-EFGH-IJKL-MNOP". Together with
+            // the 4-character segment check this forces exactly four groups.
+            if (field.Text.Length != 19)
+            {
+                return "Software Key must be 16 characters, excluding hyphens.";
+            }
+            string[] array = field.Text.Split('-');
+            foreach (string text2 in array)
+            {
+                if (text2.Length != 4)
+                {
+                    return "Software Key must be 16 characters, excluding hyphens.";
+                }
+                if (!Regex.IsMatch(text2, "^[0-9a-zA-Z]*$"))
+                {
+                    return "Software Key can only contain numbers, letters and hyphen separators.";
+                }
+            }
+            if (isKeyInvalid)
+            {
+                return FieldErrorInvalid("Software Key");
+            }
+            if (isKeyInUse)
+            {
+                return FieldErrorInUse("Software Key");
+            }
+            return null;
+        }
+
+        public static string ValidateCanvasPresetName(InputField field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Preset Name");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Preset Name");
+            }
+            text.Trim();
+            if (text.Length < 5 || text.Length > 15)
+            {
+                return FieldErrorLength("Preset Name", 5, 15);
+            }
+            return null;
+        }
+
+        public static string ValidateCanvasGroupName(InputField field)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(field.Text))
+            {
+                return FieldErrorRequired("Group Name");
+            }
+            if (string.IsNullOrWhiteSpace(field.Text))
+            {
+                return FieldErrorWhitespaces("Group Name");
+            }
+            text.Trim();
+            if (text.Length < 5 || text.Length > 15)
+            {
+                return FieldErrorLength("Group Name", 5, 15);
+            }
+            // This is an exact, case-sensitive comparison with the reserved group name.
+            if (text == GroupControl.Unassigned)
+            {
+                return "Group Name cannot be 'Unassigned'.";
+            }
+            return null;
+        }
+
+        public static string ValidateServerId(InputField field, System.Collections.Generic.List<ServerModel> servers)
+        {
+            string text = field.Text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Server ID");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Server ID");
+            }
+            text.Trim();
+            // A length of 15 or any hyphen selects the hyphenated ID form with a 15-character
+            // minimum. Any other input is treated as the 32-character form with letters, digits
+            // and spaces only.
+            bool flag = text.Length == 15 || field.Text.Contains("-");
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Server ID");
+            }
+            // The duplicate check runs before the format checks, so an ID already in the list is
+            // reported as existing even if it is also malformed.
+            if (servers.Any((ServerModel e) => e.Id == text))
+            {
+                return FieldErrorExists("Server ID");
+            }
+            if (flag)
+            {
+                if (!Regex.IsMatch(text, "^[A-Za-z0-9-]*$"))
+                {
+                    return "Only letters, numbers and hyphens are allowed.";
+                }
+                if (field.Text.Length < 15)
+                {
+                    return FieldErrorSmall("Server ID", 15);
+                }
+            }
+            else
+            {
+                if (!Regex.IsMatch(text, "^[A-Za-z0-9 ]*$"))
+                {
+                    return "Only letters, numbers and spaces are allowed.";
+                }
+                if (field.Text.Length < 32 && !flag)
+                {
+                    return FieldErrorSmall("Server ID", 32);
+                }
+            }
+            return null;
+        }
+
+        public static string ValidateServerKey(InputField field, bool isRequired)
+        {
+            string text = field.Text;
+            // When the key is optional, only a truly empty field is skipped. Spaces alone still
+            // get the whitespace error.
+            if (!isRequired && text.Length == 0)
+            {
+                return null;
+            }
+            if (string.IsNullOrEmpty(text))
+            {
+                return FieldErrorRequired("Server Key");
+            }
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return FieldErrorWhitespaces("Server Key");
+            }
+            text.Trim();
+            if (!Regex.IsMatch(text, "^[A-Za-z0-9 ]*$"))
+            {
+                return "Only letters, numbers and spaces are allowed.";
+            }
+            if (text.Contains("  "))
+            {
+                return FieldErrorDoubleSpaces("Server Key");
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Returns an empty string, not null, both on success and when all three parts are still on
+        /// their placeholders. Any mix of set and unset parts gives the missing-fields message.
+        /// </summary>
+        public static string ValidateDOB(string day, string month, string year)
+        {
+            bool flag = true;
+            bool flag2 = true;
+            bool flag3 = true;
+            if (day == "Day")
+            {
+                flag = false;
+            }
+            if (month == "Month")
+            {
+                flag2 = false;
+            }
+            if (year == "Year")
+            {
+                flag3 = false;
+            }
+            if (!flag && !flag2 && !flag3)
+            {
+                return "";
+            }
+            if (flag && flag2 && flag3)
+            {
+                // Month names come from AddMonths, which formats with the current culture, so
+                // parsing here must use the same culture to round-trip.
+                int month2 = DateTime.ParseExact(month, "MMM", CultureInfo.CurrentCulture).Month;
+                DateTime dateTime = new DateTime(int.Parse(year), month2, int.Parse(day));
+                long ticks = (DateTime.Now - dateTime).Ticks;
+                // The age span is turned into a DateTime counted from year 1, so subtracting 1
+                // gives whole years elapsed. A span of 18.4 years lands in year 19, giving 18,
+                // which passes. A birth date in the future gives non-positive ticks and fails.
+                if (ticks > 0L && new DateTime(ticks).Year - 1 >= 18)
+                {
+                    return "";
+                }
+                return "You must be from 18 to 150 years old to register an account.";
+            }
+            return "Date of Birth cannot be missing fields.";
+        }
+
+        public static void OnPasswordChanged(PasswordBox field)
+        {
+            // The template may not be applied yet, so the lookup is retried once after
+            // ApplyTemplate.
+            TextBlock textBlock = field.Template.FindName("HintTextBlock", field) as TextBlock;
+            if (textBlock == null)
+            {
+                field.ApplyTemplate();
+                textBlock = (field.Template.FindName("HintTextBlock", field) as TextBlock);
+            }
+            if (field.Password.Length > 0)
+            {
+                textBlock.Visibility = System.Windows.Visibility.Collapsed;
+            }
+            else
+            {
+                textBlock.Visibility = System.Windows.Visibility.Visible;
+            }
+        }
+
+        /// <summary>
+        /// An error is shown through the block's tooltip. Returns true when the error is null, or
+        /// when the template has no "errorMessage" element.
+        /// </summary>
+        public static bool ShowError(PasswordBox field, string error)
+        {
+            TextBlock textBlock = field.Template.FindName("errorMessage", field) as TextBlock;
+            if (textBlock == null)
+            {
+                field.ApplyTemplate();
+                textBlock = (field.Template.FindName("errorMessage", field) as TextBlock);
+            }
+            if (textBlock != null)
+            {
+                if (error == null)
+                {
+                    textBlock.Visibility = System.Windows.Visibility.Collapsed;
+                    return true;
+                }
+                textBlock.Visibility = System.Windows.Visibility.Visible;
+                textBlock.ToolTip = error;
+                return false;
+            }
+            return true;
+        }
+
+        public static bool ShowError(InputField field, string error)
+        {
+            TextBlock textBlock = field.Template.FindName("errorMessage", field) as TextBlock;
+            if (textBlock == null)
+            {
+                field.ApplyTemplate();
+                textBlock = (field.Template.FindName("errorMessage", field) as TextBlock);
+            }
+            if (textBlock != null)
+            {
+                if (error == null)
+                {
+                    textBlock.Visibility = System.Windows.Visibility.Collapsed;
+                    return true;
+                }
+                textBlock.Visibility = System.Windows.Visibility.Visible;
+                textBlock.ToolTip = error;
+                return false;
+            }
+            return true;
+        }
+    }
+}
