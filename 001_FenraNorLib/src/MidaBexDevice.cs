@@ -676,6 +676,14 @@ namespace FenraNorLib
         }
 
         /// <summary>
+        /// A value that fails to parse becomes 0.
+        /// </summary>
+        protected static int ParseInt(string valueToParse)
+        {
+            return ParseInt(valueToParse, 0);
+        }
+
+        /// <summary>
         /// Converts index into resolution.
         /// </summary>
         /// <param name="index">The index to convert.</param>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace FenraNor.Utilities
+namespace FenraNorLib.Utils
 {
     [Serializable]
     public class SerializableQueue<T> : Queue<T>

@@ -1,0 +1,8 @@
+namespace FenraNorLib
+{
+    public enum VideoMode
+    {
+        NONE,
+        ENCODE
+    }
+}
