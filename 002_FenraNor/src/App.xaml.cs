@@ -159,7 +159,7 @@ namespace FenraNor {
                 _crashPopup.ShowDialog();
                 if (_crashPopup.DialogResult != null) {
                     if ((bool)_crashPopup.DialogResult)
-                        System.Diagnostics.Process.Start("mailto:support@drarario.example?subject=Crash Report&body=" + Uri.EscapeDataString(Utils.GetExceptionInfo(exception) + Utils.GetHardwareInformation()));
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:support@drarario.example?subject=Crash Report&body=" + Uri.EscapeDataString(Utils.GetExceptionInfo(exception) + Utils.GetHardwareInformation())) { UseShellExecute = true });
                 }
                 // The app shuts down after every reported exception, whatever the answer.
                 Current.Shutdown();

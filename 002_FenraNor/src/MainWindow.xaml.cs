@@ -20,6 +20,25 @@ namespace FenraNor
         public string AppPath = "";
         public string CurrentUserKey = "";
 
+        /// <summary>
+        /// The e-mail of the signed-in user, as saved in the server config.
+        /// </summary>
+        public string CurrentUserEmail => ServerConfig.Instance.GetCurrentUser(CurrentUserKey)?.Email ?? "";
+
+        /// <summary>
+        /// The server icon and the navigation bar sit in the window's template, around the page
+        /// shown as Content. Both are null until the template is applied.
+        /// </summary>
+        public System.Windows.Controls.Image ServerImage => GetTemplateChild("ServerImage") as System.Windows.Controls.Image;
+        public CustomControls.Navigation.TopAppNavigation TopAppNavigation => GetTemplateChild("TopAppNavigation") as CustomControls.Navigation.TopAppNavigation;
+
+        /// <summary>
+        /// The values of ServerState under the names the pages use.
+        /// </summary>
+        public abstract class ServerConnectionState : FenraNor.ServerState
+        {
+        }
+
         public static MainWindow? Instance;
 
         private readonly HotKey _hotKey;
@@ -251,6 +270,17 @@ namespace FenraNor
                         break;
                 }
             }
+        }
+
+        /// <summary>
+        /// The navigation bar belongs to the main screen, so it shows only while that page is the
+        /// content.
+        /// </summary>
+        protected override void OnContentChanged(object oldContent, object newContent)
+        {
+            base.OnContentChanged(oldContent, newContent);
+            if (TopAppNavigation != null)
+                TopAppNavigation.Visibility = newContent is Pages.VideoFeedPage ? Visibility.Visible : Visibility.Collapsed;
         }
 
         protected override void OnInitialized(EventArgs e)

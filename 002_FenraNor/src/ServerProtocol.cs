@@ -1,6 +1,5 @@
 using FenraNorLib;
 using FenraNorLib.Data;
-using FenraNorLib.Data.Network;
 using System;
 using System.Text.Json;
 using System.Text.Json.Nodes;

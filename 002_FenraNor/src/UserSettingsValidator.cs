@@ -815,7 +815,19 @@ namespace FenraNor
 
         public static string ValidateServerId(InputField field, System.Collections.Generic.List<ServerModel> servers)
         {
-            string text = field.Text;
+            return ValidateServerId(field.Text, servers);
+        }
+
+        /// <summary>
+        /// The single-server form: there is no saved list to check against.
+        /// </summary>
+        public static string ValidateServerId(CustomInputField field)
+        {
+            return ValidateServerId(field.Text, new System.Collections.Generic.List<ServerModel>());
+        }
+
+        private static string ValidateServerId(string text, System.Collections.Generic.List<ServerModel> servers)
+        {
             if (string.IsNullOrEmpty(text))
             {
                 return FieldErrorRequired("Server ID");
@@ -828,7 +840,7 @@ namespace FenraNor
             // A length of 15 or any hyphen selects the hyphenated ID form with a 15-character
             // minimum. Any other input is treated as the 32-character form with letters, digits
             // and spaces only.
-            bool flag = text.Length == 15 || field.Text.Contains("-");
+            bool flag = text.Length == 15 || text.Contains("-");
             if (text.Contains("  "))
             {
                 return FieldErrorDoubleSpaces("Server ID");
@@ -845,7 +857,7 @@ namespace FenraNor
                 {
                     return "Only letters, numbers and hyphens are allowed.";
                 }
-                if (field.Text.Length < 15)
+                if (text.Length < 15)
                 {
                     return FieldErrorSmall("Server ID", 15);
                 }
@@ -856,7 +868,7 @@ namespace FenraNor
                 {
                     return "Only letters, numbers and spaces are allowed.";
                 }
-                if (field.Text.Length < 32 && !flag)
+                if (text.Length < 32 && !flag)
                 {
                     return FieldErrorSmall("Server ID", 32);
                 }
@@ -866,7 +878,19 @@ namespace FenraNor
 
         public static string ValidateServerKey(InputField field, bool isRequired)
         {
-            string text = field.Text;
+            return ValidateServerKey(field.Text, isRequired);
+        }
+
+        /// <summary>
+        /// The single-server form, where every server has a key.
+        /// </summary>
+        public static string ValidateServerKey(CustomInputField field)
+        {
+            return ValidateServerKey(field.Text, true);
+        }
+
+        private static string ValidateServerKey(string text, bool isRequired)
+        {
             // When the key is optional, only a truly empty field is skipped. Spaces alone still
             // get the whitespace error.
             if (!isRequired && text.Length == 0)
@@ -983,26 +1007,13 @@ namespace FenraNor
             return true;
         }
 
+        /// <summary>
+        /// The field shows the error in its own message line. Returns true when there is none.
+        /// </summary>
         public static bool ShowError(InputField field, string error)
         {
-            TextBlock textBlock = field.Template.FindName("errorMessage", field) as TextBlock;
-            if (textBlock == null)
-            {
-                field.ApplyTemplate();
-                textBlock = (field.Template.FindName("errorMessage", field) as TextBlock);
-            }
-            if (textBlock != null)
-            {
-                if (error == null)
-                {
-                    textBlock.Visibility = System.Windows.Visibility.Collapsed;
-                    return true;
-                }
-                textBlock.Visibility = System.Windows.Visibility.Visible;
-                textBlock.ToolTip = error;
-                return false;
-            }
-            return true;
+            field.Error = error;
+            return error == null;
         }
     }
 }

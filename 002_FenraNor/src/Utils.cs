@@ -24,7 +24,7 @@ namespace FenraNor
                 string body =  GetSupportEmailTemplateStart() + GetSoftwareInformation() + GetHardwareInformation();
                 // The subject and body are not URL-encoded; line breaks come from GetNewLine,
                 // which already returns percent-encoded CRLF.
-                Process.Start("mailto:support@vendor.example?subject=" + subject + "&body=" + body );
+                Process.Start(new ProcessStartInfo("mailto:support@vendor.example?subject=" + subject + "&body=" + body ) { UseShellExecute = true });
             });
         }
 
@@ -33,7 +33,7 @@ namespace FenraNor
             await Task.Run(() =>
             {
                 string subject = "Support Request - Drarario X Windows";
-                Process.Start("mailto:support@vendor.example?subject=" + subject );
+                Process.Start(new ProcessStartInfo("mailto:support@vendor.example?subject=" + subject ) { UseShellExecute = true });
             });
         }
 
@@ -43,7 +43,7 @@ namespace FenraNor
             {
                 string subject = "Sales Request - Drarario X Windows";
                 string body =  GetSalesEmailTemplateStart();
-                Process.Start("mailto:sales@vendor.example?subject=" + subject + "&body=" + body );
+                Process.Start(new ProcessStartInfo("mailto:sales@vendor.example?subject=" + subject + "&body=" + body ) { UseShellExecute = true });
             });
         }
 
@@ -52,7 +52,7 @@ namespace FenraNor
         {
             try
             {
-                Process.Start(link);
+                Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
             }
             catch (Exception)
             {

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.ComponentModel;
 using System.Windows.Input;
 
@@ -81,7 +82,7 @@ namespace FenraNor.CustomControls
         /// Forwards the inner field's validation to this control's Validate, passing this box
         /// instead of the inner field.
         /// </summary>
-        string PasswordInputUnmask_Validate(FenraNor.InputField thisField)
+        string PasswordInputUnmask_Validate(InputField thisField)
         {
             return Validate?.Invoke(this);
         }

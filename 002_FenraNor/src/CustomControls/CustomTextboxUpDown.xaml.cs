@@ -1,4 +1,3 @@
-using FenraNor.Repositories.Repository;
 using System;
 using System.ComponentModel;
 using System.Security.Cryptography;

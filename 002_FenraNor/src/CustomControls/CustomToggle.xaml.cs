@@ -1,4 +1,3 @@
-using FenraNor.Repositories.Repository;
 using System.Windows;
 using System.Windows.Controls;
 

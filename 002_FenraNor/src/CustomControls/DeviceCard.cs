@@ -452,20 +452,19 @@ namespace FenraNor.CustomControls
 
                 if (cmw.DialogResult.HasValue && cmw.DialogResult.Value)
                 {
-                    // Answer 1 is the microphones, 2 is sound and 3 is the second source. Any
-                    // other confirmed answer removes every type between the two devices.
+                    // Answer 1 is audio, 2 is video and 3 is data. Any other confirmed answer
+                    // removes every type between the two devices.
                     if (cmw.Answer == 1)
                     {
-                        RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.MIC);
-                        RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.MIC);
+                        RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.Audio);
                     }
                     else if (cmw.Answer == 2)
                     {
-                        RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.SOUND);
+                        RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.Video);
                     }
                     else if (cmw.Answer == 3)
                     {
-                        RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.SRC2);
+                        RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.Data);
                     }
                     else
                     {
@@ -495,10 +494,7 @@ namespace FenraNor.CustomControls
                             {
                                 if (FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Contains(SelectedDevice.Serial) && FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Contains(ctrl.Device.Serial))
                                 {
-                                    CSEngine.Instance.RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.MIC);
-                                    CSEngine.Instance.RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.MIC);
-                                    CSEngine.Instance.RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.SOUND);
-                                    CSEngine.Instance.RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.SRC2);
+                                    RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.AllTypes);
                                     return;
                                 }
                             }
@@ -515,8 +511,9 @@ namespace FenraNor.CustomControls
                 //Old System
                 FenraNorLib.NSConnection conn = FenraNorLib.DataManager.Instance.ConnectionsList[i];
                 string[] d = FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Split(':');
-                // Five or more fields is the old format and removes only the requested type; a
-                // two-field string removes every type, whatever type was asked for.
+                // Five or more fields is the old format and removes only the requested type. A
+                // two-field string is one link of one type: every such link between the two devices
+                // goes when its type is the one asked for, or when AllTypes is asked for.
                 if (d.Length >= 5)
                 {
                     if (conn.ConnectionString.Contains(device1) && conn.ConnectionString.Contains(device2))
@@ -545,13 +542,10 @@ namespace FenraNor.CustomControls
                 }
                 else if (d.Length == 2)
                 { 
-                    if (conn.ConnectionString.Contains(device1) && conn.ConnectionString.Contains(device2))
+                    if (conn.ConnectionString.Contains(device1) && conn.ConnectionString.Contains(device2) &&
+                        (conn.Type == type || type == FenraNorLib.NSConnectionType.AllTypes))
                     {
-                        CSEngine.Instance.RemoveConnection(conn.Device1.Serial, conn.Device2.Serial, FenraNorLib.NSConnectionType.MIC);
-                        CSEngine.Instance.RemoveConnection(conn.Device1.Serial, conn.Device2.Serial, FenraNorLib.NSConnectionType.MIC);
-                        CSEngine.Instance.RemoveConnection(conn.Device1.Serial, conn.Device2.Serial, FenraNorLib.NSConnectionType.SOUND);
-                        CSEngine.Instance.RemoveConnection(conn.Device1.Serial, conn.Device2.Serial, FenraNorLib.NSConnectionType.SRC2);
-                        break;
+                        CSEngine.Instance.RemoveConnection(conn.Device1.Serial, conn.Device2.Serial, conn.Type);
                     }
                 }
             }

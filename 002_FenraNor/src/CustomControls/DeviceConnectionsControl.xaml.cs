@@ -1,4 +1,3 @@
-using FenraNor.CustomControls.Main;
 using FenraNor.DeviceList;
 using FenraNor.Pages;
 using FenraNor.Utilities;

@@ -7,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using FenraNor.Utilities;
-using static FenraNor.CustomControls.DragDropDeviceControl;
+using static FenraNor.DragDropDeviceControl;
 
 // ReSharper disable ExplicitCallerInfoArgument
 

@@ -32,6 +32,28 @@ namespace FenraNor.CustomControls
 			ToggleButtonTriggered(sender, e);
 		}
 
+		/// <summary>
+		/// The log-out flow of SplashPage's Switch Account: the key and remember-me are cleared and
+		/// saved, LOGOUT is sent, and the engine restarts after the login page is shown.
+		/// </summary>
+		private void LogOutButton_Click(object sender, RoutedEventArgs e)
+		{
+			UserConfig user = ServerConfig.Instance.GetCurrentUser(MainWindow.Instance.CurrentUserKey);
+			if (user != null)
+			{
+				user.SoftwareKey = "";
+			}
+			ServerConfig.Instance.RememberMeUserKey = "";
+			new ServerConfigLoader().Save();
+
+			CSEngine.Instance.SendAccountMessage(CSEngine.AccountMessageType.LOGOUT, "");
+
+			((Pages.CustomPage)MainWindow.Instance.Content).DisablePage();
+			Pages.LoginPage.Instance.EnablePage();
+			CSEngine.Instance.ForceClose();
+			CSEngine.Instance.Setup();
+		}
+
 		protected virtual void OnPropertyChanged(string propertyName)
 		{
 			if (PropertyChanged != null)

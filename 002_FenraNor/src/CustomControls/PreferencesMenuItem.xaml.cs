@@ -77,6 +77,9 @@ namespace FenraNor.CustomControls
         /// </summary>
         public override void EnableMenuItem()
         {
+            // Marks the item enabled, so DisableMenuItem saves the chosen devices.
+            base.EnableMenuItem();
+
             // Check current configuration
             UserConfig user = ServerConfig.Instance.GetCurrentUser(MainWindow.Instance.CurrentUserKey);
             if (user != null)
@@ -122,8 +125,7 @@ namespace FenraNor.CustomControls
             // Save new preferences
             if (prevEnabled)
             {
-                var loader = new UserPresetsLoaderPerGroup();
-                loader.Save();
+                UserPresetsLoaderPerGroup.SaveDevices();
             }
 
             // Clear search text

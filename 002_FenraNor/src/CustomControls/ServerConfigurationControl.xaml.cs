@@ -75,7 +75,7 @@ namespace FenraNor.CustomControls
                 string userId = ServerIdInput.Text.Trim();
                 string key = ServerKeyInput.Text.Trim();
 
-                if (!CSSettingsConfigurator.ValidateServerConfig(userId, key))
+                if (CSSettingsConfigurator.ValidateServerConfig(userId, key).Length == 0)
                 {
                     ErrorMessage.Visibility = Visibility.Visible;
                     // On rejection nothing is saved, and the stored config stays as it was.

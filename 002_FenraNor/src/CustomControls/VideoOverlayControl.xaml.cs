@@ -1,5 +1,4 @@
 using FenraNor.CustomControls.Device.Settings;
-using FenraNor.Setting;
 using FenraNorLib;
 using System;
 using System.Windows;
@@ -171,7 +170,7 @@ namespace FenraNor.CustomControls
             Point position = e.GetPosition(Grid);
 
             // show the PTZ overlay
-            if (ptzControl.ShowPtzControl(Grid, position))
+            if (ptzControl.ShowPtzControl(Grid, position, CanShowPtz))
             {
                 /**
                  * Mark this MouseLeftButtonDown event as handled, which prevents 

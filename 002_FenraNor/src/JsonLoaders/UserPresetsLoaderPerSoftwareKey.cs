@@ -1,6 +1,5 @@
 using FenraNor.CustomControls;
 using FenraNorLib;
-using Drarario.model;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -11,9 +10,13 @@ using System.Windows.Controls;
 using System.Xml;
 using System.Xml.Serialization;
 
-namespace FenraNor
+namespace FenraNor.JsonLoaders
 {
-    public class UserPresetsLoader
+    /// <summary>
+    /// The older preset store, one encrypted file keyed by software key. UserPresetsLoaderPerGroup
+    /// reads it only until its own file holds the current group, then deletes it.
+    /// </summary>
+    public class UserPresetsLoaderPerSoftwareKey
     {
         List<PresetModel> _listPresets;
         /// <summary>
@@ -21,7 +24,7 @@ namespace FenraNor
         /// </summary>
         readonly string _filename = @"/user_presets.hin";
         readonly string _key = "<presets-encryption-key>";
-        public UserPresetsLoader()
+        public UserPresetsLoaderPerSoftwareKey()
         {
             _filename = MainWindow.Instance.LocalAppPath + _filename;
         }
@@ -70,8 +73,7 @@ namespace FenraNor
         /// Loads only the device list for the current user into DataManager. A missing or
         /// unreadable file just writes a console message.
         /// </summary>
-        public void Load()
-        
+        public void LoadDeviceList()
         {
             if (File.Exists(_filename) == false)
             {
@@ -104,6 +106,15 @@ namespace FenraNor
                     device.OnLoaded();
                 }
             }
+        }
+
+        /// <summary>
+        /// Removes the file once its presets and devices live in the per-group store.
+        /// </summary>
+        public void Delete()
+        {
+            if (File.Exists(_filename))
+                File.Delete(_filename);
         }
 
         private void LoadDeviceList(XmlDocument xmlDoc, XmlNode rootNode)

@@ -53,6 +53,10 @@ namespace FenraNor.Pages
         private SoftwareKeyModel _sendModel;
         private Task _queryTask;
         private bool _isQueryRunning;
+        /// <summary>
+        /// Mirrors the list view's visibility for the polling thread, which cannot read controls.
+        /// </summary>
+        private volatile bool _isListView;
 
         private AccountSettings()
         {
@@ -258,7 +262,7 @@ namespace FenraNor.Pages
                         }
 
                         // Polling happens only while the list view is shown.
-                        if (SelectDeviceParent.Visibility == Visibility.Visible)
+                        if (_isListView)
                         {
                             // With 500 ms ticks, the request goes out at most every 10 seconds,
                             // and within about half a second after each 10 seconds pass.
@@ -604,6 +608,7 @@ namespace FenraNor.Pages
 
         private void ToggleViews(bool isListView)
         {
+            _isListView = isListView;
             if (isListView)
             {
                 this.AddDeviceParent.Visibility = Visibility.Collapsed;

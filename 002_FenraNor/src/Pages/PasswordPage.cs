@@ -1,4 +1,3 @@
-using FenraNor.API;
 using FenraNor.CustomControls;
 
 using System;

@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
-namespace FenraNor.Pages
+namespace FenraNor
 {
     /// <summary>
     /// Class used to store Server Messages data
@@ -30,5 +30,18 @@ namespace FenraNor.Pages
         public List<string> Uuids { get; set; }
         [JsonPropertyName("err")]
         public string Error { get; set; }
+        [JsonPropertyName("payload")]
+        public JsonObject Payload { get; set; }
+        /// <summary>
+        /// 1 marks a reply the pages act on.
+        /// </summary>
+        [JsonPropertyName("reply")]
+        public int Reply { get; set; }
+        /// <summary>
+        /// The sender's serial. Its JSON name differs from "uuid" (Uuids) even ignoring case, so
+        /// case-insensitive reading still works.
+        /// </summary>
+        [JsonPropertyName("src_uuid")]
+        public string Uuid { get; set; }
     }
 }

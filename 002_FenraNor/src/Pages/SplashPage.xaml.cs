@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Linq;
 using FenraNor.Windows;
-using FenraNor.Windows.AccountSettings;
 using FenraNorLib;
 using FenraNorLib.Data;
 

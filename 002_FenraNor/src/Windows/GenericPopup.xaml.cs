@@ -1,4 +1,3 @@
-using FenraNor.Network;
 using FenraNor.Utilities;
 using PhoneNumbers;
 using System;

@@ -257,7 +257,7 @@ namespace FenraNor.CustomControls.Help
         /// <summary>
         /// Matches the parameterless mail helpers in Utils.
         /// </summary>
-        private delegate void ButtonPressDelegate();
+        private delegate System.Threading.Tasks.Task ButtonPressDelegate();
 
         private void GenerateParagraphBasedOnCriteria(string text, string buttonContent,
             ButtonPressDelegate buttonPressDelegate)

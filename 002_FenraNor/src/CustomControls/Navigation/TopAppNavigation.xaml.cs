@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using FenraNor.Navigation;
 using FenraNor.Utilities;
 using MainWindow = FenraNor.MainWindow;
 

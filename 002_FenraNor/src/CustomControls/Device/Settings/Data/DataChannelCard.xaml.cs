@@ -1,9 +1,11 @@
-using FenraNor.Models;
 using System.Windows;
 using System.Windows.Controls;
 
 namespace FenraNor.CustomControls.Device.Settings.Data
 {
+    // Inside the namespace, so it wins over FenraNor.CustomControls.DataChannelModel.
+    using FenraNor.Models;
+
     /// <summary>
     /// Interaction logic for DataChannelCard.xaml
     /// </summary>

@@ -17,16 +17,16 @@ namespace FenraNor.CustomControls.Device.Settings.Data
             this.DataContext = this;
         }
 
-        public DataChannelHelpModel Model
+        public DataChannelHelpFlowModel Model
         {
-            get => (DataChannelHelpModel)GetValue(ModelProperty);
+            get => (DataChannelHelpFlowModel)GetValue(ModelProperty);
             set => SetValue(ModelProperty, value);
         }
 
         public static readonly DependencyProperty ModelProperty =
             DependencyProperty.Register(
                 "Model",
-                typeof(DataChannelHelpModel),
+                typeof(DataChannelHelpFlowModel),
                 typeof(DataChannelHelpCard),
                 new PropertyMetadata(null, (d, e) =>
                 {
@@ -34,7 +34,7 @@ namespace FenraNor.CustomControls.Device.Settings.Data
                     {
                         // The model then replaces the card as DataContext. Clearing Model back to
                         // null does not restore the card.
-                        if (e.NewValue is DataChannelHelpModel model)
+                        if (e.NewValue is DataChannelHelpFlowModel model)
                         {
                             userControl.DataContext = model;
                         }

@@ -1,6 +1,5 @@
 using FenraNor.Settings;
 using FenraNor.Windows;
-using FenraNor.Windows.MessageBoxIOS;
 using FenraNorLib;
 using System;
 using System.Linq;
@@ -38,6 +37,8 @@ namespace FenraNor.CustomControls.Device.Settings.Data
         {
             InitializeComponent();
 
+            // The slider steps are the allowed latencies, which ShowData snaps the device's value to.
+            DataLatencySlider.ConversionLookup = string.Join(",", DeviceSettings.Allowed_Latencies);
             DataLatencySlider.ValueChangedTriggered += DataLatencySlider_ValueChangedTriggered;
             DataFecSlider.ValueChangedTriggered += DataFecSlider_ValueChangedTriggered;
 

@@ -8,7 +8,7 @@ namespace FenraNor.CustomControls.Device.Settings.Data
 {
     public partial class DataUserCaseView : UserControl, System.ComponentModel.INotifyPropertyChanged
     {
-        private FenraNor.Models.DataChannelHelpModel _selectedCardModel;
+        private FenraNor.Models.DataChannelHelpFlowModel _selectedCardModel;
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
         protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string name = null)
@@ -16,7 +16,7 @@ namespace FenraNor.CustomControls.Device.Settings.Data
             PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
         }
 
-        public FenraNor.Models.DataChannelHelpModel SelectedCardModel
+        public FenraNor.Models.DataChannelHelpFlowModel SelectedCardModel
         {
             get => _selectedCardModel;
             set
