@@ -18,6 +18,7 @@ namespace FenraNor {
         EventWaitHandle? _eventWaitHandle;
 
         protected override void OnStartup(StartupEventArgs e) {
+            CheckDLLs();
             bool createdNew;
             // createdNew is false when another process already owns this name, which marks this
             // launch as a second instance.

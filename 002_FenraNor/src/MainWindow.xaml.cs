@@ -224,6 +224,7 @@ namespace FenraNor
             // This user doesnt have a key he wont be able to see the app, so lets show him the User Preferences with some notice
             if (user.SoftwareKey == "")
             {
+                CurrentUserKey = user.UserKey;
                 Pages.AccountSettings.Instance.EnablePage();
                 // The engine still loads the user, with an empty key, while the settings page is
                 // shown.

@@ -157,6 +157,20 @@ namespace FenraNor
         }
 
         /// <summary>
+        /// The reply to dev/qry_ip: payload "devices" lists {"serial", "ip"}; each known device
+        /// takes its address, which the device list shows.
+        /// </summary>
+        public static void ProcessDeviceIps(JsonObject payload)
+        {
+            foreach (JsonNode entry in payload["devices"] as JsonArray ?? new JsonArray())
+            {
+                MidaBexDevice device = DataManager.Instance.GetDeviceBySerial(entry?["serial"]?.ToString());
+                if (device != null)
+                    device.Ip = entry["ip"]?.ToString() ?? "";
+            }
+        }
+
+        /// <summary>
         /// Returns false when the error is already showing, and true after the user dismisses it.
         /// </summary>
         public static bool ShowServerConnectionError()

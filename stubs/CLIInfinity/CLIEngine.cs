@@ -30,7 +30,6 @@ namespace CLIInfinity
             LOGIN = 0,
             REGISTER = 1,
             ACTIVATE_KEY = 2,
-            UPDATE_KEY = 3,
             REGISTER_KEY = 4,
             RESET_PASSWORD = 5,
             DELETE_ACCOUNT = 6,
@@ -192,7 +191,6 @@ namespace CLIInfinity
                     SendServerText("AUR,RSI,KEY_INVALID," + message);
                     break;
                 case AccountMessageType.REGISTER_KEY:
-                case AccountMessageType.UPDATE_KEY:
                     // "<key>,<device name>"
                     SendServerText("ATR,ASI,KEY_INVALID," + message.Split(',')[0]);
                     break;

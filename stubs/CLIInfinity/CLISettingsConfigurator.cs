@@ -58,13 +58,11 @@ namespace CLIInfinity
         }
 
         /// <summary>
-        /// The stand-in's server runs on this machine, so any id and key pair resolves to
-        /// 127.0.0.1; an empty id or key resolves to nothing.
+        /// Any id and key that the program lets through resolve to 127.0.0.1, this machine;
+        /// nothing connects to it.
         /// </summary>
         public static string ValidateServerConfig(string id, string key)
         {
-            if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(key))
-                return "";
             return "127.0.0.1";
         }
 

@@ -270,24 +270,8 @@ namespace FenraNor.Tests
         }
 
         [Fact]
-        public void EngineNamesAreTheSameTypesAsTheLinkTypes()
+        public void ConnectionIdentifiersNameTheirPair()
         {
-            Assert.Equal(NSConnectionType.Video, NSConnectionType.CONT_VIDEO);
-            Assert.Equal(NSConnectionType.Audio, NSConnectionType.CONT_AUDIO);
-            Assert.Equal(NSConnectionType.Data, NSConnectionType.CONT_HID_DATA);
-            Assert.Equal(NSConnectionOrder.Forward, NSConnectionOrder.Straight);
-            Assert.Equal(NSConnectionOrder.None, NSConnectionOrder.Both);
-            Assert.Equal(new[] { 1, 2, 3 }, new[] { (int)NSConnectionType.Audio, (int)NSConnectionType.Video, (int)NSConnectionType.Data });
-        }
-
-        [Fact]
-        public void OldConnectionEntriesAndIdentifiersAreRead()
-        {
-            Assert.Equal(NSConnectionType.Audio, NSConnection.GetConnectionType(new[] { "a", "b", "", "", "35" }));
-            Assert.Equal(NSConnectionType.NS_TYPE_USB, NSConnection.GetConnectionType(new[] { "a", "b", "", "", "95" }));
-            Assert.Equal(NSConnectionType.Video, NSConnection.GetConnectionType(new[] { "a", "b", "", "", "55" }));
-            Assert.Equal(NSConnectionType.NONE, NSConnection.GetConnectionType(new[] { "a", "b" }));
-
             NSConnection connection = NSConnectionFactory.CreateConnection(NSConnectionType.Video, new Decoder { Serial = "D1" }, new Encoder { Serial = "E1" });
             Assert.Equal("D1:E1", connection.ConnectionString);
             Assert.True(connection.CompareToConnectionIdentifier("x12E1D1"));

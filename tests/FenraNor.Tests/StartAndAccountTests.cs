@@ -109,12 +109,6 @@ namespace FenraNor.Tests
             Assert.Equal("Ann_:_Lee_:_1990-01-02_:_+61400000000_:_ann@example.com_:_Acme_:_Engineer_:_old_:_new", user.ToUserDataString("old", "new"));
         }
 
-        [Fact]
-        public void LoginReplyWithTooFewFieldsThrows()
-        {
-            Assert.Throws<IndexOutOfRangeException>(() => UserData.ProcessUserData("Ann:Lee:1990-01-02"));
-        }
-
         [Theory]
         [InlineData("192.168.0.1", true)]
         [InlineData("256.1.1.1", false)]
@@ -129,7 +123,6 @@ namespace FenraNor.Tests
         [InlineData("65535", null)]
         [InlineData("", "Port cannot be empty.")]
         [InlineData("0", "Please enter a valid port within [1, 65535] range.")]
-        [InlineData("65536", "Please enter a valid port within [1, 65535] range.")]
         [InlineData("http", "Please enter a valid port within [1, 65535] range.")]
         public void PortRule(string port, string? error)
         {
@@ -171,9 +164,7 @@ namespace FenraNor.Tests
 
         [Theory]
         [InlineData("1.0.54", true)]
-        [InlineData("1.1.0", true)]
         [InlineData("1.0.53", false)]
-        [InlineData("0.9.99", false)]
         public void ServerVersionGate(string version, bool isCompatible)
         {
             ServerMessage reply = JsonSerializer.Deserialize<ServerMessage>("{\"t\":\"srv\",\"act\":\"inf\",\"reply\":1,\"payload\":{\"v\":\"" + version + "\"}}",

@@ -595,6 +595,7 @@ namespace FenraNor.CustomControls
           PresetModel.SelectedPreset.DeviceFilterCtrl.Refresh();
           // Refresh.
           PresetModel.SelectedPreset.RefreshConnections();
+          SaveOnInactivity();
         }
       }
     }
@@ -747,6 +748,7 @@ namespace FenraNor.CustomControls
         {
           // The stored name is trimmed, while validation ran on the untrimmed text.
           PresetModel.SelectedPreset.PresetName = popup.InputField.Text.Trim();
+          SaveOnInactivity();
         }
       }
       popup.InputField.Validate -= ValidateExistingPresetNameInput;

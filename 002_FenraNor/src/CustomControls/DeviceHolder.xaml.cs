@@ -28,6 +28,8 @@ namespace FenraNor.CustomControls
 
             // The card raises this with true to open settings and false to return to connections.
             DeviceCard.SwitchToSettings += DeviceCard_SwitchToSettings;
+            // A connection row's go-to button shows the connected device in this holder.
+            DeviceCard.GoToConnectionTriggered += ctrl => SelectedDevice = ctrl.Device;
             Enable();
 
             _deviceHolders.Add(this);

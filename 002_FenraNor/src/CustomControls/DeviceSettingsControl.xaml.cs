@@ -157,7 +157,7 @@ namespace FenraNor.CustomControls
                 DisplayModeSettings.Visibility = Visibility.Visible;
                 DisplayModeSettings.Configure();
                 int latency = DeviceSettings.Allowed_Latencies.OrderBy(v => Math.Abs((long)v - decode.Latency)).First();
-                LatencySlider.SetIndex(Array.IndexOf(DeviceSettings.Allowed_Latencies, latency));
+                ShowIndex(LatencySlider, Array.IndexOf(DeviceSettings.Allowed_Latencies, latency));
                 Show(UdpOutputs, decode.UdpDataOutputs != null);
                 UdpOutputs.Configure();
                 Show(RtpOutputs, decode.RtpVideoOutputs != null);
@@ -192,7 +192,7 @@ namespace FenraNor.CustomControls
             Show(ZoomSlider, headset != null);
             if (headset != null)
             {
-                ZoomSlider.SetIndex((int)headset.ZoomLevel - 1);
+                ShowIndex(ZoomSlider, (int)headset.ZoomLevel - 1);
             }
         }
 
@@ -318,7 +318,7 @@ namespace FenraNor.CustomControls
             }
 
             Show(AudioQualitySlider, audio.Quality != null);
-            AudioQualitySlider.SetIndex(audio.Quality ?? 0);
+            ShowIndex(AudioQualitySlider, audio.Quality ?? 0);
             ShowValue(PassthroughCheckBox, audio.IsPassthrough);
             ShowVolume(SpeakerVolumeSlider, audio.PlayVol);
             ShowVolume(MicrophoneVolumeSlider, audio.CapVol);
@@ -369,7 +369,19 @@ namespace FenraNor.CustomControls
         private static void ShowVolume(SliderWithText slider, int? volume)
         {
             Show(slider, volume != null);
-            slider.SetIndex(Math.Clamp(((volume ?? 0) + 5) / 10, 0, 10));
+            ShowIndex(slider, Math.Clamp(((volume ?? 0) + 5) / 10, 0, 10));
+        }
+
+        /// <summary>
+        /// Skipped while the user drags the slider, as in DataSettingsTabItem: SetIndex would end
+        /// the drag's guard, and every further step of the drag would be sent.
+        /// </summary>
+        private static void ShowIndex(SliderWithText slider, int index)
+        {
+            if (!slider.IsValueChanging)
+            {
+                slider.SetIndex(index);
+            }
         }
 
         private void ResetPtz()

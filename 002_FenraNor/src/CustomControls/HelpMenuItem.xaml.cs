@@ -46,7 +46,7 @@ namespace FenraNor.CustomControls
 					FaqControl faq = new FaqControl(item);
 					// Matching is case-sensitive, and items whose category is not one of these
 					// four are dropped.
-					switch(item.Category)
+					switch(item.Category.Trim())
                     {
 						case "General":
 							GeneralStackPanel.Children.Add(faq);
@@ -135,9 +135,19 @@ namespace FenraNor.CustomControls
 			Utils.NavigateToLink("https://www.vendor.example/contact-2");
 		}
 
+		/// <summary>
+		/// Shows only the questions that hold the searched text, in any case.
+		/// </summary>
 		private void FaqSearchBar_TextChanged(object sender, TextChangedEventArgs e)
 		{
-
+			string text = FaqSearchBar.Text.Trim();
+			foreach (StackPanel panel in new[] { GeneralStackPanel, LoginStackPanel, ConnectionStackPanel, StreamingStackPanel })
+			{
+				foreach (FaqControl faq in panel.Children)
+				{
+					faq.Visibility = (faq.Title ?? "").Contains(text, StringComparison.OrdinalIgnoreCase) ? Visibility.Visible : Visibility.Collapsed;
+				}
+			}
 		}
 
 		/// <summary>

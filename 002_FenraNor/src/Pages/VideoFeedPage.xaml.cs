@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -107,11 +108,12 @@ namespace FenraNor.Pages
         }
 
         /// <summary>
-        /// Waits for the removals to be sent, because the application may close right after.
+        /// Waits for the removals to be sent, because the application may close right after. They
+        /// run off the UI thread, where their await would wait for the blocked thread.
         /// </summary>
         public void CloseConnections()
         {
-            CSEngine.Instance.BreakAllConnections(DataManager.Instance.Serial).Wait();
+            Task.Run(() => CSEngine.Instance.BreakAllConnections(DataManager.Instance.Serial)).Wait();
         }
 
         public void ShowHelpSectionWithConnections()
@@ -248,6 +250,20 @@ namespace FenraNor.Pages
             videoOverlay.DisplayVideoGUI(hasVideo, connections.Any(c => c.IsVideoConnection() && (c.Device1 is Headset || c.Device2 is Headset)), true);
             CSAudio audio = new CSAudio();
             videoOverlay.DisplayAudioGUI(hasAudio, CSEngine.Instance.SetState.IsAudioChanging, (int)audio.MicrophoneVolume, (int)audio.SpeakerVolume);
+            RefreshPtzArea();
+        }
+
+        /// <summary>
+        /// The PTZ overlay maps a click onto the video of this device's encoder peer: its first
+        /// input, taken as 16:9, split in four when this device shows the quad view (InMode 0).
+        /// </summary>
+        private void RefreshPtzArea()
+        {
+            MidaBexDevice thisDevice = DataManager.Instance.GetThisDevice();
+            EncodeInput input = DataManager.Instance.GetAllConnections(thisDevice).OfType<Encoder>().FirstOrDefault()?.Settings?.Encode?.Selected?.FirstOrDefault();
+            int lines = Math.Max(input?.Resolution ?? 0, 0);
+            videoOverlay.ptzControl.Resolution = new Point(lines * 16d / 9d, lines);
+            videoOverlay.ptzControl.HasFourChannels = thisDevice?.Settings?.Decode?.InMode == 0;
         }
 
         /// <summary>
@@ -272,6 +288,9 @@ namespace FenraNor.Pages
                 Console.WriteLine("JSON Server message exception: " + e.Message);
                 return;
             }
+            // A camera's reply to a PTZ command carries its error text, if any.
+            if (message?.Type == CustomControls.Device.Settings.PtzControl.CONTROL_NAME && !string.IsNullOrEmpty(message.Error))
+                uiAction += () => DeviceHolder.UpdatePtzNotification(DataManager.Instance.GetDeviceBySerial(message.Uuid), message.Error);
             if (message?.Payload == null)
                 return;
 
@@ -300,10 +319,16 @@ namespace FenraNor.Pages
                         RefreshCall();
                         CSEngine.Instance.CallManager.ProcessIncomingConnections(connections);
                         break;
+                    case "dev/qry_ip":
+                        ServerMessageParser.ProcessDeviceIps(message.Payload);
+                        break;
                     case "dev/inf":
                         MidaBexDevice updated = ServerMessageParser.ProcessDeviceInfo(message);
                         if (updated != null)
+                        {
                             DeviceHolder.RefreshUISettings(updated);
+                            RefreshPtzArea();
+                        }
                         break;
                 }
             };
