@@ -299,7 +299,8 @@ namespace CLIInfinity
         }
 
         /// <summary>
-        /// The same email always gets the same key, so a user is found again after a restart.
+        /// The user key (UserData.UserKey, not a software key): the same email always gets the
+        /// same one, so a user is found again after a restart.
         /// </summary>
         private static string KeyFor(string email)
         {
