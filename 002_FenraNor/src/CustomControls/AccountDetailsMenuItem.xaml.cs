@@ -76,15 +76,18 @@ namespace FenraNor.CustomControls
 			// The wait cursor is cleared first so a failed send does not leave the UI busy.
 			if (values[0] == "CONNECT_ERROR")
 			{
-				Mouse.OverrideCursor = null;
-				if (_hasUserClosedConnectionError)
+				uiAction += () =>
 				{
-					// After the error is shown, further CONNECT_ERRORs stay silent until a
-					// CONNECTING message or a button handler sets the flag again.
-					if (ServerMessageParser.ShowServerConnectionError())
-						_hasUserClosedConnectionError = false;
-				}
-				_isSubmittedOnce = false;
+					Mouse.OverrideCursor = null;
+					if (_hasUserClosedConnectionError)
+					{
+						// After the error is shown, further CONNECT_ERRORs stay silent until a
+						// CONNECTING message or a button handler sets the flag again.
+						if (ServerMessageParser.ShowServerConnectionError())
+							_hasUserClosedConnectionError = false;
+					}
+					_isSubmittedOnce = false;
+				};
 			}
 			else if (values[0] == "CONNECTING")
 			{
@@ -93,7 +96,7 @@ namespace FenraNor.CustomControls
 			else
 			{
 				// Any other client message takes down a connection error that is still showing.
-				ServerMessageParser.CancelServerConnectionError();
+				uiAction += ServerMessageParser.CancelServerConnectionError;
 			}
 		}
 
@@ -228,7 +231,7 @@ namespace FenraNor.CustomControls
 					{
 						ProcessServerMessage(json["server_msg"].ToString(), ref uiAction);
 					}
-					ServerMessageParser.CancelServerConnectionError();
+					uiAction += ServerMessageParser.CancelServerConnectionError;
 			}
 			else if (json["client_msg"] != null)
 			{

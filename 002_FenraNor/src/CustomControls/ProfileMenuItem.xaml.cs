@@ -216,7 +216,7 @@ namespace FenraNor.CustomControls
             }
             else
             {
-                ServerMessageParser.CancelServerConnectionError();
+                uiAction += ServerMessageParser.CancelServerConnectionError;
             }
         }
         //-------------------------------------------------
@@ -231,7 +231,7 @@ namespace FenraNor.CustomControls
                     ProcessServerMessage(json["server_msg"].ToString(), ref uiAction);
                 }
                 
-                ServerMessageParser.CancelServerConnectionError();
+                uiAction += ServerMessageParser.CancelServerConnectionError;
             }
             else if (json["client_msg"] != null)// client messages
             {
