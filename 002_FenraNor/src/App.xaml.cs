@@ -30,8 +30,10 @@ namespace FenraNor {
                 // forward before this one shuts down.
                 _eventWaitHandle.Set();
                 // The application has already been made active by the other process,
-                // so it's safe to exit
+                // so it's safe to exit: this launch opens no window and sets nothing up.
                 Current?.Shutdown();
+                StartupUri = null;
+                return;
             }
 
             // Background thread so the endless wait never keeps the process alive after the last
@@ -118,8 +120,10 @@ namespace FenraNor {
             return null;
         }
 
+        /// <summary>
+        /// The page shown was disabled when the main window closed, which comes first.
+        /// </summary>
         void Application_Exit(object sender, ExitEventArgs e) {
-            ((CustomPage?)FenraNor.MainWindow.Instance.Content)?.DisablePage();
             CLIInfinity.CLILogger.SetLogLevel("Df0W");
             CLIInfinity.CLILogger.Destroy();
             ToastNotificationManagerCompat.History.Clear();
@@ -160,7 +164,7 @@ namespace FenraNor {
                 _crashPopup.ShowDialog();
                 if (_crashPopup.DialogResult != null) {
                     if ((bool)_crashPopup.DialogResult)
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:support@drarario.example?subject=Crash Report&body=" + Uri.EscapeDataString(Utils.GetExceptionInfo(exception) + Utils.GetHardwareInformation())) { UseShellExecute = true });
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:support@drarario.example?subject=Crash Report&body=" + Utils.GetExceptionInfo(exception) + Utils.GetHardwareInformation()) { UseShellExecute = true });
                 }
                 // The app shuts down after every reported exception, whatever the answer.
                 Current.Shutdown();

@@ -680,9 +680,13 @@ namespace FenraNor
             UpdateWindowSize(window);
         }
 
+        /// <summary>
+        /// A window that is not shown yet or already closed has no presentation source and
+        /// changes nothing.
+        /// </summary>
         public void UpdateWindowSize(Window window)
         {
-            if (_elementHostManaged == null || window == null)
+            if (_elementHostManaged == null || window == null || PresentationSource.FromVisual(window) == null)
                 return;
 
             int width = (int)_elementHostManaged.ActualWidth;
@@ -697,8 +701,7 @@ namespace FenraNor
             Height = height;
 
             // Converts DIPs to device pixels. For example, 800 DIPs at 150% scaling gives
-            // (int)(800*1.5)+1 = 1201 px; the +1 covers the fraction dropped by truncation. Throws
-            // if the window has no presentation source yet.
+            // (int)(800*1.5)+1 = 1201 px; the +1 covers the fraction dropped by truncation.
             Matrix transform = PresentationSource.FromVisual(window).CompositionTarget.TransformToDevice;
             double scaleX = transform.M11;
             double scaleY = transform.M22;

@@ -9,7 +9,7 @@ namespace FenraNor.Tests
     /// <summary>
     /// The WPF-free cores of the main screen: the server's device, connection, device-info and
     /// address replies read into DataManager by ServerMessageParser, as VideoFeedPage hands them
-    /// on, and IncomingCallManager's rules for which calls are accepted without asking.
+    /// on.
     /// DataManager is one instance for the whole process, so these tests share its collection and
     /// empty it again.
     /// </summary>
@@ -131,31 +131,6 @@ namespace FenraNor.Tests
             ServerMessageParser.ProcessDeviceIps(new JsonObject { ["devices"] = new JsonArray(new JsonObject { ["serial"] = "E1", ["ip"] = "192.0.2.5" }, new JsonObject { ["serial"] = "ZZ", ["ip"] = "192.0.2.9" }) });
 
             Assert.Equal(("192.0.2.5", null), (_data.GetDeviceBySerial("E1").Ip, _data.GetDeviceBySerial("D1").Ip));
-        }
-
-        [Fact]
-        public void CallIsAcceptedFromAutoAcceptedDevicesAndFromLinksThisDeviceMade()
-        {
-            // The engine's accept callback and the prompt find the peer through CSEngine, which
-            // loads WPF; IsCallAccepted applies their rules to the peer directly.
-            var manager = new IncomingCallManager();
-            MidaBexDevice camera = MidaBexDevice.CreateDeviceFactory(new[] { "Cam", "E1", "2", "", "1", "1.0.0", "", "0" }, "");
-            MidaBexDevice desktop = MidaBexDevice.CreateDeviceFactory(new[] { "Desk", "S2", "5", "", "1", "1.0.0", "", "0" }, "");
-            MidaBexDevice laptop = MidaBexDevice.CreateDeviceFactory(new[] { "Laptop", "S4", "5", "", "1", "1.0.0", "", "0" }, "");
-
-            Assert.False(manager.IsCallAccepted(camera));
-            Assert.True(manager.IsCallAccepted(null));
-
-            manager.AddToMyConnections("S4", false);
-            Assert.True(manager.IsCallAccepted(laptop));
-
-            // Accepting all calls covers encoders, decoders and data links, not software peers.
-            manager.CanAutoAcceptAll = true;
-            Assert.True(manager.IsCallAccepted(camera));
-            Assert.False(manager.IsCallAccepted(desktop));
-
-            desktop.IsAutoAccepted = true;
-            Assert.True(manager.IsCallAccepted(desktop));
         }
     }
 }

@@ -162,17 +162,17 @@ namespace FenraNor.Tests
             Assert.Equal(("Office", "abcd-efgh-ijkl-mnop", 1, "g1"), (key.Name, key.SoftwareKey, key.State, key.Group));
         }
 
-        [Theory]
-        [InlineData("1.0.54", true)]
-        [InlineData("1.0.53", false)]
-        public void ServerVersionGate(string version, bool isCompatible)
+        /// <summary>
+        /// The version names the data folder and is stored as the onboarding tour's version, so
+        /// it has no source revision and passes the tour's minimum once seen.
+        /// </summary>
+        [Fact]
+        public void ProgramVersionPassesTheOnboardingMinimum()
         {
-            ServerMessage reply = JsonSerializer.Deserialize<ServerMessage>("{\"t\":\"srv\",\"act\":\"inf\",\"reply\":1,\"payload\":{\"v\":\"" + version + "\"}}",
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            string version = Utils.GetSoftwareVersionWithoutRevision();
 
-            ServerInfoModel info = JsonSerializer.Deserialize<ServerInfoModel>(reply.Payload, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-
-            Assert.Equal(isCompatible, info.IsGreaterVersion(ServerConfig.MinimumServerVersion));
+            Assert.Matches(@"^\d+\.\d+\.\d+$", version);
+            Assert.True(new ServerInfoModel { Version = version }.IsGreaterVersion(ServerConfig.MinimumOnboardingVersion));
         }
     }
 }

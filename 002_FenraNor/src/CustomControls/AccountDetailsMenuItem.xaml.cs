@@ -36,6 +36,10 @@ namespace FenraNor.CustomControls
 		/// length of one submit.
 		/// </summary>
 		bool _submitButton = false;
+		/// <summary>
+		/// True while a change of password is pending; only then is an AUR,UPU success a saved
+		/// change. The delete check sends the same request and leaves it false.
+		/// </summary>
 		bool _isSubmittedOnce = false;
 		bool _isDestroyed = false;
 		/// <summary>
@@ -127,7 +131,7 @@ namespace FenraNor.CustomControls
 						uiAction += delegate ()
 						{
 							// The third token holds the result: PRO_FAIL and PRO_EXISTS are
-							// failures, and any other value counts as success.
+							// failures, and any other value counts as success of a pending change.
 							if (tokens[2] == "PRO_FAIL")
 							{
 								ErrorMessage.Visibility = Visibility.Visible;
@@ -138,7 +142,7 @@ namespace FenraNor.CustomControls
 								ErrorMessage.Visibility = Visibility.Visible;
 								ErrorMessage.Text = "Email address is already in use.";
 							}
-							else
+							else if (_isSubmittedOnce)
 							{
 								NewPasswordInput.Reset();
 								ConfirmPasswordInput.Reset();
@@ -156,6 +160,7 @@ namespace FenraNor.CustomControls
 									loader.Save();
 								}
 							}
+							_isSubmittedOnce = false;
 						};
 					}
 				}
@@ -307,7 +312,6 @@ namespace FenraNor.CustomControls
 			}
 			else
 			{
-				_isSubmittedOnce = true;
 				Mouse.OverrideCursor = Cursors.Wait;
 			}
 			return null;

@@ -218,7 +218,7 @@ namespace FenraNor.CustomControls
     /// Reloads from storage before saving, then tears down presets and clears the device list and
     /// group key.
     /// </summary>
-    public async void SaveWithLoadAsync()
+    public async System.Threading.Tasks.Task SaveWithLoadAsync()
     {
       await LoadPresets();
       Save();

@@ -422,6 +422,12 @@ namespace FenraNor.Pages
                 {
                     if (tokens[2] == "LOG_SUCCESS")
                     {
+                        // The user's details are kept in memory only, so each sign-in sets them,
+                        // as on the login and splash pages.
+                        UserConfig user = ServerConfig.Instance.GetCurrentUser(MainWindow.Instance.CurrentUserKey);
+                        if (user != null)
+                            user.UserData = UserData.ProcessUserData(tokens[3]);
+
                         // After a successful login, a pending submit is sent again from
                         // _sendModel; without one, the key list is requested again.
                         if (_submittedOnce)

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Threading;
 using FenraNor.CustomControls;
 using FenraNor.CustomControls.Navigation;
 using FenraNor.JsonLoaders;
@@ -35,6 +36,12 @@ namespace FenraNor.Pages
 
         private MainMenuItem _shownMenuItem;
 
+        /// <summary>
+        /// The server sends the connection list only when asked, so it is asked every 2 s while
+        /// this page is shown: calls made, received or ended reach the call bar and the prompt.
+        /// </summary>
+        private readonly DispatcherTimer _connectionsRequest = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+
         private VideoFeedPage()
         {
             InitializeComponent();
@@ -55,7 +62,9 @@ namespace FenraNor.Pages
             };
             videoOverlay.MouseDoubleClick += (sender, e) => SetFullscreen(false);
             PreviewKeyDown += (sender, e) => { if (e.Key == Key.Escape) SetFullscreen(false); };
-            SizeChanged += (sender, e) => CSEngine.Instance.UpdateWindowSize(MainWindow.Instance);
+            // The video follows the border it is drawn in, which the settings panel narrows.
+            VideoBorder.SizeChanged += (sender, e) => CSEngine.Instance.UpdateWindowSize(MainWindow.Instance);
+            _connectionsRequest.Tick += (sender, e) => ServerProtocol.RequestConnectionsList();
 
             mainMenuControl.ToggleButtonTriggered += MainMenuControl_ToggleButtonTriggered;
         }
@@ -78,6 +87,7 @@ namespace FenraNor.Pages
             ServerProtocol.RequestGroupInfo();
             ServerProtocol.RequestDeviceList();
             ServerProtocol.RequestConnectionsList();
+            _connectionsRequest.Start();
 
             mainMenuControl.UpdateUserInfo();
             MainWindow.Instance.TopAppNavigation.NavViewChanged += ShowView;
@@ -86,10 +96,12 @@ namespace FenraNor.Pages
         }
 
         /// <summary>
-        /// Saves the canvas and clears the group's lists, so the next sign-in starts afresh.
+        /// Saves the canvas and clears the group's lists, so the next sign-in starts afresh. The
+        /// save ends before this returns, as the program may end right after.
         /// </summary>
         public override void DisablePage()
         {
+            _connectionsRequest.Stop();
             CSEngine.Instance.OnServerMsgEvent -= GetServerInfo;
             CSEngine.Instance.OnConnectionAcceptedEvent -= CSEngine.Instance.CallManager.OnConnectionAcceptedEvent;
             MainWindow.Instance.TopAppNavigation.NavViewChanged -= ShowView;
@@ -97,7 +109,12 @@ namespace FenraNor.Pages
             SetFullscreen(false);
             HideView();
             Pip?.Close();
-            connectionsMenu.SaveWithLoadAsync();
+            // The save's continuations run on this thread, so it is pumped until they are done.
+            Task saving = connectionsMenu.SaveWithLoadAsync();
+            DispatcherFrame frame = new DispatcherFrame();
+            saving.ContinueWith(task => frame.Continue = false);
+            Dispatcher.PushFrame(frame);
+            saving.GetAwaiter().GetResult();
             CSEngine.Instance.Stop();
             Mouse.OverrideCursor = null;
         }
@@ -210,6 +227,7 @@ namespace FenraNor.Pages
 
             Border pipBorder = new Border();
             Pip = new Window { Title = "Drarario", Width = 480, Height = 270, Topmost = true, ShowInTaskbar = false, Content = pipBorder };
+            pipBorder.SizeChanged += (sender, e) => CSEngine.Instance.UpdateWindowSize(Pip);
             Pip.Closed += Pip_Closed;
             Pip.Show();
             CSEngine.Instance.SetRenderElement(Pip, pipBorder);
@@ -269,7 +287,9 @@ namespace FenraNor.Pages
         /// <summary>
         /// Runs on a pool thread and reads only JSON replies; the lists change on the UI thread,
         /// where the views bound to them live. The group reply loads the group's saved devices
-        /// and asks for the lists again, so the server's values land on them.
+        /// and asks for the lists again, so the server's values land on them. A connection list
+        /// that holds links of this device is a batch of calls for the call manager; without one
+        /// for 5 s, the call manager forgets its calls.
         /// </summary>
         private void GetServerInfo(JsonObject json, ref Action uiAction)
         {
@@ -317,7 +337,14 @@ namespace FenraNor.Pages
                         }
                         DeviceHolder.RefreshDeviceHolders();
                         RefreshCall();
-                        CSEngine.Instance.CallManager.ProcessIncomingConnections(connections);
+                        IncomingCallManager calls = CSEngine.Instance.CallManager;
+                        string[] tokens = connections.Split(',');
+                        calls.RemoveOutdatedConnections(tokens);
+                        calls.RemoveOutdatedAudioConnections(connections);
+                        if (tokens.Length > 2)
+                            calls.ProcessIncomingConnections(connections);
+                        else
+                            calls.ResetConnections();
                         break;
                     case "dev/qry_ip":
                         ServerMessageParser.ProcessDeviceIps(message.Payload);
