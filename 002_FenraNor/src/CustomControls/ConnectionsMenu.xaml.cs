@@ -955,7 +955,8 @@ namespace FenraNor.CustomControls
           if (DragDropDeviceControl.IsDraggable())
           {
             // Exact type checks: a drop on the bare canvas creates a group, and a drop on a group
-            // header moves the device to index 0. Subclasses do not match either branch.
+            // header moves the device to index 0. A drop anywhere else (the filter panel, a label,
+            // a link) only ends the drag.
             if (e.Source.GetType() == typeof(Canvas))
             {
               var position = e.GetPosition(GroupParent);
@@ -966,6 +967,10 @@ namespace FenraNor.CustomControls
               DragDropDeviceControl.MoveDeviceControl(draggedDevice, 0, ((GroupControl)e.Source).GroupDeviceList);
               DragDropDeviceControl.CancelDragDrop(draggedDevice);
               SaveOnInactivity();
+            }
+            else
+            {
+              DragDropDeviceControl.CancelDragDrop(draggedDevice);
             }
           }
           else

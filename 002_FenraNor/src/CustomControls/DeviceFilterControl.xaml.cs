@@ -139,6 +139,16 @@ namespace FenraNor.CustomControls
                         item.Unsubscribe(Item_PropertyChanged);
                     break;
                 }
+                case System.Collections.Specialized.NotifyCollectionChangedAction.Reset:
+                {
+                    // The list was cleared (logout, another group): the old devices' controls go
+                    // with it, so a device listed again gets a new control.
+                    foreach (DeviceControl control in _devCtrl)
+                        control.Device.Unsubscribe(Item_PropertyChanged);
+                    _devCtrl.Clear();
+                    Refresh();
+                    break;
+                }
             }
         }
 

@@ -276,7 +276,9 @@ namespace FenraNor.CustomControls
                     _viewModel.SendAspectRatioMultiInput(index, number, selected.Select((input, i) => (i == index ? number : input.AspectRatio) != 1).ToArray());
                     break;
                 case EncoderInputControl.EventType.InputName:
-                    _viewModel.SendVideoInputName(index, value);
+                    // Sent in the device's form, which Encoder.UpdateSelectedInput reads back:
+                    // "Hardware: 2" as "D_HW2", and ';' in place of ':' in an address.
+                    _viewModel.SendVideoInputName(index, value.StartsWith("Hardware: ") ? "D_HW" + value.Substring("Hardware: ".Length) : value.Replace(':', ';'));
                     break;
             }
         }

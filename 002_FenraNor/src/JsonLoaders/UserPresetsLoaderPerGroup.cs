@@ -229,12 +229,13 @@ namespace FenraNor.JsonLoaders
         private void LoadPresets(List<PresetXmlElement> presets, XElement groupElement)
         {
             presets.Clear();
-            // Missing elements default to 0. SaveData writes -1 when no preset is selected, which
-            // matches no preset unless one has id -1.
+            // Missing elements default to 0, a missing zoom (a group saved by SaveDevices) to 1.
+            // SaveData writes -1 when no preset is selected, which matches no preset unless one
+            // has id -1.
             int selectedID = (int?)groupElement.Element("preset_id") ?? 0;
             PresetXmlElement.ViewLocation.X = (double?)groupElement.Element("x") ?? 0;
             PresetXmlElement.ViewLocation.Y = (double?)groupElement.Element("y") ?? 0;
-            PresetXmlElement.Scale = (float?)groupElement.Element("zoom") ?? 0;
+            PresetXmlElement.Scale = (float?)groupElement.Element("zoom") ?? 1;
 
             foreach (var presetElement in groupElement.Element("presets")?.Elements("preset") ?? Enumerable.Empty<XElement>())
             {

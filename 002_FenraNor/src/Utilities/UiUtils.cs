@@ -76,11 +76,12 @@ namespace FenraNor.Utilities
         }
 
         /// <summary>
-        /// The element's top-left corner on the screen.
+        /// The element's top-left corner on the screen, in the units window positions use. An
+        /// element under a zoomed canvas sits where the zoom shows it.
         /// </summary>
         public static Point GetGlobalPosition(this Visual element)
         {
-            return element.PointToScreen(new Point(0, 0));
+            return FromDevice(element.PointToScreen(new Point(0, 0)));
         }
 
         /// <summary>
@@ -90,18 +91,25 @@ namespace FenraNor.Utilities
         public static Point GetGlobalMousePosition()
         {
             System.Drawing.Point cursor = System.Windows.Forms.Control.MousePosition;
-            Point position = new Point(cursor.X, cursor.Y);
-            PresentationSource source = PresentationSource.FromVisual(Application.Current.MainWindow);
-            return source?.CompositionTarget != null ? source.CompositionTarget.TransformFromDevice.Transform(position) : position;
+            return FromDevice(new Point(cursor.X, cursor.Y));
         }
 
         /// <summary>
-        /// The cursor relative to the element's top-left corner.
+        /// The cursor's offset from the element's top-left corner as it appears on screen, in the
+        /// same units; the caller undoes any zoom.
         /// </summary>
         public static Point GetRelativeMousePosition(this UIElement element)
         {
-            System.Drawing.Point cursor = System.Windows.Forms.Control.MousePosition;
-            return element.PointFromScreen(new Point(cursor.X, cursor.Y));
+            return (Point)(GetGlobalMousePosition() - element.GetGlobalPosition());
+        }
+
+        /// <summary>
+        /// Screen pixels to the units of WPF, by the main window's display scale.
+        /// </summary>
+        private static Point FromDevice(Point position)
+        {
+            PresentationSource source = PresentationSource.FromVisual(Application.Current.MainWindow);
+            return source?.CompositionTarget != null ? source.CompositionTarget.TransformFromDevice.Transform(position) : position;
         }
 
         /// <summary>
