@@ -186,9 +186,9 @@ public class Encoder : MidaBexDevice
         
         ConfigureInitialSettings();
 
-        // Nothing past field 3 is read unless the version reaches these thresholds and at least
-        // four fields are present.
-        if (values.Length < 4 || VersionArray[0] < 2 || VersionArray[2] < 14)
+        // Nothing past field 3 is read unless the version reaches major 2 or third part 14 and at
+        // least four fields are present.
+        if (values.Length < 4 || (VersionArray[0] < 2 && VersionArray[2] < 14))
         {
             return;
         }
@@ -250,7 +250,10 @@ public class Encoder : MidaBexDevice
                     // Pro mode, OSD and fixed bitrate follow from field 17 in that order, each
                     // read only when present.
                     int num2 = num + 2;
-                    Settings.Encode.IsProModeOn = ParseInt(values[num2++]) == 1;
+                    if (num2 < values.Length)
+                    {
+                        Settings.Encode.IsProModeOn = ParseInt(values[num2++]) == 1;
+                    }
                     if (num2 < values.Length)
                     {
                         Settings.Encode.IsOsdOn = ParseInt(values[num2++]) == 1;

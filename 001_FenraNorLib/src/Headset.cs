@@ -74,7 +74,7 @@ public class Headset : MidaBexDevice
 
                 // The device sends zoom as a fraction; it is stored as fraction × 10 + 1, so 0.2
                 // becomes 3. A bad value becomes 1 before scaling, so it is stored as 11.
-                if (!float.TryParse(values[10], out ZoomLevel))
+                if (!float.TryParse(values[10], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ZoomLevel))
                 {
                     ZoomLevel = 1f;
                 }

@@ -152,15 +152,11 @@ namespace FenraNorLib
 
         /// <summary>
         /// Pads the time queue so both recent-call queues have equal length, since AddToRecentCalls
-        /// removes from both by shared index. Nothing is done when there are no recent calls,
-        /// including the initial settings setup.
+        /// removes from both by shared index, then gives unset connection limits their defaults.
         /// </summary>
         public void OnLoaded()
         {
-            if (RecentCalls.Count == 0)
-                return;
-
-            if (RecentCallsTime.Count < RecentCalls.Count)
+            if (RecentCalls.Count > 0 && RecentCallsTime.Count < RecentCalls.Count)
             {
                 int missing = RecentCalls.Count - RecentCallsTime.Count;
                 for (int i = 0; i < missing; i++)
@@ -449,11 +445,12 @@ namespace FenraNorLib
             // As Bitrate is part of Mode.
             if (_hasRtSupport)
             {
-                // Uses the same capability list captured before parsing, restoring each non-null
-                // capability's bitrate by its position.
+                // Restores each bitrate captured before parsing onto the capability now at the
+                // same position, since parsing may have replaced the capability objects.
+                List<Capability> newCapabilities = Settings.GetCapabilities();
                 for (int i = 0; i < oldCapabilities.Count; i++)
                 {
-                    Capability newCap = oldCapabilities[i];
+                    Capability newCap = newCapabilities[i];
                     int[] oldBitrate = bitrates[i];
                     
                     if (newCap != null && oldBitrate != null)

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using FenraNorLib;
 using FenraNorLib.Data;
@@ -43,6 +45,13 @@ namespace FenraNor.Tests
             Assert.False(encode.IsOsdOn);
             Assert.Equal(1, encode.FixedBitrate);
             Assert.Equal(1, encode.MaxConn);
+
+            // A major version of 2 or more reads the fields whatever the third part; a report
+            // may end at the bitrates.
+            var shorter = Assert.IsType<Encoder>(Create("E3", "2", "4.2.5"));
+            shorter.UpdateSettings(new[] { "SAN", "4.2.5", "", "1", "1", "HDMI1", "HDMI1", "30", "15",
+                "", "", "", "", "", "", "1000", "1200 800" }, null);
+            Assert.Equal((1200, 800), (shorter.Settings.Encode.BitrateIn, shorter.Settings.Encode.BitrateOut));
         }
 
         [Fact]
@@ -78,7 +87,19 @@ namespace FenraNor.Tests
         {
             var headset = Assert.IsType<Headset>(Create("H1", "4", "2.1.0"));
 
-            headset.UpdateSettings(new[] { "SHM", "2.1.0", "", "48", "", "700", "", "25", "1", "1", "0.2", "14", "650", "3", "64", "32" }, null);
+            // The device writes its zoom with a dot whatever this computer's decimal separator.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                headset.UpdateSettings(new[] { "SHM", "2.1.0", "", "48", "", "700", "", "25", "1", "1", "0.2", "14", "650", "3", "64", "32" }, null);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal(48, headset.Bitrate);
             Assert.Equal(1, headset.SelectedCamera);
@@ -175,11 +196,16 @@ namespace FenraNor.Tests
             var serializer = new XmlSerializer(typeof(ObservableCollection<MidaBexDevice>));
             var writer = new StringWriter();
             serializer.Serialize(writer, new ObservableCollection<MidaBexDevice> { device, new Encoder(), new Headset(), new NSData(), new Nodecom(), new DDesktop() });
-            var loaded = (ObservableCollection<MidaBexDevice>)serializer.Deserialize(new StringReader(writer.ToString()));
+            // A list saved without connection limits gets their defaults once loaded.
+            string saved = Regex.Replace(writer.ToString(), "<MaxConn>\\d+</MaxConn>", "");
+            var loaded = (ObservableCollection<MidaBexDevice>)serializer.Deserialize(new StringReader(saved));
+            foreach (MidaBexDevice each in loaded)
+                each.OnLoaded();
 
             Assert.IsType<Decoder>(loaded[0]);
             Assert.Equal(device.GetRecentCalls(), loaded[0].GetRecentCalls());
             Assert.IsType<DDesktop>(loaded[5]);
+            Assert.Equal(3, loaded[4].Settings.Audio.MaxConn);
         }
 
         [Fact]
