@@ -50,12 +50,12 @@ namespace FenraNor
 
         /// <summary>
         /// Returns the decrypted text, or null if decryption or reading fails. On failure the file
-        /// is deleted. A missing file throws from the FileStream constructor, which is outside the
-        /// try.
+        /// is deleted. A missing file throws from the FileStream constructor, and a key of the wrong
+        /// size from CreateDecryptor, both outside the try; the file is closed either way.
         /// </summary>
         public static string DecryptAndDeserialize(string filename, string key)
         {
-            var file = new FileStream(filename, FileMode.Open);
+            using var file = new FileStream(filename, FileMode.Open);
             var reader = new StreamReader(file);
             byte[] keyb = Encoding.ASCII.GetBytes(key);
             RijndaelManaged rij = new RijndaelManaged();

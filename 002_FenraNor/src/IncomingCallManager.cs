@@ -323,7 +323,7 @@ namespace FenraNor
 
         /// <summary>
         /// Adds an entry only when the serial is not already listed, which also refreshes
-        /// LastConnectionTime.
+        /// LastConnectionTime. An audio link marks that serial's listed entry as audio.
         /// </summary>
         public void AddToMyConnections(string serial, bool isAudio)
         {
@@ -332,7 +332,7 @@ namespace FenraNor
                 if (ConnectionsCreatedByMe.Where(item => 
                 {
                     
-                    if(isAudio)
+                    if(isAudio && item.Equals(serial))
                     {
                         item.IsAudio = true;
                         item.AudioAdded = DateTime.Now;
@@ -397,7 +397,7 @@ namespace FenraNor
 
                 if (connected == null) continue;
 
-                if (DataManager.Instance.ConnectionsList.ToList().Any(item => { if (((item.Type == NSConnectionType.CONT_VIDEO) && (item.Device1.Serial == connected.Serial) && (item.Device2.Serial == DataManager.Instance.Serial)) || ((item.Device1.Serial == DataManager.Instance.Serial) && (item.Device2.Serial == connected.Serial))) return true; return false; }))
+                if (DataManager.Instance.ConnectionsList.ToList().Any(item => { if ((item.Type == NSConnectionType.CONT_AUDIO) && (((item.Device1.Serial == connected.Serial) && (item.Device2.Serial == DataManager.Instance.Serial)) || ((item.Device1.Serial == DataManager.Instance.Serial) && (item.Device2.Serial == connected.Serial)))) return true; return false; }))
                     return true;                
             }
             return false;
@@ -462,8 +462,8 @@ namespace FenraNor
             List<ConnectedDevice> accepted = new List<ConnectedDevice>();
             lock(_syncLock)
             {
-                connections = ConnectionsCreatedByMe;
-                accepted = _acceptedDevices;
+                connections = ConnectionsCreatedByMe.ToList();
+                accepted = _acceptedDevices.ToList();
             }
 
             if (accepted.Any(item => item.Equals(serial)))

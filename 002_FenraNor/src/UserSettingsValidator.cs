@@ -298,7 +298,7 @@ namespace FenraNor
             {
                 return FieldErrorWhitespaces("Last Name");
             }
-            text.Trim();
+            text = text.Trim();
             if (!Regex.IsMatch(text, "^[a-zA-Z-' ]+$"))
             {
                 return "Only letters, hyphens, apostrophes and spaces are allowed.";
@@ -325,7 +325,7 @@ namespace FenraNor
             {
                 return FieldErrorWhitespaces("Email");
             }
-            text.Trim();
+            text = text.Trim();
             if (!Regex.IsMatch(text, "^.{6,128}$"))
             {
                 return FieldErrorLength("Email", 6, 128);
@@ -781,7 +781,7 @@ namespace FenraNor
             {
                 return FieldErrorWhitespaces("Preset Name");
             }
-            text.Trim();
+            text = text.Trim();
             if (text.Length < 5 || text.Length > 15)
             {
                 return FieldErrorLength("Preset Name", 5, 15);
@@ -800,7 +800,7 @@ namespace FenraNor
             {
                 return FieldErrorWhitespaces("Group Name");
             }
-            text.Trim();
+            text = text.Trim();
             if (text.Length < 5 || text.Length > 15)
             {
                 return FieldErrorLength("Group Name", 5, 15);

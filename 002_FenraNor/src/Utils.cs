@@ -254,8 +254,8 @@ namespace FenraNor
         /// </summary>
         private static string RecordManagementCollection(string managementQuery,  Func<ManagementObject, string> onObjectInfo)
         {
-            var searcher = new ManagementObjectSearcher(managementQuery);
-            var collection = searcher.Get();
+            using var searcher = new ManagementObjectSearcher(managementQuery);
+            using var collection = searcher.Get();
             string info = "";
             if (collection.Count == 1) {
                    
@@ -363,8 +363,9 @@ namespace FenraNor
                 }
 
                 // The first NextValue on a rate counter always reads 0, so each counter is primed
-                // once before the value that is summed is read.
+                // once, a second before the value that is summed is read.
                 counters3D.ForEach(x => { var nextValue = x.NextValue(); });
+                System.Threading.Thread.Sleep(1000);
                 counters3D.ForEach(x => { forgraphics += x.NextValue(); });
 
                 countersVideoDecode.ForEach(x => { var nextValue = x.NextValue(); });

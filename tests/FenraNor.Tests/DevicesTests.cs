@@ -56,6 +56,7 @@ namespace FenraNor.Tests
             Assert.Equal(new[] { me, alpha, bravo }, Sorted(ListSortDirection.Ascending, SortType.NAME));
             Assert.Equal(new[] { me, bravo, alpha }, Sorted(ListSortDirection.Descending, SortType.NAME));
             Assert.Equal(new[] { me, bravo, alpha }, Sorted(ListSortDirection.Ascending, SortType.ID));
+            Assert.Equal(0, new SmartSorter(ListSortDirection.Ascending, SortType.NAME).Compare(me, me));
 
             // The Available list sorts its selectable wrappers the same way.
             var wrapped = new ArrayList(new[] { bravo, alpha, me }.Select(d => new SelectableMidaBexDevice { Device = d }).ToList());

@@ -106,6 +106,18 @@ namespace FenraNor.Tests
         }
 
         [Fact]
+        public void OwnAudioLinkMarksOnlyItsDevice()
+        {
+            // As CSEngine records the links this device makes.
+            var calls = new IncomingCallManager();
+            calls.AddToMyConnections("E1", false);
+            calls.AddToMyConnections("N1", true);
+
+            Assert.True(calls.HasThisDeviceCreatedAudioConnection("N1"));
+            Assert.False(calls.HasThisDeviceCreatedAudioConnection("E1"));
+        }
+
+        [Fact]
         public void DeviceInfoReplyUpdatesOnlyTheSendingDevice()
         {
             ServerMessageParser.ProcessDeviceList(DeviceList(("Link", "N1", "9", 0)));

@@ -88,6 +88,7 @@ namespace FenraNor.Tests
             Assert.False(settings.SendUdpOutput(0, "127.0.0.1:5000"));
             Assert.False(settings.SendRtpOutput(0, "127.0.0.1:5002"));
             Assert.False(ViewModelFor(new Headset { Serial = "H2" }).SendVideoInputName(0, "HDMI1"));
+            Assert.False(ViewModelFor(null).SendVideoInputName(0, "HDMI1"));
         }
     }
 }

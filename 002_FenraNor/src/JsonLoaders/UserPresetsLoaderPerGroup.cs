@@ -24,6 +24,8 @@ namespace FenraNor.JsonLoaders
         private readonly string _filename = "/user_presets_1.0.hin";
         private readonly string _key = "REPLACE_WITH_KEY";
         private readonly XDocument _xmlDocument;
+        // Built once: this constructor form is not cached by the framework.
+        private static readonly XmlSerializer DevicesSerializer = new XmlSerializer(typeof(ObservableCollection<MidaBexDevice>), new XmlRootAttribute("devices"));
 
         private string ServerId => ServerConfig.Instance.Id;
         private string UserKey => MainWindow.Instance.CurrentUserKey;
@@ -38,9 +40,10 @@ namespace FenraNor.JsonLoaders
         }
 
         /// <summary>
-        /// A Group element for the current server, user and group marks the data as migrated. Then
-        /// the older per-software-key store is deleted and this file is used. Otherwise everything
-        /// is read from the older store, and this file is left unchanged.
+        /// A Group element with presets for the current server, user and group marks the data as
+        /// migrated (a device list alone, written by SaveDevices, does not). Then the older
+        /// per-software-key store is deleted and this file is used. Otherwise everything is read
+        /// from the older store, and this file is left unchanged.
         /// </summary>
         public static void LoadDevices()
         {
@@ -96,7 +99,7 @@ namespace FenraNor.JsonLoaders
 
         public bool HasMigrated()
         {
-            return GetGroupElement(_xmlDocument) != null;
+            return GetGroupElement(_xmlDocument)?.Element("presets") != null;
         }
 
         public void LoadDeviceList()
@@ -117,7 +120,7 @@ namespace FenraNor.JsonLoaders
                     return;
                 }
 
-                XmlSerializer serializer = new XmlSerializer(typeof(ObservableCollection<FenraNorLib.MidaBexDevice>), new XmlRootAttribute("devices"));
+                XmlSerializer serializer = DevicesSerializer;
                 using (XmlReader reader = devicesElement.CreateReader())
                 {
                     var deserializedData = (ObservableCollection<FenraNorLib.MidaBexDevice>)serializer.Deserialize(reader);
@@ -198,7 +201,7 @@ namespace FenraNor.JsonLoaders
             if (presets != null)
                 SaveData(groupElement, presets);
 
-            XmlSerializer serializer = new XmlSerializer(typeof(ObservableCollection<MidaBexDevice>), new XmlRootAttribute("devices"));
+            XmlSerializer serializer = DevicesSerializer;
             using (StringWriter stringWriter = new StringWriter())
             {
                 serializer.Serialize(stringWriter, DataManager.Instance.DeviceList);
@@ -229,7 +232,7 @@ namespace FenraNor.JsonLoaders
         private void LoadPresets(List<PresetXmlElement> presets, XElement groupElement)
         {
             presets.Clear();
-            // Missing elements default to 0, a missing zoom (a group saved by SaveDevices) to 1.
+            // Missing elements default to 0, a missing zoom to 1.
             // SaveData writes -1 when no preset is selected, which matches no preset unless one
             // has id -1.
             int selectedID = (int?)groupElement.Element("preset_id") ?? 0;

@@ -59,10 +59,10 @@ namespace FenraNor.Pages
                 r *= -1;
             }
 
-            // The local device is always at the top
+            // The local device is always at the top, and equal to itself.
             if (device1.Serial == DataManager.Instance.Serial)
             {
-                r = -1;
+                r = device2.Serial == device1.Serial ? 0 : -1;
             }
             else if (device2.Serial == DataManager.Instance.Serial)
             {

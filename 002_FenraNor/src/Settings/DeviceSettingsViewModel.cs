@@ -68,7 +68,7 @@ namespace FenraNor.Settings
 
         private bool CheckForEncode(MidaBexDevice device)
         {
-            return (device.Settings != null && device.Settings.Encode != null && device.Settings.Encode.Selected != null);
+            return (device != null && device.Settings != null && device.Settings.Encode != null && device.Settings.Encode.Selected != null);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace FenraNor.Settings
             // If we don't have encodes listed then update with current settings instead of waiting on device
             if (SelectedDevice is Decoder || SelectedDevice is DDesktop )
             {
-                if (SelectedDevice.Settings.Decode != null)
+                if (SelectedDevice.Settings?.Decode != null)
                 {
                     SelectedDevice.Settings.Decode.Latency = value;
                 }
@@ -192,7 +192,7 @@ namespace FenraNor.Settings
             // If we don't have encodes listed then update with current settings instead of waiting on device
             if (SelectedDevice is Headset || SelectedDevice is DDesktop)
             {
-                if (SelectedDevice.Settings.Encode != null)
+                if (SelectedDevice.Settings?.Encode != null)
                 {
                     if (SelectedDevice.Settings.Encode.Selected != null && SelectedDevice.Settings.Encode.Selected.Count > 0)
                     {
@@ -471,12 +471,13 @@ namespace FenraNor.Settings
 
         /// <summary>
         /// A valid IPv4 address is sent with a port and an empty baud field; anything else is
-        /// treated as a serial device and sent with a baud and an empty port field. int.Parse
-        /// throws on non-numeric input, after the endpoint has already been stored.
+        /// treated as a serial device and sent with a baud and an empty port field. A port or baud
+        /// that is not a number sends nothing and stores nothing.
         /// </summary>
         public bool SendDataEndpoint(string address, string port, string baud)
         {
-            if (SelectedDevice == null ||SelectedDevice.Settings == null || SelectedDevice.Settings.Data == null)
+            if (SelectedDevice == null ||SelectedDevice.Settings == null || SelectedDevice.Settings.Data == null
+                || !int.TryParse(UserSettingsValidator.ValidateIPv4(address) ? port : baud, out int number))
                 return false;
             DataCapability data = SelectedDevice.Settings.Data;
             SelectedDevice.SettingsApplier.IncrementSkip();
@@ -484,12 +485,12 @@ namespace FenraNor.Settings
             data.Status = "";
             if (UserSettingsValidator.ValidateIPv4(data.Endpoint))
             {
-                data.EndpointPort = int.Parse(port);
+                data.EndpointPort = number;
                 CSEngine.Instance.SendControlMessage("AICS,SET,DAT," + data.Endpoint + ",," + data.EndpointPort + "," + SelectedDevice.Serial + ",EOM");
                 return true;
             } else
             {
-                data.SerialPortBaud = int.Parse(baud);
+                data.SerialPortBaud = number;
                 CSEngine.Instance.SendControlMessage("AICS,SET,DAT," + data.Endpoint + "," + data.SerialPortBaud + ",," + SelectedDevice.Serial + ",EOM");
                 return true;
             }
