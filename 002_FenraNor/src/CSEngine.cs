@@ -54,7 +54,7 @@ namespace FenraNor
         {
             public IntPtr Hdc;
             public bool FErase;
-            public Rect RcPaint;
+            public RECT RcPaint;
             public bool FRestore;
             public bool FIncUpdate;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
@@ -742,6 +742,7 @@ namespace FenraNor
                     handled = true;
                     return new IntPtr(1);
                 case WM_MOUSEMOVE:
+                    OnMouseMove?.Invoke();
                     handled = true;
                     return IntPtr.Zero;
                 case WM_LBUTTONDOWN:

@@ -177,13 +177,13 @@ namespace FenraNor
                 _hitType = CheckIntersection(sender, e, ref pointLinkStart);
                 if (_hitType == NSConnectionType.Basic)
                 {
-                    // Only a Basic press records _startPoint. A link drag reuses whatever point an
-                    // earlier press left, so the drag-distance check in OnMouseMove measures from
-                    // that older point.
                     _startPoint = e.GetPosition(null);
                 }
                 else
                 {
+                    // A link press records _startPoint as well, so the drag-distance check in
+                    // OnMouseMove measures from this press.
+                    _startPoint = e.GetPosition(null);
                     DeviceControl deviceControl = draggedItem.DataContext as DeviceControl;
                     if (deviceControl != null)
                     {
@@ -549,7 +549,8 @@ namespace FenraNor
 
         public void ListBoxItem_Drop(object sender, DragEventArgs e)
         {
-            if (sender is ListBoxItem item)
+            // Data dragged in from outside (a file, text) carries no DeviceControl and is ignored.
+            if (sender is ListBoxItem item && e.Data.GetDataPresent(typeof(DeviceControl)))
             {
                 DeviceControl source = e.Data.GetData(typeof(DeviceControl)) as DeviceControl;
                 DeviceControl target = item.DataContext as DeviceControl;
@@ -805,6 +806,10 @@ namespace FenraNor
         {
             ListBox listBox = (ListBox)sender;
             DeviceControl deviceControl = e.Data.GetData(typeof(DeviceControl)) as DeviceControl;
+            if (deviceControl == null)
+            {
+                return;
+            }
 
             // Dropping on empty list space appends the device at the end. A link drop here does
             // nothing except refresh and clean up.

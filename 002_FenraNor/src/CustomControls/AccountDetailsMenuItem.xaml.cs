@@ -134,11 +134,13 @@ namespace FenraNor.CustomControls
 							// failures, and any other value counts as success of a pending change.
 							if (tokens[2] == "PRO_FAIL")
 							{
+								Mouse.OverrideCursor = null;
 								ErrorMessage.Visibility = Visibility.Visible;
 								ErrorMessage.Text = "Invalid password entered.";
 							}
 							else if (tokens[2] == "PRO_EXISTS")
 							{
+								Mouse.OverrideCursor = null;
 								ErrorMessage.Visibility = Visibility.Visible;
 								ErrorMessage.Text = "Email address is already in use.";
 							}

@@ -130,7 +130,9 @@ namespace FenraNor.CustomControls
 				if (textBox.Text != null && textBox.Text != "" && int.TryParse(textBox.Text, out int bitrate))
 				{
 					bitrate = GetNextBitrate(bitrate, 0);
+					_isBitrateManualChange = true;
 					textBox.Text = bitrate.ToString();
+					_isBitrateManualChange = false;
 					SendBitrate(bitrate);
 					ClearFocus();
 				}
@@ -252,7 +254,9 @@ namespace FenraNor.CustomControls
 					// ApplyBitrateFromRemote.
 					_bitrateChanged = 1;
 					bitrate = GetNextBitrate(bitrate, 0);
+					_isBitrateManualChange = true;
 					textBox.Text = bitrate.ToString();
+					_isBitrateManualChange = false;
 					SendBitrate(bitrate);
 					ClearFocus();
 				}

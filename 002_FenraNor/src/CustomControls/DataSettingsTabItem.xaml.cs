@@ -262,8 +262,8 @@ namespace FenraNor.CustomControls
                     // The regex guarantees digits only. A number too large for int fails TryParse
                     // and leaves 0, so "99999999999" is rejected by the range check.
                     Int32.TryParse(field.Text, out int port);
-                    // Accepts 2000 to 40000 inclusive, except 8080.
-                    if (port == 8080 || port > 40000 || port < 2000)
+                    // Accepts 2000 to 40000 inclusive, except 8080, 5600 and 5601.
+                    if (port == 8080 || port == 5600 || port == 5601 || port > 40000 || port < 2000)
                     {
                         errorText = "Port must be within 2000 to 40000 range and not 8080, 5600 or 5601.";
                     }

@@ -96,6 +96,7 @@ namespace FenraNor.CustomControls
             DataManager.Instance.DeviceList.CollectionChanged -= DeviceList_CollectionChanged;
             foreach (MidaBexDevice j in DataManager.Instance.DeviceList)
                 j.Unsubscribe(Item_PropertyChanged);
+            GC.SuppressFinalize(this);
         }
 
         private void DeviceList_CollectionChanged(object sender,
@@ -564,8 +565,7 @@ namespace FenraNor.CustomControls
         /// <summary>
         /// SaveFilters must have run first, or the saver lists are empty and indexing throws. Type
         /// indexes 0 to 5 assume FilterTypes yields Audio, Data, Decoder, Encoder, Headset,
-        /// Software in that order. If group toggles were added since the save, the group index runs
-        /// past the saved list.
+        /// Software in that order. Group toggles added since the save keep their current state.
         /// </summary>
         public void LoadFilters()
         {
@@ -580,7 +580,7 @@ namespace FenraNor.CustomControls
             _filterViewModel.IsOnline = _statusFilterSaver[1];
             _filterViewModel.IsOffline = _statusFilterSaver[2];
 
-            for (int i = 0; i < groupFilter.Children.Count; i++)
+            for (int i = 0; i < groupFilter.Children.Count && i < _groupFilterSaver.Count; i++)
                 SetFilterValue((ToggleButton)groupFilter.Children[i], _groupFilterSaver[i]);
 
             for (int i = 0; i < _groups.Count; i++)

@@ -167,7 +167,9 @@ namespace FenraNor.CustomControls
                 {
                     _size = value;
                     SetStyleBasedOnSize(_size);
+                    OnPropertyChanged("Size");
                     OnPropertyChanged("TextBoxMargin");
+                    OnPropertyChanged("TextBoxFontSize");
                 }
             }
         }
@@ -254,11 +256,11 @@ namespace FenraNor.CustomControls
                 return;
 
             // Ensure UI-related logic is invoked on the UI thread
-            Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
             {
                 Loaded -= InputField_Loaded;
                 textBox.TextChanged -= TextBox_TextChanged;
-            });
+            }));
         }
 
         private void InputField_Loaded(object sender, RoutedEventArgs e)

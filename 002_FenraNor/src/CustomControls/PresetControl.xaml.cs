@@ -84,8 +84,8 @@ namespace FenraNor.CustomControls
         }
 
         /// <summary>
-        /// Unhooks only the per-connection handlers; the ConnectionsList and filter subscriptions
-        /// made in the constructor stay attached.
+        /// Unhooks the per-connection handlers and the ConnectionsList and filter subscriptions
+        /// made in the constructor.
         /// </summary>
         public void Destroy()
         {
@@ -93,6 +93,8 @@ namespace FenraNor.CustomControls
             {
                 DataManager.Instance.ConnectionsList[c].PropertyChanged -= Connection_PropertyChanged;
             }
+            DataManager.Instance.ConnectionsList.CollectionChanged -= ConnectionsList_CollectionChanged;
+            DeviceFilterCtrl.PropertyChanged -= DeviceFilterCtrl_PropertyChanged;
         }
 
         private void DeviceFilterCtrl_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -152,7 +154,8 @@ namespace FenraNor.CustomControls
             }
 
             // The handler is attached only when no visual link matched, even if a device was
-            // missing from the filter, so a later change can retry adding it.
+            // missing from the filter, so a later change can retry adding it. It is detached
+            // first, so repeated refreshes keep one handler per connection.
             if (!found)
             {
                 var device1Control = DeviceFilterCtrl.FindDevice(connection.Device1);
@@ -171,6 +174,7 @@ namespace FenraNor.CustomControls
                         vc.UpdatePath();
                     }
                 }
+                connection.PropertyChanged -= Connection_PropertyChanged;
                 connection.PropertyChanged += Connection_PropertyChanged;
             }
         }
@@ -182,9 +186,10 @@ namespace FenraNor.CustomControls
 
         private void ConnectionsList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // Presets not on display ignore list changes entirely, so their links catch up only on
-            // the next RefreshConnections.
-            if (SelectedPreset != this) return;
+            // Presets not on display ignore additions, which they pick up on the next
+            // RefreshConnections. Removals and resets apply to every preset, since a refresh only
+            // adds or updates links.
+            if (SelectedPreset != this && e.Action == NotifyCollectionChangedAction.Add) return;
 
             // sender -> list of InitConnections
             if (e.Action == NotifyCollectionChangedAction.Add)

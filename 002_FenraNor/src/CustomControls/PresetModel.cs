@@ -93,6 +93,7 @@ namespace FenraNor.CustomControls
             
             // With no canvas, any later RefreshConnections does nothing.
             _groupCanvas = null;
+            GC.SuppressFinalize(this);
         }
 
         private void DeviceFilterCtrl_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -161,7 +162,9 @@ namespace FenraNor.CustomControls
                 }
 
                 // The connection is subscribed even when no visual could be made, so a later
-                // change to it triggers another refresh.
+                // change to it triggers another refresh. Any earlier subscription is dropped
+                // first, so repeated refreshes keep one handler.
+                connection.Unsubscribe(Connection_PropertyChanged);
                 connection.Subscribe(Connection_PropertyChanged);
             }
             

@@ -288,9 +288,9 @@ namespace FenraNor.CustomControls
             // The user is looked up by the key in the reply's data, not by
             // MainWindow.Instance.CurrentUserKey.
             var userConfig = ServerConfig.Instance.GetCurrentUser(newUserData.UserKey);
-            userConfig.UserData = newUserData;
             if (userConfig != null)
             {
+                userConfig.UserData = newUserData;
                 userConfig.Email = newUserData.Email;
             }
 

@@ -149,7 +149,7 @@ namespace FenraNor.CustomControls
 
             for (int i = 0; i < ids.Length; i++)
             {
-                if (ids[i].Id == id)
+                if (ids[i]?.Id == id)
                 {
                     listbox.SelectedIndex = i;
                     return;

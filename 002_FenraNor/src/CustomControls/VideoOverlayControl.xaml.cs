@@ -140,7 +140,7 @@ namespace FenraNor.CustomControls
                 {
                     Visibility = Visibility.Visible;
                 }
-                ptzControl.Visibility = Visibility.Collapsed;
+                ptzControl.Visibility = Visibility.Visible;
             }
         }
 

@@ -101,7 +101,8 @@ namespace FenraNor.Pages
             int[] delimiters = new int[] { 4, 9, 14 }; // indxes of the delimiters
 
             if (change.RemovedLength > 0
-                && delimiters.Any(delim => delim == change.Offset))
+                && delimiters.Any(delim => delim == change.Offset)
+                && change.Offset < text.Length)
             {
                 // Deleting a hyphen alone would be undone when the hyphens are reinserted below,
                 // so the character now sitting at the hyphen's offset is removed as well. For
@@ -674,7 +675,7 @@ namespace FenraNor.Pages
 
                 if (selectedIndex != -1)
                 {
-                    KeysListBox.SelectedIndex = selectedIndex;
+                    KeysListBox.SelectedItem = _keys.FirstOrDefault(x => x.SoftwareKey == keys[selectedIndex].SoftwareKey);
 
                     var model = KeysListBox.SelectedItem as SoftwareKeyModel;
                     // Entries with State 1 cannot stay selected after a refresh.
@@ -773,9 +774,8 @@ namespace FenraNor.Pages
                     var textBox = editNameParent.FindDescendantByName<TextBox>("NameTextBox");
                     if (textBox != null)
                     {
-                        // The box is filled from the selected item, not from the row that holds
-                        // the button.
-                        textBox.Text = ((SoftwareKeyModel)KeysListBox.SelectedItem).Name;
+                        // The box is filled from the row that holds the button.
+                        textBox.Text = ((SoftwareKeyModel)button.DataContext).Name;
                         textBox.CaretIndex = textBox.Text.Length;
 
                         Keyboard.Focus(textBox);
@@ -902,7 +902,7 @@ namespace FenraNor.Pages
                     editNameParent.Visibility = Visibility.Collapsed;
                     selectNameParent.Visibility = Visibility.Visible;
                     errorMessage.Visibility = Visibility.Collapsed;
-                    (KeysListBox.SelectedItem as SoftwareKeyModel).Name = textBox.Text.Trim();
+                    (textBox.DataContext as SoftwareKeyModel).Name = textBox.Text.Trim();
                     // The new name is stored only on the local model; nothing is sent to the
                     // server here.
                     KeysList.Refresh();

@@ -186,9 +186,9 @@ namespace FenraNor.Pages
 
                 if (tokens[1] == "URP")
                 {
-                    // Any three-token URP reply counts as sent, whatever its third token. INVALID
-                    // and ERROR are matched only when more tokens follow.
-                    if (tokens.Length == 3)
+                    // A three-token URP reply counts as sent unless its third token is INVALID or
+                    // ERROR, which are matched below with any number of tokens.
+                    if (tokens.Length == 3 && tokens[2] != "INVALID" && tokens[2] != "ERROR")
                     {
                         uiAction += delegate
                         {

@@ -428,7 +428,7 @@ namespace FenraNor.Pages
 						if (nameTextBox != null)
 						{
 							// Preset the name
-							nameTextBox.Text = ((ServerModel) ServersListBox.SelectedItem).Name;
+							nameTextBox.Text = ((ServerModel) button.DataContext).Name;
 
 							// Move the caret
 							nameTextBox.CaretIndex = nameTextBox.Text.Length;
@@ -492,10 +492,10 @@ namespace FenraNor.Pages
 							errorMessage.Visibility = Visibility.Collapsed;
 
 							// Refresh the list so the bindings become visible
-							((ServerModel)ServersListBox.SelectedItem).Name = nameTextBox.Text.Trim();
+							((ServerModel)nameTextBox.DataContext).Name = nameTextBox.Text.Trim();
 							ServersList.Refresh();
 
-							ServerModel serverBinding = (ServerModel) ServersListBox.SelectedItem;
+							ServerModel serverBinding = (ServerModel) nameTextBox.DataContext;
 							serverBinding.Name = nameTextBox.Text.Trim();
 
 							// The config entry with the same Id gets the new name before the

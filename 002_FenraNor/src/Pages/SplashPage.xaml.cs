@@ -108,6 +108,12 @@ namespace FenraNor.Pages
         {
             await Task.Delay(3000);
 
+            // A page that another page replaced during the delay loads nothing.
+            if (MainWindow.Instance.Content != this)
+            {
+                return;
+            }
+
             // Runs after the delay, by which point Switch Account may already have been pressed.
             UserConfig user = ServerConfig.Instance.GetCurrentUser(null);
 
@@ -433,13 +439,17 @@ namespace FenraNor.Pages
         }
 
         /// <summary>
-        /// Any selection change, whether by the user or the timer, restarts the full 20 seconds.
-        /// The null checks cover a change raised before the constructor assigns the timer.
+        /// Any selection change, whether by the user or the timer, restarts the full 20 seconds
+        /// while the timer runs; a stopped timer stays stopped. The null check covers a change
+        /// raised before the constructor assigns the timer.
         /// </summary>
         private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            _infoTimer?.Stop();
-            _infoTimer?.Start();
+            if (_infoTimer != null && _infoTimer.IsEnabled)
+            {
+                _infoTimer.Stop();
+                _infoTimer.Start();
+            }
         }
     }
 }

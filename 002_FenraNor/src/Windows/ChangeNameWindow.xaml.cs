@@ -98,12 +98,14 @@ namespace FenraNor.Windows
             {
                 LocalRadioButton.IsEnabled = false;
                 LocalRadioButton.IsChecked = false;
+                GlobalRadioButton.IsEnabled = true;
                 GlobalRadioButton.IsChecked = true;
             }
             else if (Device.GetType() == typeof(FenraNorLib.DDesktop))
             {
                 GlobalRadioButton.IsEnabled = false;
                 GlobalRadioButton.IsChecked = false;
+                LocalRadioButton.IsEnabled = true;
                 LocalRadioButton.IsChecked = true;
             }
             else

@@ -36,6 +36,7 @@ namespace FenraNor.Windows
             // Show.
             var overlayHwnd = new WindowInteropHelper(_window).EnsureHandle();
 
+            _host?.Dispose();
             _host = new HwndHostEx(overlayHwnd);
             Content = _host;
 

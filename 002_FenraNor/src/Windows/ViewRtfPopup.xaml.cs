@@ -84,6 +84,7 @@ namespace FenraNor.Windows
                 // or Load would start reading at the end and get nothing.
                 var ms = new System.IO.MemoryStream();
                 resInfo.Stream.CopyTo(ms);
+                resInfo.Stream.Dispose();
                 ms.Position = 0;
                 // The RTF goes into the current selection rather than a new document.
                 rtf.Selection.Load(ms, DataFormats.Rtf);

@@ -139,8 +139,9 @@ namespace FenraNor.CustomControls.Device.Settings
             {
                 return;
             }
-            _cancellationTokenSource = new CancellationTokenSource();
-            var _ct = _cancellationTokenSource.Token;
+            var cancellationTokenSource = new CancellationTokenSource();
+            _cancellationTokenSource = cancellationTokenSource;
+            var _ct = cancellationTokenSource.Token;
             // Start the joystick task
             Task.Run(() =>
             {
@@ -180,9 +181,10 @@ namespace FenraNor.CustomControls.Device.Settings
                 }
                 finally
                 {
-                    // Clearing the source lets the next RunJoystickTask call start a new loop.
-                    _cancellationTokenSource?.Dispose();
-                    _cancellationTokenSource = null;
+                    // Clearing the source lets the next RunJoystickTask call start a new loop; a
+                    // source that a newer call has already put in place is left alone.
+                    Interlocked.CompareExchange(ref _cancellationTokenSource, null, cancellationTokenSource);
+                    cancellationTokenSource.Dispose();
                 }
             }, _ct);
         }
@@ -327,7 +329,12 @@ namespace FenraNor.CustomControls.Device.Settings
 
             if (!IsPtzSupportedByCurrentChannel())
             {
-                this.Visibility = Visibility.Collapsed;
+                // The move loop also gets here, so hiding and stopping run on the UI thread.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    this.Visibility = Visibility.Collapsed;
+                    StopMoving();
+                }));
                 return;
             }
 
@@ -585,11 +592,12 @@ namespace FenraNor.CustomControls.Device.Settings
         }
 
         /// <summary>
-        /// Assumes an encoder with settings exists; callers reach it after GetEncoder succeeded.
+        /// Returns null when there is no encoder or it has no module settings.
         /// </summary>
         JsonObject GetPtzJson()
         {
-            _ = GetEncoder().Settings.Encode.Modules.TryGetValue(CONTROL_NAME, out var json);
+            JsonObject json = null;
+            _ = GetEncoder()?.Settings?.Encode?.Modules?.TryGetValue(CONTROL_NAME, out json);
             return json;
         }
 

@@ -233,7 +233,7 @@ namespace FenraNor.CustomControls.Device.Settings.Data
                     // The regex allows only digits, but TryParse fails on numbers beyond int range
                     // and leaves 0. That is below the minimum, so the input is still rejected.
                     int.TryParse(field.Text, out int port);
-                    if (port == 8080 || port > 40000 || port < 2000)
+                    if (port == 8080 || port == 5600 || port == 5601 || port > 40000 || port < 2000)
                         errorMessage = "Port must be within 2000 to 40000 range and not 8080, 5600 or 5601.";
                 }
                 else

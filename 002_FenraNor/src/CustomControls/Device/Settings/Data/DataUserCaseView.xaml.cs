@@ -62,9 +62,10 @@ namespace FenraNor.CustomControls.Device.Settings.Data
         {
             if (element == null) return;
 
-            // Zero duration sets the value directly with no animation.
+            // Zero duration stops any running fade and sets the value directly with no animation.
             if (durationMs == 0)
             {
+                element.BeginAnimation(UIElement.OpacityProperty, null);
                 element.Opacity = to;
                 return;
             }
@@ -75,7 +76,8 @@ namespace FenraNor.CustomControls.Device.Settings.Data
                 Duration = TimeSpan.FromMilliseconds(durationMs),
                 FillBehavior = FillBehavior.Stop
             };
-            animation.Completed += (s, e) => element.Opacity = to;
+            // A removed fade still completes, so one cut short by closing leaves the opacity alone.
+            animation.Completed += (s, e) => { if (IsExpanded) element.Opacity = to; };
             element.BeginAnimation(UIElement.OpacityProperty, animation);
         }
     }
