@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using System.Xml.Serialization;
 
 namespace FenraNorLib;
@@ -59,8 +58,8 @@ public class Encoder : MidaBexDevice
     /// </summary>
     private void Set_1_0_15(string[] values)
     {
-        string[] array = values[6].Split('`');
-        AllowedInput = Math.Min(ParseInt(values[4]), array.Length);
+        string[] selected = values[6].Split('`');
+        AllowedInput = Math.Min(ParseInt(values[4]), selected.Length);
         // Zero or a negative count clears the selection; Set_1_0_18 and the aspect loop then do
         // nothing because AllowedInput is not positive.
         if (AllowedInput <= 0)
@@ -89,13 +88,13 @@ public class Encoder : MidaBexDevice
             }
         }
 
-        string[] array2 = new string[AllowedInput];
+        string[] selectedInput = new string[AllowedInput];
         for (int j = 0; j < AllowedInput; j++)
         {
-            array2[j] = array[j];
+            selectedInput[j] = selected[j];
         }
 
-        UpdateSelectedInput(array2);
+        UpdateSelectedInput(selectedInput);
     }
 
     private void Set_1_0_18(string[] values)
@@ -105,10 +104,10 @@ public class Encoder : MidaBexDevice
         for (int i = 0; i < AllowedInput && 8 + i * 2 < values.Length; i++)
         {
             // A field that fails to parse leaves 0.
-            int.TryParse(values[7 + i * 2], out var result);
-            int.TryParse(values[8 + i * 2], out var result2);
-            Settings.Encode.Selected[i].Framerate = result;
-            Settings.Encode.Selected[i].Resolution = ApplyResolution(result2);
+            int.TryParse(values[7 + i * 2], out var framerate);
+            int.TryParse(values[8 + i * 2], out var resolution);
+            Settings.Encode.Selected[i].Framerate = framerate;
+            Settings.Encode.Selected[i].Resolution = ApplyResolution(resolution);
         }
     }
 
@@ -128,35 +127,34 @@ public class Encoder : MidaBexDevice
         hasApplied = true;
         try
         {
-            var serializerOptions = new System.Text.Json.JsonSerializerOptions
+            var serializerOptions = new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
             };
-            var dummy = new JsonStringEnumConverter();
 
             // Replaces the whole settings object. Decode is dropped because an encoder holds only
             // encode settings, and old bitrates are carried over before the swap.
-            DeviceSettings s = json.Deserialize<DeviceSettings>(serializerOptions);
-            if (s.Decode != null)
+            DeviceSettings settings = json.Deserialize<DeviceSettings>(serializerOptions);
+            if (settings.Decode != null)
             {
-                s.Decode = null;
+                settings.Decode = null;
             }
 
-            CopyOldBitrates(Settings, s);
-            Settings = s;
+            CopyOldBitrates(Settings, settings);
+            Settings = settings;
 
             // The selected count from JSON becomes AllowedInput, and the names are run through
             // UpdateSelectedInput to rebuild the input lists.
             if (Settings.Encode?.Selected != null)
             {
                 AllowedInput = Settings.Encode.Selected.Count;
-                string[] array = new string[AllowedInput];
+                string[] selectedNames = new string[AllowedInput];
                 for (int i = 0; i < AllowedInput; i++)
                 {
-                    array[i] = Settings.Encode.Selected[i].Name;
+                    selectedNames[i] = Settings.Encode.Selected[i].Name;
                 }
 
-                UpdateSelectedInput(array);
+                UpdateSelectedInput(selectedNames);
             }
             else
             {
@@ -166,9 +164,9 @@ public class Encoder : MidaBexDevice
             HasVideoLink = Settings.Decode != null || Settings.Encode != null;
             ConfigureInitialSettings();
         }
-        catch (Exception value)
+        catch (Exception ex)
         {
-            Console.WriteLine(value);
+            Console.WriteLine(ex);
         }
     }
 
@@ -195,7 +193,7 @@ public class Encoder : MidaBexDevice
 
         // Field 3 is a bitmask of aspect ratios, one bit per input: a value of 5 gives input 0 →
         // 1, input 1 → 0, input 2 → 1.
-        if (int.TryParse(values[3], out int result))
+        if (int.TryParse(values[3], out int aspectRatios))
         {
             if (canUpdate)
             {
@@ -221,7 +219,7 @@ public class Encoder : MidaBexDevice
                 {
                     for (int j = 0; j < AllowedInput; j++)
                     {
-                        int ratio = (result >> j) & 1;
+                        int ratio = (aspectRatios >> j) & 1;
                         Settings.Encode.Selected[j].AspectRatio = ratio;
                     }
                 }
@@ -230,42 +228,42 @@ public class Encoder : MidaBexDevice
 
             // Bitrates sit at fixed positions 15 and 16. Field 16 may hold "in out" itself, or
             // only "out" with "in" in field 15.
-            int num = 15;
-            if (VersionArray[0] >= 4 && values.Length >= num + 2)
+            int bitrateField = 15;
+            if (VersionArray[0] >= 4 && values.Length >= bitrateField + 2)
             {
-                string[] array3 = values[num + 1].Split(' ');
-                if (array3.Length == 2)
+                string[] bitrates = values[bitrateField + 1].Split(' ');
+                if (bitrates.Length == 2)
                 {
-                    Settings.Encode.BitrateIn = ParseInt(array3[0]);
-                    Settings.Encode.BitrateOut = ParseInt(array3[1]);
+                    Settings.Encode.BitrateIn = ParseInt(bitrates[0]);
+                    Settings.Encode.BitrateOut = ParseInt(bitrates[1]);
                 }
-                else if (array3.Length == 1)
+                else if (bitrates.Length == 1)
                 {
-                    Settings.Encode.BitrateIn = ParseInt(values[num]);
-                    Settings.Encode.BitrateOut = ParseInt(array3[0]);
+                    Settings.Encode.BitrateIn = ParseInt(values[bitrateField]);
+                    Settings.Encode.BitrateOut = ParseInt(bitrates[0]);
                 }
 
                 if (canUpdate)
                 {
                     // Pro mode, OSD and fixed bitrate follow from field 17 in that order, each
                     // read only when present.
-                    int num2 = num + 2;
-                    if (num2 < values.Length)
+                    int field = bitrateField + 2;
+                    if (field < values.Length)
                     {
-                        Settings.Encode.IsProModeOn = ParseInt(values[num2++]) == 1;
+                        Settings.Encode.IsProModeOn = ParseInt(values[field++]) == 1;
                     }
-                    if (num2 < values.Length)
+                    if (field < values.Length)
                     {
-                        Settings.Encode.IsOsdOn = ParseInt(values[num2++]) == 1;
+                        Settings.Encode.IsOsdOn = ParseInt(values[field++]) == 1;
                         // Versions at or below 4 with a third part under 126 report no OSD state,
                         // so it is set to null, not false.
                         if (VersionArray[0] <= 4 && VersionArray[2] < 126)
                         {
                             Settings.Encode.IsOsdOn = null;
                         }
-                        if (num2 < values.Length)
+                        if (field < values.Length)
                         {
-                            Settings.Encode.FixedBitrate = ParseInt(values[num2]);
+                            Settings.Encode.FixedBitrate = ParseInt(values[field]);
                         }
                     }
                 }
@@ -279,7 +277,7 @@ public class Encoder : MidaBexDevice
     /// </summary>
     public bool RemoveInput(UriInput input)
     {
-        return 0 + AddedUriInput.RemoveAll((UriInput e) => e.Address == input.Address) + AvailableInput.RemoveAll((UriInput e) => e.Address == input.Address) + _previousInput.RemoveAll((UriInput e) => e.Address == input.Address) > 0;
+        return AddedUriInput.RemoveAll((UriInput e) => e.Address == input.Address) + AvailableInput.RemoveAll((UriInput e) => e.Address == input.Address) + _previousInput.RemoveAll((UriInput e) => e.Address == input.Address) > 0;
     }
 
     /// <summary>
@@ -321,14 +319,14 @@ public class Encoder : MidaBexDevice
         }
 
         AvailableInput.Clear();
-        int num = DefaultInputNames.Length;
+        int defaultCount = DefaultInputNames.Length;
         string[] hardwareAndDefaultInputs = GetHardwareAndDefaultInputs();
         // One flag per default or hardware name; a flag set here keeps that name from being listed
         // a second time below.
-        bool[] array = new bool[num + Settings.Encode.Available.Count];
-        for (int j = 0; j < array.Length; j++)
+        bool[] isListed = new bool[defaultCount + Settings.Encode.Available.Count];
+        for (int j = 0; j < isListed.Length; j++)
         {
-            array[j] = false;
+            isListed[j] = false;
         }
 
         for (int k = 0; k < Settings.Encode.Selected.Count; k++)
@@ -342,14 +340,14 @@ public class Encoder : MidaBexDevice
             {
                 if (Settings.Encode.Selected[k].Name == hardwareAndDefaultInputs[l])
                 {
-                    array[l] = true;
+                    isListed[l] = true;
                 }
             }
         }
 
         for (int m = 0; m < hardwareAndDefaultInputs.Length; m++)
         {
-            if (!array[m])
+            if (!isListed[m])
             {
                 AvailableInput.Add(new UriInput
                 {
@@ -376,11 +374,11 @@ public class Encoder : MidaBexDevice
 
         // Previous inputs missing from both lists become added inputs, so a once-selected address
         // stays offered after it is deselected.
-        for (int num2 = _previousInput.Count - 1; num2 >= 0; num2--)
+        for (int p = _previousInput.Count - 1; p >= 0; p--)
         {
-            if (AvailableInput.Find((UriInput e) => e.Address == _previousInput[num2].Address) == null && AddedUriInput.Find((UriInput e) => e.Address == _previousInput[num2].Address) == null)
+            if (AvailableInput.Find((UriInput e) => e.Address == _previousInput[p].Address) == null && AddedUriInput.Find((UriInput e) => e.Address == _previousInput[p].Address) == null)
             {
-                AddedUriInput.Add(_previousInput[num2]);
+                AddedUriInput.Add(_previousInput[p]);
             }
         }
     }
@@ -391,34 +389,34 @@ public class Encoder : MidaBexDevice
     /// </summary>
     public void UpdateUriInput(string oldAddress, string address, string name)
     {
-        UriInput uriInput = _previousInput.Find((UriInput e) => e.Address == oldAddress);
-        UriInput uriInput2 = AddedUriInput.Find((UriInput e) => e.Address == oldAddress);
-        UriInput uriInput3 = AvailableInput.Find((UriInput e) => e.Address == oldAddress);
-        if (uriInput != null)
+        UriInput previousInput = _previousInput.Find((UriInput e) => e.Address == oldAddress);
+        UriInput addedInput = AddedUriInput.Find((UriInput e) => e.Address == oldAddress);
+        UriInput availableInput = AvailableInput.Find((UriInput e) => e.Address == oldAddress);
+        if (previousInput != null)
         {
-            uriInput.Address = address;
-            uriInput.Name = name;
+            previousInput.Address = address;
+            previousInput.Name = name;
         }
 
-        if (uriInput2 != null)
+        if (addedInput != null)
         {
-            uriInput2.Address = address;
-            uriInput2.Name = name;
+            addedInput.Address = address;
+            addedInput.Name = name;
         }
 
-        if (uriInput3 != null)
+        if (availableInput != null)
         {
-            uriInput3.Address = address;
-            uriInput3.Name = name;
+            availableInput.Address = address;
+            availableInput.Name = name;
         }
 
         for (int i = 0; i < ListPresets.Count; i++)
         {
-            UriInput uriInput4 = ListPresets[i].ListInputs.Find((UriInput e) => e.Address == oldAddress);
-            if (uriInput4 != null)
+            UriInput presetInput = ListPresets[i].ListInputs.Find((UriInput e) => e.Address == oldAddress);
+            if (presetInput != null)
             {
-                uriInput4.Address = address;
-                uriInput4.Name = name;
+                presetInput.Address = address;
+                presetInput.Name = name;
                 break;
             }
         }
@@ -430,19 +428,19 @@ public class Encoder : MidaBexDevice
     /// </summary>
     private string[] GetHardwareAndDefaultInputs()
     {
-        int num = DefaultInputNames.Length;
-        string[] array = new string[num + Settings.Encode.Available.Count];
-        for (var i = 0; i < num; i++)
+        int defaultCount = DefaultInputNames.Length;
+        string[] inputs = new string[defaultCount + Settings.Encode.Available.Count];
+        for (var i = 0; i < defaultCount; i++)
         {
-            array[i] = DefaultInputNames[i];
+            inputs[i] = DefaultInputNames[i];
         }
 
         for (int j = 0; j < Settings.Encode.Available.Count; j++)
         {
-            array[num + j] = Settings.Encode.Available[j];
+            inputs[defaultCount + j] = Settings.Encode.Available[j];
         }
 
-        return array;
+        return inputs;
     }
 
     public class Preset

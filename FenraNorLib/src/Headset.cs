@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 
 namespace FenraNorLib;
@@ -67,14 +68,14 @@ public class Headset : MidaBexDevice
                     SelectedCamera = 0;
                 }
 
-                if (int.TryParse(values[9], out var result3))
+                if (int.TryParse(values[9], out var torch))
                 {
-                    IsTorchOn = result3 == 1;
+                    IsTorchOn = torch == 1;
                 }
 
                 // The device sends zoom as a fraction; it is stored as fraction × 10 + 1, so 0.2
                 // becomes 3. A bad value becomes 1 before scaling, so it is stored as 11.
-                if (!float.TryParse(values[10], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ZoomLevel))
+                if (!float.TryParse(values[10], NumberStyles.Float, CultureInfo.InvariantCulture, out ZoomLevel))
                 {
                     ZoomLevel = 1f;
                 }

@@ -544,7 +544,7 @@ namespace FenraNorLib
 
                     // The colon-separated csv payload is prefixed with values[0] and values[1] so
                     // ParseCsv sees the same layout as a plain status line.
-                    string[] csv = (json["csv"]).ToString().Split(':');
+                    string[] csv = json["csv"].ToString().Split(':');
 
                     // Consider values[0] and [1] as base because they are always present.
                     // This will reapply them, but only once in the first parse.
@@ -608,10 +608,10 @@ namespace FenraNorLib
             // If no data is supplied, default bitrates to 0.
             if (data == null)
             {
-                GetRxTx("", Settings.Audio);
-                GetRxTx("", Settings.Encode);
-                GetRxTx("", Settings.Decode);
-                GetRxTx("", Settings.Data);
+                SetRxTx("", Settings.Audio);
+                SetRxTx("", Settings.Encode);
+                SetRxTx("", Settings.Decode);
+                SetRxTx("", Settings.Data);
                 return;
             }
 
@@ -635,7 +635,7 @@ namespace FenraNorLib
                         if (bitrate[cap] != null)
                         {
                             rxtx = bitrate[cap].ToString();
-                            GetRxTx(rxtx, caps[i]);
+                            SetRxTx(rxtx, caps[i]);
                         }
                     }
                 }
@@ -646,7 +646,7 @@ namespace FenraNorLib
         /// Expects "in out", e.g. "1200 800" gives BitrateIn 1200 and BitrateOut 800; any other
         /// token count sets both to 0, and a non-numeric token becomes 0.
         /// </summary>
-        private void GetRxTx(string rxtx, Capability cap)
+        private void SetRxTx(string rxtx, Capability cap)
         {
             if (cap == null)
                 return;
@@ -875,7 +875,7 @@ namespace FenraNorLib
 
             if (json["rt"] != null && json["rt"]["br"] != null)
             {
-                // Uses the same "in out" format as GetRxTx, falling back to 0 for both.
+                // Uses the same "in out" format as SetRxTx, falling back to 0 for both.
                 string[] br = json["rt"]["br"].ToString().Split(' ');
                 if (br.Length == 2)
                 {
@@ -1215,22 +1215,22 @@ namespace FenraNorLib
             // from it.
             get
             {
-                string connecteds = "";
+                string names = "";
 
                 for (int i = 0; i < ListDevices.Count; i++)
                 {
                     MidaBexDevice currentDevice = ListDevices.ElementAt(i);
 
-                    if (connecteds != "")
-                        connecteds += Environment.NewLine;
+                    if (names != "")
+                        names += Environment.NewLine;
 
                     // Uses _name rather than Name, so the local name is ignored here.
-                    connecteds += currentDevice._name;
+                    names += currentDevice._name;
                 }
 
-                if (connecteds != _connections)
+                if (names != _connections)
                 {
-                    _connections = connecteds;
+                    _connections = names;
                     NotifyPropertyChanged(nameof(Connections));
                 }
 

@@ -41,7 +41,7 @@ public class NSData : MidaBexDevice
         // Endpoint ports and baud rates that fail to parse become -1.
         if (values.Length >= 9 & isAllowedToUpdate)
         {
-            string[] array = values[8].Split(' ');
+            string[] bitrates = values[8].Split(' ');
 
             Settings.Data ??= new DataCapability();
 
@@ -54,10 +54,10 @@ public class NSData : MidaBexDevice
             Settings.Data.Latency = ParseInt(values[5]);
             Settings.Data.FecLevel = ParseInt(values[6]);
             Settings.Data.Status = values[7];
-            if (array.Length == 2)
+            if (bitrates.Length == 2)
             {
-                Settings.Data.BitrateIn = ParseInt(array[0]);
-                Settings.Data.BitrateOut = ParseInt(array[1]);
+                Settings.Data.BitrateIn = ParseInt(bitrates[0]);
+                Settings.Data.BitrateOut = ParseInt(bitrates[1]);
             }
             else
             {
