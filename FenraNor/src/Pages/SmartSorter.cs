@@ -31,27 +31,27 @@ namespace FenraNor.Pages
             var device1 = x as MidaBexDevice;
             var device2 = y as MidaBexDevice;
 
-            var type1 = "";
-            var type2 = "";
+            var key1 = "";
+            var key2 = "";
 
             switch (_type)
             {
                 case SortType.NAME:
-                    type1 = device1.Name;
-                    type2 = device2.Name;
+                    key1 = device1.Name;
+                    key2 = device2.Name;
                     break;
                 case SortType.ID:
-                    type1 = device1.Serial;
-                    type2 = device2.Serial;
+                    key1 = device1.Serial;
+                    key2 = device2.Serial;
                     break;
                 case SortType.TYPE:
-                    type1 = device1.Type;
-                    type2 = device2.Type;
+                    key1 = device1.Type;
+                    key2 = device2.Type;
                     break;
             }
 
             // string.CompareTo compares by the current culture, not ordinally.
-            var r = type1.CompareTo(type2);
+            var r = key1.CompareTo(key2);
             if (Direction == ListSortDirection.Descending)
             {
                 // Descending is applied before the local-device override, so the override still
