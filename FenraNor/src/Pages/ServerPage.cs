@@ -254,8 +254,8 @@ namespace FenraNor.Pages
 			// Reset the Group Features.
 			ServerConfig.Instance.GroupFeatures = "";
 
-			ServerConfigLoader serverConfig = new ServerConfigLoader();
-			serverConfig.Save();
+			ServerConfigLoader loader = new ServerConfigLoader();
+			loader.Save();
 
 			// The config is saved before the engine settings are changed, and the popup reads
 			// CSEngine.ServerIp only after this call.
@@ -479,10 +479,10 @@ namespace FenraNor.Pages
 						// Keep the edit fields visible while validating
 						editNameParent.Visibility = Visibility.Visible;
 
-						string user = UserSettingsValidator.ValidateServerName(nameTextBox);
+						string error = UserSettingsValidator.ValidateServerName(nameTextBox);
 
 						// All good, save the new name
-						if (user == null || user == "")
+						if (error == null || error == "")
 						{
 							// Return to the original state
 							editNameParent.Visibility = Visibility.Collapsed;
@@ -506,13 +506,13 @@ namespace FenraNor.Pages
 								serverModel.Name = serverBinding.Name;
 							}
 
-							ServerConfigLoader serverConfig = new ServerConfigLoader();
-							serverConfig.Save();
+							ServerConfigLoader loader = new ServerConfigLoader();
+							loader.Save();
 						}
 						else
 						{
 							// Show the app's error
-							errorMessage.Text = user;
+							errorMessage.Text = error;
 							errorMessage.Visibility = Visibility.Visible;
 						}
 					}
@@ -579,8 +579,8 @@ namespace FenraNor.Pages
 							// Remove the model
 							ServerConfig.Instance.Servers.Remove(model);
 
-							ServerConfigLoader serverConfig = new ServerConfigLoader();
-							serverConfig.Save();
+							ServerConfigLoader loader = new ServerConfigLoader();
+							loader.Save();
 
 							// If this was the last server, UpdateServersList hides the list button
 							// and switches to the add view.

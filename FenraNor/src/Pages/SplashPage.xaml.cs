@@ -244,8 +244,8 @@ namespace FenraNor.Pages
                                         userConfig.UserKey = user.UserKey;
                                         userConfig.UserData = user;
 
-                                        ServerConfigLoader config = new ServerConfigLoader();
-                                        config.Save();
+                                        ServerConfigLoader loader = new ServerConfigLoader();
+                                        loader.Save();
                                     }
                                 }
 
@@ -411,8 +411,8 @@ namespace FenraNor.Pages
             }
             ServerConfig.Instance.RememberMeUserKey = "";
 
-            ServerConfigLoader config = new ServerConfigLoader();
-            config.Save();
+            ServerConfigLoader loader = new ServerConfigLoader();
+            loader.Save();
 
             CSEngine.Instance.SendAccountMessage(CSEngine.AccountMessageType.LOGOUT, "");
 
