@@ -297,13 +297,13 @@ namespace FenraNor.Pages
                                 if (tokens[2] == "REG_SUCCESS")
                                 {
                                     Mouse.OverrideCursor = null;
-                                    GenericPopup finalizer = new GenericPopup(GenericPopup.PopupType.OKAY);
-                                    finalizer.Question = "Account Created";
-                                    finalizer.Message = "The account was created successfully. Returning to Login screen.";
-                                    finalizer.Owner = MainWindow.Instance;
+                                    GenericPopup popup = new GenericPopup(GenericPopup.PopupType.OKAY);
+                                    popup.Question = "Account Created";
+                                    popup.Message = "The account was created successfully. Returning to Login screen.";
+                                    popup.Owner = MainWindow.Instance;
                                     // Blocks until the popup is closed, then moves to the login
                                     // page.
-                                    finalizer.ShowDialog();
+                                    popup.ShowDialog();
 
                                     ((CustomPage)MainWindow.Instance.Content).DisablePage();
                                     LoginPage.Instance.EnablePage();
@@ -369,8 +369,8 @@ namespace FenraNor.Pages
             {
                 _isKeyBeingModified = true;
                 int pos = box.CaretIndex;
-                TextChange textPosition = e.Changes.ElementAt(0);
-                if (textPosition.AddedLength > 0)
+                TextChange change = e.Changes.ElementAt(0);
+                if (change.AddedLength > 0)
                 {
                     if (box.Text[0] != '+')
                     {
