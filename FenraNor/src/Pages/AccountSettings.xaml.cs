@@ -312,7 +312,7 @@ namespace FenraNor.Pages
                 // handler.
                 uiAction += () =>
                 {
-                    MainWindow.Instance.ServerState = 0;
+                    MainWindow.Instance.ServerState = ServerState.NotReady;
 
                     if (_submittedOnce)
                     {
@@ -337,7 +337,7 @@ namespace FenraNor.Pages
             {
                 uiAction += () =>
                 {
-                    MainWindow.Instance.ServerState = 1;
+                    MainWindow.Instance.ServerState = ServerState.Connecting;
                     this.HideErrorMessage();
                 };
             }
@@ -757,7 +757,7 @@ namespace FenraNor.Pages
 
             // The Edit button's parent is the row's SelectNameParent; hiding it and showing
             // EditNameParent switches that row to edit mode.
-            if ((button.Parent as StackPanel) is StackPanel stackPanel)
+            if (button.Parent is StackPanel stackPanel)
             {
                 stackPanel.Visibility = Visibility.Collapsed;
 
