@@ -247,15 +247,15 @@ namespace FenraNor.Pages
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             this._submitButton = true;
-            bool validate = FNameInput.ValidateInput();
+            bool valid = FNameInput.ValidateInput();
             // The non-short-circuit & runs every check, so each invalid entry shows its own error
             // rather than only the first.
-            validate = SNameInput.ValidateInput() & validate;
-            validate = CheckDOB() & validate;
-            validate = CompanyInput.ValidateInput() & validate;
-            validate = PositionInput.ValidateInput() & validate;
+            valid = SNameInput.ValidateInput() & valid;
+            valid = CheckDOB() & valid;
+            valid = CompanyInput.ValidateInput() & valid;
+            valid = PositionInput.ValidateInput() & valid;
 
-            if (validate)
+            if (valid)
             {
                 Mouse.OverrideCursor = Cursors.Wait;
                 var activePage = (CustomPage)MainWindow.Instance.Content;

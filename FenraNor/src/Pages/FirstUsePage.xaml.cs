@@ -42,7 +42,7 @@ namespace FenraNor.Pages
             // Both flags are read before the writes below, so the branches can tell a first run
             // from a switch away from enterprise.
             bool isConfigured = ServerConfig.Instance.IsConfigured;
-            bool preIsEnterprise = ServerConfig.Instance.IsEnterprise;
+            bool wasEnterprise = ServerConfig.Instance.IsEnterprise;
 
             if (sender == StandardButton)
             {
@@ -61,7 +61,7 @@ namespace FenraNor.Pages
                 }
 
                 // Was using a different backend
-                else if (preIsEnterprise)
+                else if (wasEnterprise)
                 {
                     // Erase user data so users won't get mixed up
                     ServerConfig.Instance.Id = "";

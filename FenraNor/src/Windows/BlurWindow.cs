@@ -11,14 +11,14 @@ namespace FenraNor.Windows
         /// </summary>
         public new bool? ShowDialog()
         {
-            Window window = this.Owner;
+            Window owner = this.Owner;
             bool willHidePip = VideoFeedPage.Instance?.Pip != null;
             if (willHidePip) VideoFeedPage.Instance?.Pip?.Hide();
 
             bool? result = base.ShowDialog();
 
             if (willHidePip) VideoFeedPage.Instance?.Pip?.Show();
-            if (window != null) window.Effect = null;
+            if (owner != null) owner.Effect = null;
 
             return result;
         }
