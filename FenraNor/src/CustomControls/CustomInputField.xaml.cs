@@ -46,12 +46,12 @@ namespace FenraNor.CustomControls
             DataContext = InputField;
 
             UIElement requestedFocusRoot = (UIElement)Parent;
-            while (requestedFocusRoot != null && requestedFocusRoot != null && !((IInputElement)requestedFocusRoot).Focusable)
+            while (requestedFocusRoot != null && !requestedFocusRoot.Focusable)
             {
                 requestedFocusRoot = (UIElement)((FrameworkElement)requestedFocusRoot).Parent;
             }
 
-            FocusManager.SetFocusedElement(FocusManager.GetFocusScope((FrameworkElement)this), (IInputElement)requestedFocusRoot);
+            FocusManager.SetFocusedElement(FocusManager.GetFocusScope(this), requestedFocusRoot);
             this.Loaded += CustomInputField_Loaded;
         }
 

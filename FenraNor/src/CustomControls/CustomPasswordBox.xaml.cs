@@ -98,11 +98,11 @@ namespace FenraNor.CustomControls
 
         public bool ValidateInput()
         {
-            string result = Validate?.Invoke(this);
-            bool result2 = UserSettingsValidator.ShowError(PasswordInput, result);
+            string error = Validate?.Invoke(this);
+            bool isValid = UserSettingsValidator.ShowError(PasswordInput, error);
             // The non-short-circuit & makes the inner field validate and show its own error even
-            // when result2 is false.
-            return PasswordInputUnmask.ValidateInput() & result2;
+            // when isValid is false.
+            return PasswordInputUnmask.ValidateInput() & isValid;
         }
         public void Reset()
         {
