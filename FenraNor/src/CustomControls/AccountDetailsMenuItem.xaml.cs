@@ -35,12 +35,12 @@ namespace FenraNor.CustomControls
 		/// Validation only reports errors while this is set, which UpdateAccount does for the
 		/// length of one submit.
 		/// </summary>
-		bool _submitButton = false;
+		bool _isSubmitting = false;
 		/// <summary>
 		/// True while a change of password is pending; only then is an AUR,UPU success a saved
 		/// change. The delete check sends the same request and leaves it false.
 		/// </summary>
-		bool _isSubmittedOnce = false;
+		bool _isPasswordChangePending = false;
 		bool _isDestroyed = false;
 		/// <summary>
 		/// When true, the next CONNECT_ERROR shows the connection error; it is cleared once that
@@ -90,7 +90,7 @@ namespace FenraNor.CustomControls
 						if (ServerMessageParser.ShowServerConnectionError())
 							_hasUserClosedConnectionError = false;
 					}
-					_isSubmittedOnce = false;
+					_isPasswordChangePending = false;
 				};
 			}
 			else if (values[0] == "CONNECTING")
@@ -144,7 +144,7 @@ namespace FenraNor.CustomControls
 								ErrorMessage.Visibility = Visibility.Visible;
 								ErrorMessage.Text = "Email address is already in use.";
 							}
-							else if (_isSubmittedOnce)
+							else if (_isPasswordChangePending)
 							{
 								NewPasswordInput.Reset();
 								ConfirmPasswordInput.Reset();
@@ -162,7 +162,7 @@ namespace FenraNor.CustomControls
 									loader.Save();
 								}
 							}
-							_isSubmittedOnce = false;
+							_isPasswordChangePending = false;
 						};
 					}
 				}
@@ -322,7 +322,7 @@ namespace FenraNor.CustomControls
 		private string Validate(CustomPasswordBox field)
 		{
 			// Without this check, edits made before Update is pressed would show errors.
-			if (!_submitButton)
+			if (!_isSubmitting)
 				return null;
 
 			if (field == NewPasswordInput)
@@ -380,7 +380,7 @@ namespace FenraNor.CustomControls
 		private void UpdateAccount()
 		{
 			UserData userData = ServerConfig.Instance.GetCurrentUser(MainWindow.Instance.CurrentUserKey).UserData;
-			_submitButton = true;
+			_isSubmitting = true;
 			// This starts as true, so when both fields are empty no popup opens and nothing is
 			// sent.
 			bool hasError = true;
@@ -421,7 +421,7 @@ namespace FenraNor.CustomControls
 				popup.ValidatePassword -= ValidatePassword;
 			}
 
-			_submitButton = false;
+			_isSubmitting = false;
 			_hasUserClosedConnectionError = true;
 		}
 
@@ -438,7 +438,7 @@ namespace FenraNor.CustomControls
 			}
 			else
 			{
-				_isSubmittedOnce = true;
+				_isPasswordChangePending = true;
 				Mouse.OverrideCursor = Cursors.Wait;
 			}
 		}
