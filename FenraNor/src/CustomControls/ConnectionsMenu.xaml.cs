@@ -518,11 +518,11 @@ namespace FenraNor.CustomControls
       // Converts the visible region from screen space into canvas space through mt. For example,
       // OffsetX = −200 at zoom 2 gives xt = 100, and a width of 800 gives xw = 800 / 2 + 100 − 260
       // = 240. The random X is then drawn from [100, 240).
-      int xt = (int)((double)(-1 * mt.Matrix.OffsetX) / mt.Matrix.M11);
-      int xw = (int)((double)(GroupParent.DesiredSize.Width / mt.Matrix.M11) + xt - groupSize.Width);
+      int xt = (int)(-1 * mt.Matrix.OffsetX / mt.Matrix.M11);
+      int xw = (int)(GroupParent.DesiredSize.Width / mt.Matrix.M11 + xt - groupSize.Width);
 
-      int yt = (int)((double)(-1 * mt.Matrix.OffsetY) / mt.Matrix.M22);
-      int yw = (int)((double)(GroupParent.DesiredSize.Height / mt.Matrix.M22) + yt - groupSize.Height);
+      int yt = (int)(-1 * mt.Matrix.OffsetY / mt.Matrix.M22);
+      int yw = (int)(GroupParent.DesiredSize.Height / mt.Matrix.M22 + yt - groupSize.Height);
 
       do
       {
@@ -1030,9 +1030,9 @@ namespace FenraNor.CustomControls
     {
       if (sender is Grid)
       {
-        var mouse_position = e.GetPosition(GroupParent);
+        var mousePosition = e.GetPosition(GroupParent);
 
-        SetZoom(e.Delta, mouse_position);
+        SetZoom(e.Delta, mousePosition);
         SaveOnInactivity();
       }
     }
@@ -1215,13 +1215,13 @@ namespace FenraNor.CustomControls
       {
         // The minimap frame shrinks as zoom grows. For example, a map 170 wide at desired/actual 1
         // and zoom 2 gives a frame 85 wide, placed at −Offset / actual size × map size / zoom.
-        double resultMatrixScaleY = GroupParent.DesiredSize.Height / GroupParent.ActualHeight;
-        mapViewVisibleCanvas.Height = (mapViewCanvas.ActualHeight * resultMatrixScaleY) / mt.Matrix.M22;
+        double sizeRatioY = GroupParent.DesiredSize.Height / GroupParent.ActualHeight;
+        mapViewVisibleCanvas.Height = (mapViewCanvas.ActualHeight * sizeRatioY) / mt.Matrix.M22;
         double valueY = matrix.OffsetY / GroupParent.ActualHeight * -1;
         Canvas.SetTop(mapViewVisibleCanvas, valueY * mapViewCanvas.ActualHeight / mt.Matrix.M22);
 
-        double resultMatrixScaleX = GroupParent.DesiredSize.Width / GroupParent.ActualWidth;
-        mapViewVisibleCanvas.Width = (mapViewCanvas.ActualWidth * resultMatrixScaleX) / mt.Matrix.M11;
+        double sizeRatioX = GroupParent.DesiredSize.Width / GroupParent.ActualWidth;
+        mapViewVisibleCanvas.Width = (mapViewCanvas.ActualWidth * sizeRatioX) / mt.Matrix.M11;
         double valueX = matrix.OffsetX / GroupParent.ActualWidth * -1;
         Canvas.SetLeft(mapViewVisibleCanvas, valueX * mapViewCanvas.ActualWidth / mt.Matrix.M11);
       }
@@ -1341,13 +1341,13 @@ namespace FenraNor.CustomControls
     private void Toggle_Checked(object sender, RoutedEventArgs e)
     {
       var button = sender as ToggleButton;
-      var value = button.IsChecked.Value;
+      var isChecked = button.IsChecked.Value;
 
       if (button == PresetToggle)
       {
         // The last two arguments differ between open and close; they are passed through to
         // ContextMenuHelper as given.
-        if (value)
+        if (isChecked)
           ContextMenuHelper.SetContextMenuVisibility("presetMenu", this, PresetToggle, true, 0, 2);
         else
           ContextMenuHelper.SetContextMenuVisibility("presetMenu", this, PresetToggle, false, 0, 0);
