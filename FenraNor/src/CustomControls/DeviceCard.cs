@@ -86,9 +86,9 @@ namespace FenraNor.CustomControls
                 return;
             }
 
-            bool settings = toggleButton.IsChecked.Value;
+            bool isChecked = toggleButton.IsChecked.Value;
             // Raises SwitchToSettings(true) when the toggle becomes unchecked.
-            SwitchToSettings(!settings);
+            SwitchToSettings(!isChecked);
         }
 
         /// <summary>
@@ -97,16 +97,16 @@ namespace FenraNor.CustomControls
         private string ValidateDeviceNameInput(InputField field, bool isGlobal)
         {
             //Checks for any generic errors (e.g length, new lines, etc...)
-            string validatationResult = UserSettingsValidator.ValidateDeviceNameOnChange(field, !isGlobal);
+            string validationResult = UserSettingsValidator.ValidateDeviceNameOnChange(field, !isGlobal);
             // An empty local name skips the uniqueness check and returns the generic result, so a
             // local name can be cleared. An empty global name still goes through the uniqueness
             // check.
             if (string.IsNullOrEmpty(field.Text) && !isGlobal) //allow local names to be reset with an empty string
             {
-                return validatationResult;
+                return validationResult;
             }
 
-            if (validatationResult == null)
+            if (validationResult == null)
             {
                 //Check for Device Name Uniqueness
                 for (int i = 0; i < FenraNorLib.DataManager.Instance.DeviceList.Count; i++)
@@ -116,13 +116,13 @@ namespace FenraNor.CustomControls
                     // current name is accepted.
                     if (FenraNorLib.DataManager.Instance.DeviceList[i].Name == field.Text && FenraNorLib.DataManager.Instance.DeviceList[i].Serial != SelectedDevice.Serial)
                     {
-                        validatationResult = "Device Name must be unique.";
+                        validationResult = "Device Name must be unique.";
                         break;
                     }
                 }
             }
 
-            return validatationResult;
+            return validationResult;
         }
 
         private void ChangeNameButton_Click(object sender, RoutedEventArgs e)
@@ -324,14 +324,14 @@ namespace FenraNor.CustomControls
             // SelectedDevice.ListDevices inside the loop.
             for (int i = SelectedDevice.ListDevices.Count - 1; i >= 0; i--)
             {
-                FenraNorLib.MidaBexDevice cnnDevice = SelectedDevice.ListDevices[i];
-                var connTypes = FenraNorLib.DataManager.Instance.GetConnectedTypes(SelectedDevice, cnnDevice);
+                FenraNorLib.MidaBexDevice connectedDevice = SelectedDevice.ListDevices[i];
+                var connTypes = FenraNorLib.DataManager.Instance.GetConnectedTypes(SelectedDevice, connectedDevice);
 
                 if (connTypes.Count == 0)
                 {
                     // Unlink both sides so the two devices' ListDevices stay symmetric.
-                    if (SelectedDevice.ListDevices.Contains(cnnDevice)) SelectedDevice.ListDevices.Remove(cnnDevice);
-                    if (cnnDevice.ListDevices.Contains(SelectedDevice)) cnnDevice.ListDevices.Remove(SelectedDevice);
+                    if (SelectedDevice.ListDevices.Contains(connectedDevice)) SelectedDevice.ListDevices.Remove(connectedDevice);
+                    if (connectedDevice.ListDevices.Contains(SelectedDevice)) connectedDevice.ListDevices.Remove(SelectedDevice);
                 }
                 else
                 {
@@ -340,7 +340,7 @@ namespace FenraNor.CustomControls
                     foreach (var child in DeviceConnections.Children)
                     {
                         ConnectionControl c = (ConnectionControl)child;
-                        if (c.Device.Serial == cnnDevice.Serial)
+                        if (c.Device.Serial == connectedDevice.Serial)
                         {
                             exists = true;
                             c.ConnTypes = connTypes;
@@ -349,7 +349,7 @@ namespace FenraNor.CustomControls
                     }
                     if (!exists)
                     {
-                        ConnectionControl ctrl = new ConnectionControl() { Device = cnnDevice, ConnTypes = connTypes };
+                        ConnectionControl ctrl = new ConnectionControl() { Device = connectedDevice, ConnTypes = connTypes };
                         AddConnection(ref ctrl);
                     }
                 }
@@ -441,28 +441,28 @@ namespace FenraNor.CustomControls
             }
             else
             {
-                FenraNor.Windows.CustomMultiOptionWindow cmw = new FenraNor.Windows.CustomMultiOptionWindow(ctrl.ConnTypes)
+                FenraNor.Windows.CustomMultiOptionWindow optionWindow = new FenraNor.Windows.CustomMultiOptionWindow(ctrl.ConnTypes)
                 {
                     Question = "Delete Connection",
                     Value1 = SelectedDevice.Name,
                     Value2 = ctrl.Device.Name,
                     Owner = MainWindow.Instance,
                 };
-                cmw.ShowDialog();
+                optionWindow.ShowDialog();
 
-                if (cmw.DialogResult.HasValue && cmw.DialogResult.Value)
+                if (optionWindow.DialogResult.HasValue && optionWindow.DialogResult.Value)
                 {
                     // Answer 1 is audio, 2 is video and 3 is data. Any other confirmed answer
                     // removes every type between the two devices.
-                    if (cmw.Answer == 1)
+                    if (optionWindow.Answer == 1)
                     {
                         RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.Audio);
                     }
-                    else if (cmw.Answer == 2)
+                    else if (optionWindow.Answer == 2)
                     {
                         RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.Video);
                     }
-                    else if (cmw.Answer == 3)
+                    else if (optionWindow.Answer == 3)
                     {
                         RemoveConnection(SelectedDevice.Serial, ctrl.Device.Serial, FenraNorLib.NSConnectionType.Data);
                     }
@@ -471,30 +471,30 @@ namespace FenraNor.CustomControls
                         //Old System
                         for (int i = 0; i < FenraNorLib.DataManager.Instance.ConnectionsList.Count; i++)
                         {
-                            string[] d = FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Split(':');
+                            string[] parts = FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Split(':');
                             // Only the first connection string containing both serials is handled,
                             // then the method returns.
-                            if (d.Length >= 5)
+                            if (parts.Length >= 5)
                             {
                                 if (FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Contains(SelectedDevice.Serial) && FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Contains(ctrl.Device.Serial))
                                 {
                                     //Both Mics
-                                    CSEngine.Instance.RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.MIC);
-                                    CSEngine.Instance.RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.MIC);
+                                    CSEngine.Instance.RemoveConnection(parts[0], parts[1], FenraNorLib.NSConnectionType.MIC);
+                                    CSEngine.Instance.RemoveConnection(parts[0], parts[1], FenraNorLib.NSConnectionType.MIC);
 
                                     //Sound
-                                    CSEngine.Instance.RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.SOUND);
+                                    CSEngine.Instance.RemoveConnection(parts[0], parts[1], FenraNorLib.NSConnectionType.SOUND);
 
                                     //Source2
-                                    CSEngine.Instance.RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.SRC2);
+                                    CSEngine.Instance.RemoveConnection(parts[0], parts[1], FenraNorLib.NSConnectionType.SRC2);
                                     return;
                                 }
                             }
-                            else if (d.Length == 2)
+                            else if (parts.Length == 2)
                             {
                                 if (FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Contains(SelectedDevice.Serial) && FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Contains(ctrl.Device.Serial))
                                 {
-                                    RemoveConnection(d[0], d[1], FenraNorLib.NSConnectionType.AllTypes);
+                                    RemoveConnection(parts[0], parts[1], FenraNorLib.NSConnectionType.AllTypes);
                                     return;
                                 }
                             }
@@ -510,11 +510,11 @@ namespace FenraNor.CustomControls
             {
                 //Old System
                 FenraNorLib.NSConnection conn = FenraNorLib.DataManager.Instance.ConnectionsList[i];
-                string[] d = FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Split(':');
+                string[] parts = FenraNorLib.DataManager.Instance.ConnectionsList[i].ConnectionString.Split(':');
                 // Five or more fields is the old format and removes only the requested type. A
                 // two-field string is one link of one type: every such link between the two devices
                 // goes when its type is the one asked for, or when AllTypes is asked for.
-                if (d.Length >= 5)
+                if (parts.Length >= 5)
                 {
                     if (conn.ConnectionString.Contains(device1) && conn.ConnectionString.Contains(device2))
                     {
@@ -540,7 +540,7 @@ namespace FenraNor.CustomControls
                         }
                     }
                 }
-                else if (d.Length == 2)
+                else if (parts.Length == 2)
                 { 
                     if (conn.ConnectionString.Contains(device1) && conn.ConnectionString.Contains(device2) &&
                         (conn.Type == type || type == FenraNorLib.NSConnectionType.AllTypes))
