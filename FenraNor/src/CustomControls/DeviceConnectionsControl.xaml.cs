@@ -257,9 +257,9 @@ namespace FenraNor.CustomControls
                         if (contentPresenter != null)
                         {
                             contentPresenter.ApplyTemplate();  // Force template application
-                            if (VisualTreeHelper.GetChild(contentPresenter, 0) is DependencyObject ddOb)
+                            if (VisualTreeHelper.GetChild(contentPresenter, 0) is DependencyObject templateRoot)
                             {
-                                var textBlock = ddOb.FindDescendantByName<TextBlock>("LastCallTime");
+                                var textBlock = templateRoot.FindDescendantByName<TextBlock>("LastCallTime");
                                 if (textBlock != null)
                                 {
                                     string dateString = Utils.GetDateComparisonInReadableFormat(recentCallTimes[index]);
@@ -333,17 +333,17 @@ namespace FenraNor.CustomControls
         /// </summary>
         private int DeterminePotentialConnectionsFromIsSelected()
         {
-            var x = _availableDeviceList.Where(item => item.IsSelected).ToList();
-            var y = _recentDeviceList.Where(item => item.IsSelected).ToList();
+            var selectedAvailable = _availableDeviceList.Where(item => item.IsSelected).ToList();
+            var selectedRecent = _recentDeviceList.Where(item => item.IsSelected).ToList();
             var suppliedDevices = new List<MidaBexDevice>();
-            foreach (var item in x)
+            foreach (var item in selectedAvailable)
             {
                 if (!suppliedDevices.Contains(item.Device))
                 {
                     suppliedDevices.Add(item.Device);
                 }
             }
-            foreach (var item in y)
+            foreach (var item in selectedRecent)
             {            
                 if (!suppliedDevices.Contains(item.Device))
                 {
@@ -493,10 +493,10 @@ namespace FenraNor.CustomControls
                 // so we will not create a duplicate list
                 foreach (var item in addableDeviceList)
                 {
-                    var foundInAvailable = recentDevices.FirstOrDefault(searchItem => item.Device.Serial == searchItem.Device.Serial);
-                    if (foundInAvailable != null)
+                    var foundInRecent = recentDevices.FirstOrDefault(searchItem => item.Device.Serial == searchItem.Device.Serial);
+                    if (foundInRecent != null)
                     {
-                        recentDevices.Remove(foundInAvailable);
+                        recentDevices.Remove(foundInRecent);
                     }
                 }
                 foreach (var recentDevice in recentDevices)
