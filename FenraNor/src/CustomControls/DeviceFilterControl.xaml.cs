@@ -35,7 +35,7 @@ namespace FenraNor.CustomControls
         /// <summary>
         /// Static, so setting ZoomLevel on any instance changes it for every instance.
         /// </summary>
-        private static float _fScale = 1f;
+        private static float _zoomLevel = 1f;
 
         private readonly List<bool> _typeFilterSaver = new List<bool>();
         private readonly List<bool> _groupFilterSaver = new List<bool>();
@@ -67,16 +67,16 @@ namespace FenraNor.CustomControls
 
             DataManager.Instance.DeviceList.CollectionChanged += DeviceList_CollectionChanged;
 
-            foreach (MidaBexDevice j in DataManager.Instance.DeviceList)
-                j.Subscribe(Item_PropertyChanged);
+            foreach (MidaBexDevice device in DataManager.Instance.DeviceList)
+                device.Subscribe(Item_PropertyChanged);
         }
 
         #region ICollectionView Trigger
         public float ZoomLevel
         {
-            get => _fScale;
+            get => _zoomLevel;
             // Raises CanvasZoomLevel because that is the bound text derived from this value.
-            set { _fScale = value; OnPropertyChanged("CanvasZoomLevel"); }
+            set { _zoomLevel = value; OnPropertyChanged("CanvasZoomLevel"); }
         }
 
         /// <summary>
@@ -94,8 +94,8 @@ namespace FenraNor.CustomControls
         public void Dispose()
         {
             DataManager.Instance.DeviceList.CollectionChanged -= DeviceList_CollectionChanged;
-            foreach (MidaBexDevice j in DataManager.Instance.DeviceList)
-                j.Unsubscribe(Item_PropertyChanged);
+            foreach (MidaBexDevice device in DataManager.Instance.DeviceList)
+                device.Unsubscribe(Item_PropertyChanged);
             GC.SuppressFinalize(this);
         }
 
@@ -269,7 +269,7 @@ namespace FenraNor.CustomControls
         {
             for (int i = 0; i < _groupNames.Count; i++)
             {
-                if ((string)_groupNames[i] != name)
+                if (_groupNames[i] != name)
                     continue;
 
                 // Both parallel lists drop the same index. The toggle sits one place earlier.
