@@ -150,8 +150,8 @@ namespace FenraNor.CustomControls
                 // The device latency snaps to the nearest allowed value: with 20, 50 and 100
                 // allowed, 60 picks 50. The long casts keep the difference from overflowing, and a
                 // tie keeps the earlier entry because OrderBy is stable.
-                int closestV = FenraNorLib.DeviceSettings.Allowed_Latencies.OrderBy(v => Math.Abs((long)v - (long)data.Latency)).First();
-                int index = Array.IndexOf(FenraNorLib.DeviceSettings.Allowed_Latencies, closestV);
+                int closestLatency = FenraNorLib.DeviceSettings.Allowed_Latencies.OrderBy(v => Math.Abs((long)v - (long)data.Latency)).First();
+                int index = Array.IndexOf(FenraNorLib.DeviceSettings.Allowed_Latencies, closestLatency);
                 DataLatencySlider.SetIndex(index);
             }
 
