@@ -140,15 +140,15 @@ namespace FenraNor.CustomControls.Navigation
 
             // Target position relative to NavParent, truncated to whole pixels; e.g. a button at
             // 350 with the bar at 200 gives 150.
-            var paletteXPosition =
+            var targetXPosition =
                 (int)(UiUtils.GetGlobalPosition(_onboardingModels[_currentOnboardingIndex].Target).X -
                       UiUtils.GetGlobalPosition(NavParent).X);
 
             // Half of this width is added so the arrow's left edge sits at the button's horizontal
             // centre; e.g. 150 + 80/2 = 190.
-            var svgFrameSize = (int)_onboardingModels[_currentOnboardingIndex].Target.ActualWidth;
+            var targetWidth = (int)_onboardingModels[_currentOnboardingIndex].Target.ActualWidth;
 
-            Indicator.Margin = new Thickness(paletteXPosition + svgFrameSize / 2, 0, 0, 0);
+            Indicator.Margin = new Thickness(targetXPosition + targetWidth / 2, 0, 0, 0);
         }
 
         /// <summary>
