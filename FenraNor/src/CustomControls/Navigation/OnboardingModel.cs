@@ -13,8 +13,8 @@ namespace FenraNor.CustomControls.Navigation
         /// <summary>
         /// Button texts default to empty strings, not null.
         /// </summary>
-        public string PreviousText { get; set; }=$"";
-        public string NextText { get; set; } = $"";
+        public string PreviousText { get; set; } = "";
+        public string NextText { get; set; } = "";
         public bool HasPrevious { get; set; }
         public bool HasNext { get; set; }
         public ToggleButton Target { get; set; }
