@@ -82,7 +82,7 @@ namespace FenraNor.CustomControls
 			if (_bitrateTimer == null)
 			{
 				_bitrateTimer = new DispatcherTimer();
-				_bitrateTimer.Tick += new EventHandler(Bitratetimer_Tick);
+				_bitrateTimer.Tick += new EventHandler(BitrateTimer_Tick);
 				_bitrateTimer.Interval = _bitrateTimeSpan;
 			}
 		}
@@ -118,7 +118,7 @@ namespace FenraNor.CustomControls
 			_bitrateTimer.Start();
 		}
 
-		private void Bitratetimer_Tick(object sender, EventArgs e)
+		private void BitrateTimer_Tick(object sender, EventArgs e)
 		{
 			if (_bitrateChanged > 0)
 			{
