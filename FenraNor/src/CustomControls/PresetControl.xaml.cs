@@ -158,13 +158,13 @@ namespace FenraNor.CustomControls
             // first, so repeated refreshes keep one handler per connection.
             if (!found)
             {
-                var device1Control = DeviceFilterCtrl.FindDevice(connection.Device1);
-                var device2Control = DeviceFilterCtrl.FindDevice(connection.Device2);
+                var sourceControl = DeviceFilterCtrl.FindDevice(connection.Device1);
+                var targetControl = DeviceFilterCtrl.FindDevice(connection.Device2);
 
-                if (device2Control != null && device1Control != null)
+                if (targetControl != null && sourceControl != null)
                 {
-                    // Device2 becomes the source and Device1 the target.
-                    var vc = new VisualConnection(device2Control, device1Control, connectedTypes);
+                    // Device2 becomes the target and Device1 the source.
+                    var vc = new VisualConnection(targetControl, sourceControl, connectedTypes);
                     VisualConnections.Add(vc);
 
                     if (SelectedPreset == this)
@@ -194,10 +194,10 @@ namespace FenraNor.CustomControls
             // sender -> list of InitConnections
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
-                var objects = sender as ObservableCollection<NSConnection>;
+                var connections = sender as ObservableCollection<NSConnection>;
                 // Assumes an added connection is appended, so the last item is taken rather than
                 // e.NewItems.
-                AddConnection(objects[objects.Count - 1]);
+                AddConnection(connections[connections.Count - 1]);
             }
             // THE LIST ITEMS ARE NOT DELETED TRULY WHEN DISCONNECTED!
             else if (e.Action == NotifyCollectionChangedAction.Remove)

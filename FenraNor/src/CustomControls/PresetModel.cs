@@ -145,18 +145,18 @@ namespace FenraNor.CustomControls
 
             if(!hasConnection)
             {
-                var c1 = DeviceFilterCtrl.FindDevice(connection.Device1);
-                var c2 = DeviceFilterCtrl.FindDevice(connection.Device2);
+                var sourceControl = DeviceFilterCtrl.FindDevice(connection.Device1);
+                var targetControl = DeviceFilterCtrl.FindDevice(connection.Device2);
                 // A visual is made only if both devices are present in the filter control.
-                if (c2 != null && c1 != null)
+                if (targetControl != null && sourceControl != null)
                 {
                     // The arguments are passed as (Device2's control, Device1's control).
-                    VisualConnections.Add(new VisualConnection(c2, c1, connectedTypes));
+                    VisualConnections.Add(new VisualConnection(targetControl, sourceControl, connectedTypes));
                     if (PresetModel.SelectedPreset == this)
                     {
                         // The newly added visual is the last item in the list.
-                        var c = this.VisualConnections[this.VisualConnections.Count - 1].Path;
-                        _groupCanvas.Children.Add(c);
+                        var path = this.VisualConnections[this.VisualConnections.Count - 1].Path;
+                        _groupCanvas.Children.Add(path);
                         VisualConnections[VisualConnections.Count - 1].UpdatePath();
                     }
                 }
@@ -202,19 +202,19 @@ namespace FenraNor.CustomControls
                 for(var i = VisualConnections.Count -1; i >= 0; i--)
                 {
                     var vc = VisualConnections[i];
-                    NSConnection remConnection = null;
+                    NSConnection remainingConnection = null;
                     for(var j = 0; j < list.Count; j++)
                     {
                         if (vc.TargetControl.Device.Serial == list[j].Device1.Serial || vc.TargetControl.Device.Serial == list[j].Device2.Serial)
                         {
                             if (vc.SourceControl.Device.Serial == list[j].Device1.Serial || vc.SourceControl.Device.Serial == list[j].Device2.Serial)
                             {
-                                remConnection = list[j];
+                                remainingConnection = list[j];
                                 break;
                             }
                         }
                     }
-                    if (remConnection == null)
+                    if (remainingConnection == null)
                     {
                         // Remove the visual connection, because there is nothing anymore to connect
                         if (vc.Path != null && _groupCanvas.Children.Contains(vc.Path))
@@ -226,7 +226,7 @@ namespace FenraNor.CustomControls
                     }
                     else
                     {
-                        var connectedTypes = DataManager.Instance.GetConnectedTypes(remConnection.Device1, remConnection.Device2);
+                        var connectedTypes = DataManager.Instance.GetConnectedTypes(remainingConnection.Device1, remainingConnection.Device2);
                         vc.UpdateTypes(connectedTypes);
                     }
                 }
@@ -237,10 +237,10 @@ namespace FenraNor.CustomControls
                     {
                         if (old != null)
                         {
-                            var old2 = (old as NSConnection);
-                            if (old2 != null)
+                            var connection = (old as NSConnection);
+                            if (connection != null)
                             {
-                                old2.Unsubscribe(Connection_PropertyChanged);
+                                connection.Unsubscribe(Connection_PropertyChanged);
                             }
                         }
                     }
@@ -267,10 +267,10 @@ namespace FenraNor.CustomControls
                     {
                         if (old != null)
                         {
-                            var old2 = (old as NSConnection);
-                            if (old2 != null)
+                            var connection = (old as NSConnection);
+                            if (connection != null)
                             {
-                                old2.Unsubscribe(Connection_PropertyChanged);
+                                connection.Unsubscribe(Connection_PropertyChanged);
                             }
                         }
                     }
