@@ -141,21 +141,21 @@ namespace FenraNor.CustomControls.Device.Settings
             }
             var cancellationTokenSource = new CancellationTokenSource();
             _cancellationTokenSource = cancellationTokenSource;
-            var _ct = cancellationTokenSource.Token;
+            var token = cancellationTokenSource.Token;
             // Start the joystick task
             Task.Run(() =>
             {
                 try
                 {
                     // Check for cancellation
-                    while (!_ct.IsCancellationRequested)
+                    while (!token.IsCancellationRequested)
                     {
                         // Wait for the required time
                         Task.Delay(awaitMs).Wait();
 
                         // Cancellation is checked again after the delay so no move goes out after
                         // StopMoving has already sent "stop".
-                        if (_ct.IsCancellationRequested || _cancellationTokenSource == null)
+                        if (token.IsCancellationRequested || _cancellationTokenSource == null)
                         {
                             break;
                         }
@@ -186,7 +186,7 @@ namespace FenraNor.CustomControls.Device.Settings
                     Interlocked.CompareExchange(ref _cancellationTokenSource, null, cancellationTokenSource);
                     cancellationTokenSource.Dispose();
                 }
-            }, _ct);
+            }, token);
         }
 
         private void Knob_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -315,9 +315,9 @@ namespace FenraNor.CustomControls.Device.Settings
         {
             var dir = new JsonArray
                         {
-                            Math.Round((double)pos.X, 3),
-                            Math.Round((double)pos.Y, 3),
-                            Math.Round((double)pos.Z, 3)
+                            Math.Round(pos.X, 3),
+                            Math.Round(pos.Y, 3),
+                            Math.Round(pos.Z, 3)
                         };
 
             int chan = GetCurrentChannel();
@@ -843,7 +843,7 @@ namespace FenraNor.CustomControls.Device.Settings
             // Half speed for move - Or else we end up moving 2x step amount (and overshoot)
             var move = direction * 0.5f;
             // The press time is recorded so a release can enforce a minimum hold time.
-            _lastZoom = DateTime.Now;
+            _stepPressTime = DateTime.Now;
             lock (_syncLock)
             {
                 _ptzMoveVector = move;
@@ -904,14 +904,14 @@ namespace FenraNor.CustomControls.Device.Settings
             }
         }
 
-        DateTime _lastZoom = DateTime.MinValue;
+        DateTime _stepPressTime = DateTime.MinValue;
         /// <summary>
         /// If released less than 300 ms after the press, the stop is delayed to make up the
         /// difference, e.g. a 100 ms tap waits 200 ms more before stopping.
         /// </summary>
         private async void StepButton_TouchUp(object sender, TouchEventArgs e)
         {
-            int ms = (int)(DateTime.Now - _lastZoom).TotalMilliseconds;
+            int ms = (int)(DateTime.Now - _stepPressTime).TotalMilliseconds;
             // Pause before stopping if the button is released too quickly
             if (ms < 300 && ms>0)
             {
