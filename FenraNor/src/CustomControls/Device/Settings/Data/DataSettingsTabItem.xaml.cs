@@ -139,8 +139,8 @@ namespace FenraNor.CustomControls.Device.Settings.Data
                 // goes to the earlier entry. First() throws if Allowed_Latencies is empty.
                 // Example: with steps 100 and 200 and a reported 160, the distances are 60 and 40,
                 // so 200 is chosen.
-                int mostCloseToActualLatency = DeviceSettings.Allowed_Latencies.OrderBy(v => Math.Abs((long)v - data.Latency)).First();
-                int index = Array.IndexOf(DeviceSettings.Allowed_Latencies, mostCloseToActualLatency);
+                int closestLatency = DeviceSettings.Allowed_Latencies.OrderBy(v => Math.Abs((long)v - data.Latency)).First();
+                int index = Array.IndexOf(DeviceSettings.Allowed_Latencies, closestLatency);
                 DataLatencySlider.SetIndex(index);
             }
 
@@ -239,8 +239,8 @@ namespace FenraNor.CustomControls.Device.Settings.Data
                 else
                 {
                     // In serial mode this field holds the baud rate, not a port.
-                    int.TryParse(field.Text, out int port);
-                    if (port < 110 || port > 115200)
+                    int.TryParse(field.Text, out int baud);
+                    if (baud < 110 || baud > 115200)
                         errorMessage = "Baud rate must be within 110 and 115200 range.";
                 }
                 return UserSettingsValidator.ShowError(field, errorMessage);
