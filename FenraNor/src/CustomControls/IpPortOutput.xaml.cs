@@ -30,7 +30,7 @@ namespace FenraNor.CustomControls
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected virtual void OnPropertyChanged(string propertyName) =>
-            PropertyChanged?.Invoke((object) this, new PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
         /// <summary>
         /// These defaults keep Invoke from hitting a null delegate. With more subscribers, only the
