@@ -20,27 +20,27 @@ namespace FenraNor.CustomControls
 			// Four tips give tab indices 0 to 3. Those bounds are hard-coded in
 			// ProTipTabControl_SelectionChanged, PreviousButton_Click and NextButton_Click, so
 			// adding a tip means updating those checks.
-			List<ProTip1> proTips = new List<ProTip1>();
+			List<ProTipItem> proTips = new List<ProTipItem>();
 
-			proTips.Add(new ProTip1()
+			proTips.Add(new ProTipItem()
 			{
 				Title = "Frame Rate Adjustment",
 				Tip = "The frame rate of your video influences the quality and smoothness of your stream. In some cases, reducing the frame rate can lead to significant bandwidth savings while potentially resulting in less smooth video."
 			});
 
-			proTips.Add(new ProTip1()
+			proTips.Add(new ProTipItem()
 			{
 				Title = "Latency Buffer Adjustment",
 				Tip = "Consider increasing latency during unstable network conditions to improve stream reliability. While this adjustment will delay the stream, it can provide a smoother and more consistent streaming experience."
 			});
 
-			proTips.Add(new ProTip1()
+			proTips.Add(new ProTipItem()
 			{
 				Title = "Video Resolution",
 				Tip = "Video resolution affects stream quality and bandwidth use. High resolution means better clarity but demands more bandwidth. If bandwidth is limited, lowering resolution can provide a more stable experience."
 			});
 
-			proTips.Add(new ProTip1()
+			proTips.Add(new ProTipItem()
 			{
 				Title = "Bitrate Optimization",
 				Tip = "Ensure your network has sufficient bandwidth for streaming. If you're facing bandwidth constraints, tweak your bitrate. Doing so can help prevent frame losses and enhance the overall quality and consistency of your streams."
@@ -67,8 +67,8 @@ namespace FenraNor.CustomControls
 				Console.WriteLine("User not found in the list");
 			}
 		}
-		// define the ProTip1 class with Title and Tip properties
-		public class ProTip1
+		// define the ProTipItem class with Title and Tip properties
+		public class ProTipItem
 		{
 			public string Title { get; set; }
 			public string Tip { get; set; }
@@ -199,8 +199,7 @@ namespace FenraNor.CustomControls
 			}
 
 			// Save runs even when the user was not found, writing the config without this change.
-			ServerConfigLoader serverConfigLoader = new ServerConfigLoader();
-			serverConfigLoader.Save();
+			new ServerConfigLoader().Save();
 		}
 	}
 }
