@@ -140,7 +140,7 @@ namespace FenraNor.CustomControls
 		public void ChooseToEnableInMenu(System.Windows.Controls.Primitives.ToggleButton button)
 		{
 			ProfileToggle.IsChecked = false;
-			AccountDetailsToggle.IsChecked = false; ;
+			AccountDetailsToggle.IsChecked = false;
 			AboutUsToggle.IsChecked = false;
 			PreferencesToggle.IsChecked = false;
 			button.IsChecked = true;

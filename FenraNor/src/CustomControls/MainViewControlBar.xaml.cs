@@ -29,7 +29,7 @@ namespace FenraNor.CustomControls
 		/// The event fires only when the value actually changes, and OnDeviceNamesChanged runs
 		/// before PropertyChanged is raised.
 		/// </summary>
-		public string DeviceNames { get { return _deviceNames; } set { if (_deviceNames != value) { { _deviceNames = value; OnDeviceNamesChanged(); OnPropertyChanged("DeviceNames"); } } } }
+		public string DeviceNames { get { return _deviceNames; } set { if (_deviceNames != value) { _deviceNames = value; OnDeviceNamesChanged(); OnPropertyChanged("DeviceNames"); } } }
 		private string _deviceNames = "";
 		#endregion
 		#region Event Handlers

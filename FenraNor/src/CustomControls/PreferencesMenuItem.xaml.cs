@@ -151,8 +151,7 @@ namespace FenraNor.CustomControls
                 // Update value
                 user.IsHardwareAccelerationEnabled = isEnabled;
                 // Save changes
-                var configLoader = new ServerConfigLoader();
-                configLoader.Save();
+                new ServerConfigLoader().Save();
             }
             else if (sender == SystemTrayCheckBox)
             {
@@ -167,8 +166,7 @@ namespace FenraNor.CustomControls
                 // Update value
                 user.IsSystemTrayEnabled = isEnabled;
                 // Save changes
-                var configLoader = new ServerConfigLoader();
-                configLoader.Save();
+                new ServerConfigLoader().Save();
             }
             else if (sender == AllowAudioRemote)
             {

@@ -295,8 +295,7 @@ namespace FenraNor.CustomControls
             }
 
             // The updated user is written to disk and the main menu summary is refreshed from it.
-            ServerConfigLoader loader = new ServerConfigLoader();
-            loader.Save();
+            new ServerConfigLoader().Save();
 
             VideoFeedPage.Instance.mainMenuControl.UpdateUserInfo();
         }

@@ -246,10 +246,10 @@ namespace FenraNor.CustomControls
 
         public class OptionId
         {
-            public OptionId(string option, string value)
+            public OptionId(string option, string id)
             {
                 Option = option;
-                Id     = value;
+                Id     = id;
             }
             public string Option { get; set; }
             public string Id { get; set; }
