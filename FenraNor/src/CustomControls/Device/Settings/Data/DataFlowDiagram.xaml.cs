@@ -80,7 +80,7 @@ namespace FenraNor.CustomControls.Device.Settings.Data
 
         /// <summary>
         /// Builds the five stages in this order: robot, edge, network, local, user apps. The list
-        /// index is the stage id used by TextBlock_MouseEnter and the order of its label array.
+        /// index is the stage id used by StageLabel_MouseEnter and the order of its label array.
         /// Each stage except Network holds three channels, and the same index is the same path
         /// across stages: 0 is web UI, 1 is control, 2 is sensor.
         /// </summary>
@@ -245,7 +245,7 @@ namespace FenraNor.CustomControls.Device.Settings.Data
         /// other four. Only a StackPanel whose DataContext is an IconLabelModel is handled. item.Id
         /// indexes Flows directly, so it must be 0 to 4.
         /// </summary>
-        private void TextBlock_MouseEnter(object sender, MouseEventArgs e)
+        private void StageLabel_MouseEnter(object sender, MouseEventArgs e)
         {
             if (sender is StackPanel panel && panel.DataContext is IconLabelModel item)
             {
@@ -256,15 +256,15 @@ namespace FenraNor.CustomControls.Device.Settings.Data
 
                 // Must follow the same order as Flows: position i is the label whose model has Id
                 // i.
-                var all = new[] { RobotTextBlock, EdgeAppTextBlock, NetworkTextBlock, LocalAppTextBlock, UserAppTextBlock };
+                var labels = new[] { RobotLabel, EdgeAppLabel, NetworkLabel, LocalAppLabel, UserAppLabel };
 
-                for (int i = 0; i < all.Length; i++)
+                for (int i = 0; i < labels.Length; i++)
                 { 
                     // The hovered label was already styled above and is skipped.
                     if (item.Id != i)
                     {
                         // A label whose Content is not an IconLabelModel is left as it is.
-                        if (all[i].Content is IconLabelModel model)
+                        if (labels[i].Content is IconLabelModel model)
                         {
                             model.FontWeight = FontWeights.Regular;
                             model.Foreground = Application.Current.Resources["Light60Brush"] as SolidColorBrush;
