@@ -46,7 +46,7 @@ namespace FenraNor
         /// dispatcher at idle priority, so UI work stays on the UI thread.
         /// </summary>
         public delegate void JsonDelegate(JsonObject json, ref Action uiAction);
-        public delegate string OnConnectionAcceptedgDelegate([MarshalAs(UnmanagedType.LPStr)] string info);
+        public delegate string OnConnectionAcceptedDelegate([MarshalAs(UnmanagedType.LPStr)] string info);
         public delegate void StringDelegate([MarshalAs(UnmanagedType.LPStr)] string info);
         private delegate void WindowProcDelegate(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam);
 
@@ -98,13 +98,13 @@ namespace FenraNor
         private MidaBexDevice _ongoingSettingsDevice;
 
         public Action OnMouseLeftButtonDown;
-        public Action OnMouseLeftButtonDoubleCSck;
+        public Action OnMouseLeftButtonDoubleClick;
         public Action OnMouseLeftButtonUp;
         public Action OnMouseRightButtonDown;
-        public Action OnMouseRightButtonDoubleCSck;
+        public Action OnMouseRightButtonDoubleClick;
         public Action OnMouseRightButtonUp;
         public Action OnMouseMiddleButtonDown;
-        public Action OnMouseMiddleButtonDoubleCSck;
+        public Action OnMouseMiddleButtonDoubleClick;
         public Action OnMouseMiddleButtonUp;
         public Action OnMouseMove;
         public Action OnMouseLeave;
@@ -151,7 +151,7 @@ namespace FenraNor
 
         public event JsonDelegate OnServerMsgEvent;
         public event StringDelegate OnEngineStateEvent;
-        public event OnConnectionAcceptedgDelegate OnConnectionAcceptedEvent;
+        public event OnConnectionAcceptedDelegate OnConnectionAcceptedEvent;
 
         public CSEngine()
         {
@@ -754,7 +754,7 @@ namespace FenraNor
                     handled = true;
                     return IntPtr.Zero;
                 case WM_LBUTTONDBLCLK:
-                    OnMouseLeftButtonDoubleCSck?.Invoke();
+                    OnMouseLeftButtonDoubleClick?.Invoke();
                     handled = true;
                     return IntPtr.Zero;
                 case WM_RBUTTONDOWN:
@@ -766,7 +766,7 @@ namespace FenraNor
                     handled = true;
                     return IntPtr.Zero;
                 case WM_RBUTTONDBLCLK:
-                    OnMouseRightButtonDoubleCSck?.Invoke();
+                    OnMouseRightButtonDoubleClick?.Invoke();
                     handled = true;
                     return IntPtr.Zero;
                 case WM_MBUTTONDOWN:
@@ -778,7 +778,7 @@ namespace FenraNor
                     handled = true;
                     return IntPtr.Zero;
                 case WM_MBUTTONDBLCLK:
-                    OnMouseMiddleButtonDoubleCSck?.Invoke();
+                    OnMouseMiddleButtonDoubleClick?.Invoke();
                     handled = true;
                     return IntPtr.Zero;
                 case WM_MOUSEWHEEL:
