@@ -354,33 +354,33 @@ namespace FenraNor
         /// when recording the local device's own connections. The devices must exist, because the
         /// lookups are not null-checked before AddToRecentCalls.
         /// </summary>
-        public void AddConnection(string serial1, string serial2, int type)
+        public void AddConnection(string sourceSerial, string destinationSerial, int type)
         {
-            MidaBexDevice device1 = DataManager.Instance.GetDeviceBySerial(serial1);
-            MidaBexDevice device2 = DataManager.Instance.GetDeviceBySerial(serial2);
-            device1.AddToRecentCalls(serial2);
-            device2.AddToRecentCalls(serial1);
+            MidaBexDevice sourceDevice = DataManager.Instance.GetDeviceBySerial(sourceSerial);
+            MidaBexDevice destinationDevice = DataManager.Instance.GetDeviceBySerial(destinationSerial);
+            sourceDevice.AddToRecentCalls(destinationSerial);
+            destinationDevice.AddToRecentCalls(sourceSerial);
 
             if (type != -1)
             {
-                Console.WriteLine("Add connection: " + serial1 + " " + serial2 + " " + type.ToString());
-                SendControlMessage("AICC,ADD," + serial1 + "," + serial2 + "," + type.ToString());
+                Console.WriteLine("Add connection: " + sourceSerial + " " + destinationSerial + " " + type.ToString());
+                SendControlMessage("AICC,ADD," + sourceSerial + "," + destinationSerial + "," + type.ToString());
             }
             else
             {
-                SendControlMessage("AICC,ADD," + serial1 + "," + serial2);
+                SendControlMessage("AICC,ADD," + sourceSerial + "," + destinationSerial);
             }
 
             // Only links that involve the local device are recorded in CallManager, whichever end
             // it is on.
-            if (serial1 == DataManager.Instance.Serial)
+            if (sourceSerial == DataManager.Instance.Serial)
             {
-                CallManager.AddToMyConnections(serial2, type == -1 || type == 1);
+                CallManager.AddToMyConnections(destinationSerial, type == -1 || type == 1);
                 return;
             }
-            if (serial2 == DataManager.Instance.Serial)
+            if (destinationSerial == DataManager.Instance.Serial)
             {
-                CallManager.AddToMyConnections(serial1, type == -1 || type == 1);
+                CallManager.AddToMyConnections(sourceSerial, type == -1 || type == 1);
             }
         }
 
@@ -463,18 +463,18 @@ namespace FenraNor
         /// <summary>
         /// Maps the type to the same wire codes as AddConnection: video "0", audio "1", data "2".
         /// </summary>
-        public void RemoveConnection(string serial1, string serial2, NSConnectionType type)
+        public void RemoveConnection(string sourceSerial, string destinationSerial, NSConnectionType type)
         {
             switch (type)
             {
                 case NSConnectionType.Video:
-                    RemoveConnection(serial1, serial2, "0");
+                    RemoveConnection(sourceSerial, destinationSerial, "0");
                     return;
                 case NSConnectionType.Audio:
-                    RemoveConnection(serial1, serial2, "1");
+                    RemoveConnection(sourceSerial, destinationSerial, "1");
                     return;
                 case NSConnectionType.Data:
-                    RemoveConnection(serial1, serial2, "2");
+                    RemoveConnection(sourceSerial, destinationSerial, "2");
                     return;
                 default:
                     CSLogger.Instance.Warn("Invalid connection type on deletion " + type.ToString());
@@ -485,13 +485,13 @@ namespace FenraNor
         /// <summary>
         /// An empty connectionId sends DEL without a type field.
         /// </summary>
-        public void RemoveConnection(string serial1, string serial2, string connectionId)
+        public void RemoveConnection(string sourceSerial, string destinationSerial, string connectionId)
         {
             if (connectionId.Length != 0)
-                SendControlMessage("AICC,DEL," + serial1 + "," + serial2 + "," + connectionId);
+                SendControlMessage("AICC,DEL," + sourceSerial + "," + destinationSerial + "," + connectionId);
             else
-                SendControlMessage("AICC,DEL," + serial1 + "," + serial2);
-            Console.WriteLine("delete connection: " + serial1 + " " + serial2 + " " + connectionId);
+                SendControlMessage("AICC,DEL," + sourceSerial + "," + destinationSerial);
+            Console.WriteLine("delete connection: " + sourceSerial + " " + destinationSerial + " " + connectionId);
         }
 
         /// <summary>
