@@ -255,17 +255,17 @@ namespace FenraNor
 
                 switch (_serverState)
                 {
-                    case 0:
+                    case ServerConnectionState.Disconnected:
                         Instance.ServerImage.Source = (BitmapImage)System.Windows.Application.Current.Resources["www_off_png"];
                         storyBoard.Stop();
                         break;
 
-                    case 1:
+                    case ServerConnectionState.Connecting:
                         Instance.ServerImage.Source = (BitmapImage)System.Windows.Application.Current.Resources["www_png"];
                         storyBoard.Begin();
                         break;
 
-                    case 2:
+                    case ServerConnectionState.Loading:
                         Instance.ServerImage.Source = (BitmapImage)System.Windows.Application.Current.Resources["www_png"];
                         storyBoard.Stop();
                         break;
