@@ -278,8 +278,8 @@ namespace FenraNor
         {
             if (!IsCallPopupRequired(connected)) return;
 
-            string connectionId = connected.Serial;
-            _incomingCall = new FenraNor.Windows.IncomingCallWindow(connected.Name, connectionId);
+            string serial = connected.Serial;
+            _incomingCall = new FenraNor.Windows.IncomingCallWindow(connected.Name, serial);
             _incomingCall.Owner = MainWindow.Instance;
             // Topmost only while the main window is in the background, so the prompt is not hidden
             // behind other windows.
@@ -291,21 +291,21 @@ namespace FenraNor
                 if (_incomingCall.DialogResult.Value && !_incomingCall.IsDeclined)
                 {
                     MainWindow.Instance.ForceApplicationShow();
-                    Console.WriteLine("Accepted call: " + connectionId);
+                    Console.WriteLine("Accepted call: " + serial);
                     lock (_syncLock)
                     {
-                        _acceptedDevices.Add(new ConnectedDevice(connectionId));
+                        _acceptedDevices.Add(new ConnectedDevice(serial));
                     } 
                 }
                 else if (_incomingCall.IsDeclined)
                 {
-                    CSEngine.Instance.RemoveConnection(DataManager.Instance.Serial, connectionId, NSConnectionType.CONT_HID_DATA);
-                    CSEngine.Instance.RemoveConnection(DataManager.Instance.Serial, connectionId, NSConnectionType.CONT_VIDEO);
-                    CSEngine.Instance.RemoveConnection(DataManager.Instance.Serial, connectionId, NSConnectionType.CONT_AUDIO);
+                    CSEngine.Instance.RemoveConnection(DataManager.Instance.Serial, serial, NSConnectionType.CONT_HID_DATA);
+                    CSEngine.Instance.RemoveConnection(DataManager.Instance.Serial, serial, NSConnectionType.CONT_VIDEO);
+                    CSEngine.Instance.RemoveConnection(DataManager.Instance.Serial, serial, NSConnectionType.CONT_AUDIO);
                     lock (_syncLock)
                     {
-                        _acceptedDevices.RemoveAll(item => item.Equals(connectionId));
-                        _pendingRemovalConnections.Add(new ConnectedDevice(connectionId));
+                        _acceptedDevices.RemoveAll(item => item.Equals(serial));
+                        _pendingRemovalConnections.Add(new ConnectedDevice(serial));
                     }
                     _callRequest = DateTime.Now;
                 }
