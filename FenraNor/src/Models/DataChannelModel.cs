@@ -89,36 +89,36 @@ namespace FenraNor.Models
             }
             set
             {
-                String vo = value;
-                bool hc = false;
+                String displayType = value;
+                bool hasColon = false;
 
-                if (vo.Contains(":"))
+                if (displayType.Contains(":"))
                 {
-                    hc = true;
-                    vo = vo.Replace(":", "");
+                    hasColon = true;
+                    displayType = displayType.Replace(":", "");
                 }
-                if (vo == "tcp_client")
+                if (displayType == "tcp_client")
                 {
-                    vo = "TCP Client";
+                    displayType = "TCP Client";
                 }
-                else if (vo == "serial")
+                else if (displayType == "serial")
                 {
-                    vo = "Serial";
+                    displayType = "Serial";
                 }
-                else if (vo == "udp")
+                else if (displayType == "udp")
                 {
-                    vo = vo.ToUpper();
+                    displayType = displayType.ToUpper();
                 }
-                else if (vo == "tcp_server")
+                else if (displayType == "tcp_server")
                 {
-                    vo = "TCP Server";
+                    displayType = "TCP Server";
                 }
-                if (hc)
-                    vo += ":";
+                if (hasColon)
+                    displayType += ":";
 
-                if (_type != vo)
+                if (_type != displayType)
                 {
-                    _type = vo;
+                    _type = displayType;
                     OnPropertyChanged("Type");
                 }
             }
@@ -132,10 +132,9 @@ namespace FenraNor.Models
             }
             set
             {
-                String vo = value;
-                if (_state != vo)
+                if (_state != value)
                 {
-                    _state = vo;
+                    _state = value;
                     // Status is derived from State, so both are notified together.
                     OnPropertyChanged("Status");
                     OnPropertyChanged("State");
