@@ -40,19 +40,19 @@ namespace FenraNor.Settings
             // The device takes an index instead of a pixel count: 0 when the value is 0 or not in
             // the table, otherwise the table position plus 9, so position 1 goes out as 10.
             // Position 0 is never matched.
-            int normVal = 0;
+            int resolutionIndex = 0;
             if (value != 0)
             {
                 for (int j = 1; j < MidaBexDevice.SupportedResolutions.Length; j++)
                 {
                     if (MidaBexDevice.SupportedResolutions[j] == value)
                     {
-                        normVal = j + 9;
+                        resolutionIndex = j + 9;
                         break;
                     }
                 }
             }
-            SendControlMessage(SelectedDevice, "AICS,SET,VRES," + normVal + "," + SelectedDevice.Serial + ",EOM");
+            SendControlMessage(SelectedDevice, "AICS,SET,VRES," + resolutionIndex + "," + SelectedDevice.Serial + ",EOM");
 
             // If we don't have encodes listed then update with current settings instead of waiting on device
             if (SelectedDevice is DDesktop || SelectedDevice is Headset)
@@ -82,19 +82,19 @@ namespace FenraNor.Settings
 
             // Same index mapping as SendResolution, with the input index sent in front of the
             // value.
-            int normVal = 0;
+            int resolutionIndex = 0;
             if (value != 0)
             {
                 for (int j = 1; j < MidaBexDevice.SupportedResolutions.Length; j++)
                 {
                     if (MidaBexDevice.SupportedResolutions[j] == value)
                     {
-                        normVal = j + 9;
+                        resolutionIndex = j + 9;
                         break;
                     }
                 }
             }
-            SendControlMessage(SelectedDevice, "AICS,SET,VRES," + index + "," + normVal + "," + SelectedDevice.Serial + ",EOM");
+            SendControlMessage(SelectedDevice, "AICS,SET,VRES," + index + "," + resolutionIndex + "," + SelectedDevice.Serial + ",EOM");
             // The local entry is written only when the index lies inside the selected list; the
             // command goes out either way.
             if (CheckForEncode(SelectedDevice) && SelectedDevice.Settings.Encode.Selected.Count > index)
@@ -120,8 +120,8 @@ namespace FenraNor.Settings
         /// </summary>
         private int SetBit(int byteValue, int pos, bool value)
         {
-            int val = value ? 1 : 0;
-            return byteValue = (byteValue & ~(1 << pos)) | (val << pos);
+            int bit = value ? 1 : 0;
+            return (byteValue & ~(1 << pos)) | (bit << pos);
         }
 
         /// <summary>
@@ -139,8 +139,7 @@ namespace FenraNor.Settings
                 int byteValue = 0;
                 for (int j = 0; j < SelectedDevice.Settings.Encode.Selected.Count; j++)
                 {
-                    bool val = allValues[j];
-                    byteValue = SetBit(byteValue, j, !val);
+                    byteValue = SetBit(byteValue, j, !allValues[j]);
                 }
                 SendControlMessage(SelectedDevice, "AICS,SET,VAR," + byteValue + "," + SelectedDevice.Serial + ",EOM");
                 SelectedDevice.Settings.Encode.Selected[index].AspectRatio = value;
@@ -707,17 +706,17 @@ namespace FenraNor.Settings
                     string enabled = fields[0];
                     string name = fields[1];
                     string direction = fields[2];
-                    string city = fields[3];
+                    string field = fields[3];
 
                     // Special Case: Only possibly used in Microphone monitor/mixer
                     if (direction == matchType && type == 2)
                     {
                         if (index == idx)
                         {
-                            newList += "2!" + name + "!" + matchType + "!" + city;
+                            newList += "2!" + name + "!" + matchType + "!" + field;
                         } else
                         {
-                            newList += "0!" + name + "!" + matchType + "!" + city;
+                            newList += "0!" + name + "!" + matchType + "!" + field;
                         }
                         idx += 1;
                     }
@@ -730,11 +729,11 @@ namespace FenraNor.Settings
                         {
                             if (index == idx)
                             {
-                                newList += "1!" + name + "!" + matchType + "!" + city;
+                                newList += "1!" + name + "!" + matchType + "!" + field;
                             }
                             else if (enabled != "3")
                             {
-                                newList += "0!" + name + "!" + matchType + "!" + city;
+                                newList += "0!" + name + "!" + matchType + "!" + field;
                             }
                             else  // not found, enabled, use original, index increase  
                             {
@@ -749,11 +748,11 @@ namespace FenraNor.Settings
                             {
                                 if (enable)
                                 {
-                                    newList += "3!" + name + "!" + matchType + "!" + city;
+                                    newList += "3!" + name + "!" + matchType + "!" + field;
                                 }
                                 else
                                 {
-                                    newList += "0!" + name + "!" + matchType + "!" + city;
+                                    newList += "0!" + name + "!" + matchType + "!" + field;
                                 }
                             } else  // not found, use original 
                             {
