@@ -11,59 +11,59 @@ namespace FenraNor
 {
     public class UserSettingsValidator
     {
-        private static string FieldErrorRequired(string arg1)
+        private static string FieldErrorRequired(string field)
         {
-            return arg1 + " cannot be empty.";
+            return field + " cannot be empty.";
         }
 
-        private static string FieldErrorWhitespaces(string arg1)
+        private static string FieldErrorWhitespaces(string field)
         {
-            return arg1 + " cannot only contain whitespaces.";
+            return field + " cannot only contain whitespaces.";
         }
 
-        private static string FieldErrorPrefix(string arg1)
+        private static string FieldErrorPrefix(string field)
         {
-            return arg1 + " already has a prefix.";
+            return field + " already has a prefix.";
         }
 
-        private static string FieldErrorInvalid(string arg1)
+        private static string FieldErrorInvalid(string field)
         {
-            return arg1 + " is invalid.";
+            return field + " is invalid.";
         }
 
-        private static string FieldErrorLarge(string arg1, int arg2)
+        private static string FieldErrorLarge(string field, int maxLength)
         {
-            return string.Format("{0} exceeds {1} characters.", arg1, arg2);
+            return string.Format("{0} exceeds {1} characters.", field, maxLength);
         }
 
-        private static string FieldErrorSmall(string arg1, int arg2)
+        private static string FieldErrorSmall(string field, int minLength)
         {
-            return string.Format("{0} is under the minimum character limit of {1}.", arg1, arg2);
+            return string.Format("{0} is under the minimum character limit of {1}.", field, minLength);
         }
 
-        private static string FieldErrorExists(string arg1)
+        private static string FieldErrorExists(string field)
         {
-            return arg1 + " already exists.";
+            return field + " already exists.";
         }
 
-        private static string FieldErrorLength(string arg1, int arg2, int arg3)
+        private static string FieldErrorLength(string field, int minLength, int maxLength)
         {
-            return string.Format("{0} must be between {1}-{2} characters.", arg1, arg2, arg3);
+            return string.Format("{0} must be between {1}-{2} characters.", field, minLength, maxLength);
         }
 
-        private static string FieldErrorDoubleSpaces(string arg1)
+        private static string FieldErrorDoubleSpaces(string field)
         {
-            return arg1 + " must not contain double spaces.";
+            return field + " must not contain double spaces.";
         }
 
-        private static string FieldErrorInUse(string arg1)
+        private static string FieldErrorInUse(string field)
         {
-            return arg1 + " is already in use.";
+            return field + " is already in use.";
         }
 
-        private static string FieldErrorRange(string arg1, string arg2, string arg3)
+        private static string FieldErrorRange(string field, string minValue, string maxValue)
         {
-            return arg1 + " must be within [" + arg2 + ", " + arg3 + "] range.";
+            return field + " must be within [" + minValue + ", " + maxValue + "] range.";
         }
 
         public static void InitializeComboBox(ComboBox box)
@@ -120,21 +120,20 @@ namespace FenraNor
 
         private static bool IsIPv4(string value)
         {
-            string[] array = value.Split('.');
-            if (array.Length != 4)
+            string[] octets = value.Split('.');
+            if (octets.Length != 4)
             {
                 return false;
             }
-            string[] array2 = array;
-            foreach (string text in array2)
+            foreach (string octet in octets)
             {
                 int result;
-                if (int.TryParse(text, out result))
+                if (int.TryParse(octet, out result))
                 {
                     // Comparing the parsed value's length with the text rejects forms like "01" or
                     // "+1", which int.TryParse accepts. The 0..255 bound keeps each octet in byte
                     // range.
-                    if (result.ToString().Length.Equals(text.Length) && result >= 0 && result <= 255)
+                    if (result.ToString().Length.Equals(octet.Length) && result >= 0 && result <= 255)
                     {
                         continue;
                     }
@@ -175,9 +174,9 @@ namespace FenraNor
             }
             // Non-numeric input, or bounds that are not integers, get the range message rather
             // than an invalid message. Both bounds are inclusive.
-            if (int.TryParse(text, out var result) && int.TryParse(minValue, out var result2) && int.TryParse(maxValue, out var result3))
+            if (int.TryParse(text, out var value) && int.TryParse(minValue, out var min) && int.TryParse(maxValue, out var max))
             {
-                if (result < result2 || result > result3)
+                if (value < min || value > max)
                 {
                     return FieldErrorRange(title, minValue, maxValue);
                 }
@@ -200,14 +199,14 @@ namespace FenraNor
             {
                 return false;
             }
-            string[] array = ipString.Split('.');
-            if (array.Length != 4)
+            string[] octets = ipString.Split('.');
+            if (octets.Length != 4)
             {
                 return false;
             }
             // byte.TryParse gives the same 0..255 range but, unlike IsIPv4, it accepts octets with
             // leading zeros such as "010".
-            return array.All((string r) => byte.TryParse(r, out var _));
+            return octets.All(octet => byte.TryParse(octet, out var _));
         }
 
         public static string ValidatePort(string text)
@@ -244,18 +243,17 @@ namespace FenraNor
             {
                 return null;
             }
-            string[] array = text.Split(':');
-            if (array.Length != 2)
+            string[] parts = text.Split(':');
+            if (parts.Length != 2)
             {
                 return "Invalid format, please refer to this example: 127.0.0.1:56000";
             }
-            string text2 = ValidateIpAddress(array[0]);
-            if (text2 != null)
+            string error = ValidateIpAddress(parts[0]);
+            if (error != null)
             {
-                return text2;
+                return error;
             }
-            text2 = ValidatePort(array[1]);
-            return text2;
+            return ValidatePort(parts[1]);
         }
 
         public static string ValidateFirstName(InputField field)
@@ -840,18 +838,18 @@ namespace FenraNor
             // A length of 15 or any hyphen selects the hyphenated ID form with a 15-character
             // minimum. Any other input is treated as the 32-character form with letters, digits
             // and spaces only.
-            bool flag = text.Length == 15 || text.Contains("-");
+            bool isHyphenatedId = text.Length == 15 || text.Contains("-");
             if (text.Contains("  "))
             {
                 return FieldErrorDoubleSpaces("Server ID");
             }
             // The duplicate check runs before the format checks, so an ID already in the list is
             // reported as existing even if it is also malformed.
-            if (servers.Any((ServerModel e) => e.Id == text))
+            if (servers.Any(server => server.Id == text))
             {
                 return FieldErrorExists("Server ID");
             }
-            if (flag)
+            if (isHyphenatedId)
             {
                 if (!Regex.IsMatch(text, "^[A-Za-z0-9-]*$"))
                 {
@@ -868,7 +866,7 @@ namespace FenraNor
                 {
                     return "Only letters, numbers and spaces are allowed.";
                 }
-                if (text.Length < 32 && !flag)
+                if (text.Length < 32 && !isHyphenatedId)
                 {
                     return FieldErrorSmall("Server ID", 32);
                 }
@@ -923,31 +921,31 @@ namespace FenraNor
         /// </summary>
         public static string ValidateDOB(string day, string month, string year)
         {
-            bool flag = true;
-            bool flag2 = true;
-            bool flag3 = true;
+            bool hasDay = true;
+            bool hasMonth = true;
+            bool hasYear = true;
             if (day == "Day")
             {
-                flag = false;
+                hasDay = false;
             }
             if (month == "Month")
             {
-                flag2 = false;
+                hasMonth = false;
             }
             if (year == "Year")
             {
-                flag3 = false;
+                hasYear = false;
             }
-            if (!flag && !flag2 && !flag3)
+            if (!hasDay && !hasMonth && !hasYear)
             {
                 return "";
             }
-            if (flag && flag2 && flag3)
+            if (hasDay && hasMonth && hasYear)
             {
                 // Month names come from AddMonths, which formats with the current culture, so
                 // parsing here must use the same culture to round-trip.
-                int month2 = DateTime.ParseExact(month, "MMM", CultureInfo.CurrentCulture).Month;
-                DateTime dateTime = new DateTime(int.Parse(year), month2, int.Parse(day));
+                int monthNumber = DateTime.ParseExact(month, "MMM", CultureInfo.CurrentCulture).Month;
+                DateTime dateTime = new DateTime(int.Parse(year), monthNumber, int.Parse(day));
                 long ticks = (DateTime.Now - dateTime).Ticks;
                 // The age span is turned into a DateTime counted from year 1, so subtracting 1
                 // gives whole years elapsed. A span of 18.4 years lands in year 19, giving 18,
