@@ -20,9 +20,9 @@ namespace FenraNor
         public bool IsHandled {
             get
             {
-                var v = _isHandled;
+                var wasHandled = _isHandled;
                 _isHandled = false;
-                return v;
+                return wasHandled;
             }
         }
         public float DiffSigned = 0;
@@ -86,16 +86,16 @@ namespace FenraNor
                 // Waits for five moves from each finger before measuring, to smooth out jitter.
                 if (_device1.Counter >= 5 && _device2.Counter >= 5)
                 {
-                    double d1 = _device1.GetDistance(_device2);
-                    double d2 = _device1.GetDistance1(_device2);
+                    double startDistance = _device1.GetStartDistance(_device2);
+                    double endDistance = _device1.GetEndDistance(_device2);
                     // Changes under two units are ignored and the start points are kept, so slow
                     // drifts add up until they pass the threshold.
-                    if (Math.Abs(d1 - d2) < 2f)
+                    if (Math.Abs(startDistance - endDistance) < 2f)
                     {
                         return false;
                     }
                     // Positive when the fingers spread apart; for example 100 to 130 gives 30.
-                    DiffSigned = (float)(d2 - d1);
+                    DiffSigned = (float)(endDistance - startDistance);
                     Center = _device1.Center(_device2);
                     // The end points become the new start points and the counters drop to zero, so
                     // the next result is relative to this one.
@@ -128,14 +128,14 @@ namespace FenraNor
                 Counter = 0;
             }
 
-            public double GetDistance(TouchDevice other)
+            public double GetStartDistance(TouchDevice other)
             {
                 double x = other.StartPoint.X - StartPoint.X;
                 double y = other.StartPoint.Y - StartPoint.Y;
                 return Math.Sqrt(x * x + y * y);
             }
 
-            public double GetDistance1(TouchDevice other)
+            public double GetEndDistance(TouchDevice other)
             {
                 double x = other.EndPoint.X - EndPoint.X;
                 double y = other.EndPoint.Y - EndPoint.Y;
