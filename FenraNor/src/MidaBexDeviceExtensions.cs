@@ -206,15 +206,15 @@ namespace FenraNor
 			// From Headset to DD is allowed maximum ONE VIDEO CONNECTION + ONE AUDIO CONNECTION.
 			if (dev1.GetType() == typeof(Headset) && dev2.GetType() == typeof(DDesktop) && list.Count < 2)
 			{
-				List<NSConnection> hedsetConns = DataManager.Instance.GetConnectionsFor(dev1);
+				List<NSConnection> headsetConns = DataManager.Instance.GetConnectionsFor(dev1);
 
 				// A headset already holding two connections may take no more.
-				if (hedsetConns.Count == 2)
+				if (headsetConns.Count == 2)
 					return false;
 
-				bool IsVoipConnection = false;
-				if (hedsetConns.Count > 0)
-					IsVoipConnection = hedsetConns[0].IsVideoConnection();
+				bool headsetHasVideo = false;
+				if (headsetConns.Count > 0)
+					headsetHasVideo = headsetConns[0].IsVideoConnection();
 
 
 				bool videoConnection = false;
@@ -231,7 +231,7 @@ namespace FenraNor
 
 				// With no video into the desktop, no link between the pair and no existing video
 				// link on the headset, this is allowed.
-				if (!videoConnection && list.Count == 0 && !IsVoipConnection)
+				if (!videoConnection && list.Count == 0 && !headsetHasVideo)
 				{
 					return true;
 				}
@@ -240,7 +240,7 @@ namespace FenraNor
 				{
 					if ((list[0][4][0] == '3' || list[0][4][1] == '3'))
 					{
-						if (!IsVoipConnection)
+						if (!headsetHasVideo)
 						{
 							return true;
 						}
@@ -249,15 +249,15 @@ namespace FenraNor
 
 				if (!videoConnection && list.Count > 0 && list[0].Count >= 5)
 				{
-					if (hedsetConns.Count == 1)
+					if (headsetConns.Count == 1)
 						return true;
 				}
 				else
 				{
-					if (videoConnection && list.Count == 1 && (hedsetConns.Count == 0 || IsVoipConnection))
+					if (videoConnection && list.Count == 1 && (headsetConns.Count == 0 || headsetHasVideo))
 						return true;
 
-					if (list.Count == 0 && hedsetConns.Count == 1)
+					if (list.Count == 0 && headsetConns.Count == 1)
 						return true;
 				}
 			}
@@ -371,10 +371,10 @@ namespace FenraNor
             if (toDev == null)
                 return false;
 
-            var avaiableDevices = toDev
+            var availableDevices = toDev
                 .GetAllowedToConnectList();
 
-            if (avaiableDevices.FirstOrDefault(item => item.Serial == instance.Serial) != null)
+            if (availableDevices.FirstOrDefault(item => item.Serial == instance.Serial) != null)
 				return true;
 
             return false;
