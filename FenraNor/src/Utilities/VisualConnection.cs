@@ -116,8 +116,7 @@ public class VisualConnection
             // UpdatePath, so without this check a group would collect duplicates.
             for (int i = 0; i < groupControl.VisualConnections.Count; i++)
             {
-                var visualLink = groupControl.VisualConnections[i];
-                if(visualLink == this)
+                if(groupControl.VisualConnections[i] == this)
                 {
                     alreadyExisted = true; break;
                 }
@@ -137,8 +136,7 @@ public class VisualConnection
             bool alreadyExisted = false;
             for (int i = 0; i < groupControl.VisualConnections.Count; i++)
             {
-                var visualLink = groupControl.VisualConnections[i];
-                if (visualLink == this)
+                if (groupControl.VisualConnections[i] == this)
                 {
                     alreadyExisted = true; break;
                 }
@@ -179,8 +177,8 @@ public class VisualConnection
         if (sourceParent?.Visibility == System.Windows.Visibility.Collapsed) { sourceParent = null; }
         if (targetParent != null && sourceParent != null)
         {
-            double parentGroupSize = targetParent.ActualWidth;
-            double parentGroupSize2 = sourceParent.ActualWidth;
+            double targetGroupWidth = targetParent.ActualWidth;
+            double sourceGroupWidth = sourceParent.ActualWidth;
 
             var canvasMain = UiUtils.FindParent<System.Windows.Controls.Canvas>(targetParent);
             System.Windows.Point canvasStart = canvasMain != null ? UiUtils.GetGlobalPosition(canvasMain) : new System.Windows.Point(0, 0);
@@ -196,7 +194,7 @@ public class VisualConnection
             // There are four layouts. The target lies entirely right of the source group, overlaps
             // to its right, lies entirely left of the target group's width, or overlaps to its
             // left. Separated groups get an S-curve and overlapping ones a looping curve.
-            if (scaledTarget.X > scaledSource.X + parentGroupSize2)
+            if (scaledTarget.X > scaledSource.X + sourceGroupWidth)
             {
                 CreatePathAfter(SourceControl, TargetControl, childCenter2, childCenter1);
                 this.ConfigureColourDirection(childCenter1, childCenter2, true);
@@ -206,7 +204,7 @@ public class VisualConnection
                 CreatePathBetween(TargetControl, SourceControl, childCenter1, childCenter2, true);
                 this.ConfigureColourDirection(childCenter1, childCenter2, null);
             }
-            else if (scaledSource.X > scaledTarget.X + parentGroupSize)
+            else if (scaledSource.X > scaledTarget.X + targetGroupWidth)
             {
                 CreatePathAfter(TargetControl, SourceControl, childCenter1, childCenter2);
                 this.ConfigureColourDirection(childCenter1, childCenter2, false);
@@ -225,10 +223,10 @@ public class VisualConnection
                 if (canvasMain != null)
                 {
                     System.Windows.Point canvasStart = UiUtils.GetGlobalPosition(canvasMain);
-                    System.Windows.Point scaledTarget1 = GetLocalWithScaling(TargetControl, canvasStart);
+                    System.Windows.Point scaledTarget = GetLocalWithScaling(TargetControl, canvasStart);
 
-                    System.Windows.Point childCenter1 = new System.Windows.Point(scaledTarget1.X + TargetControl.ActualWidth / 2,
-                        scaledTarget1.Y + TargetControl.ActualHeight / 2);
+                    System.Windows.Point childCenter1 = new System.Windows.Point(scaledTarget.X + TargetControl.ActualWidth / 2,
+                        scaledTarget.Y + TargetControl.ActualHeight / 2);
 
                     CreateBrokenPath(TargetControl, childCenter1);
                 }
@@ -245,13 +243,13 @@ public class VisualConnection
             else
             if (sourceParent != null)
             {
-                var canvasMain2 = UiUtils.FindParent<System.Windows.Controls.Canvas>(sourceParent);
-                if (canvasMain2 != null)
+                var canvasMain = UiUtils.FindParent<System.Windows.Controls.Canvas>(sourceParent);
+                if (canvasMain != null)
                 {
-                    System.Windows.Point canvasStart2 = UiUtils.GetGlobalPosition(canvasMain2);
-                    System.Windows.Point scaledTarget = GetLocalWithScaling(SourceControl, canvasStart2);
-                    System.Windows.Point childCenter2 = new System.Windows.Point(scaledTarget.X + SourceControl.ActualWidth / 2,
-                        scaledTarget.Y + SourceControl.ActualHeight / 2);
+                    System.Windows.Point canvasStart = UiUtils.GetGlobalPosition(canvasMain);
+                    System.Windows.Point scaledSource = GetLocalWithScaling(SourceControl, canvasStart);
+                    System.Windows.Point childCenter2 = new System.Windows.Point(scaledSource.X + SourceControl.ActualWidth / 2,
+                        scaledSource.Y + SourceControl.ActualHeight / 2);
 
                     CreateBrokenPath(SourceControl, childCenter2);
                 }
