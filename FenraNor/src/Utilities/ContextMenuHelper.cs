@@ -8,8 +8,7 @@ namespace FenraNor.Utilities
     {
         public static void SetContextMenuVisibility(string resourceKey, FrameworkElement owner, ToggleButton toggleButton, bool isOpen, double offsetX = 0, double offsetY = 0)
         {
-            object obj = owner.Resources[resourceKey];
-            ContextMenu menu = obj as ContextMenu;
+            ContextMenu menu = owner.Resources[resourceKey] as ContextMenu;
             if (menu == null)
                 return;
 
