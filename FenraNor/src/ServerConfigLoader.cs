@@ -93,7 +93,7 @@ namespace FenraNor
                 {
                     xmlDoc.LoadXml(decryptedAndDeserializedText);
 
-                    XmlNode cnode = xmlDoc.SelectSingleNode("//server");
+                    XmlNode serverNode = xmlDoc.SelectSingleNode("//server");
 
                     // A file that fails to deserialize is deleted and rewritten from the current
                     // in-memory config, so one bad file does not block every later start.
@@ -101,7 +101,7 @@ namespace FenraNor
                     {
                         // Deserialize the stuff
                         XmlSerializer deserializer = new XmlSerializer(typeof(ServerConfig));
-                        ServerConfig.Instance = (ServerConfig)deserializer.Deserialize(new StringReader(cnode.InnerXml));
+                        ServerConfig.Instance = (ServerConfig)deserializer.Deserialize(new StringReader(serverNode.InnerXml));
                     }
                     catch (Exception)
                     {
@@ -135,11 +135,11 @@ namespace FenraNor
 
         private void UpdateConfig(XmlDocument xmlDoc)
         {
-            XmlNode snode = xmlDoc.SelectSingleNode("//server");
+            XmlNode serverNode = xmlDoc.SelectSingleNode("//server");
             // Clearing InnerText removes the old serialized config, so the refreshed copy is not
             // appended next to it.
-            snode.InnerText = "";
-            AddConfig(xmlDoc, snode);
+            serverNode.InnerText = "";
+            AddConfig(xmlDoc, serverNode);
         }
 
     }
