@@ -218,7 +218,7 @@ namespace FenraNor
 
                     var usedMemoryGB = (float)(totalMemoryKB - freeMemoryKB) / 1024.0f / 1024.0f;
                     var totalMemoryGB = ((float)totalMemoryKB) / 1024.0f / 1024.0f;
-                    var usagePercent = ((int)((usedMemoryGB / (float)totalMemoryGB) * 100.0f));
+                    var usagePercent = ((int)((usedMemoryGB / totalMemoryGB) * 100.0f));
                     return string.Format("Total({0:F1}GB), Used({1}%)", totalMemoryGB, usagePercent);
                 });
         }
@@ -337,8 +337,8 @@ namespace FenraNor
                 List<PerformanceCounter> countersVideoDecode = new List<PerformanceCounter>();
                 List<PerformanceCounter> counters3D = new List<PerformanceCounter>();
 
-                var forgraphics = 0.0f;
-                var forprocessing = 0.0f;
+                var graphicsUsage = 0.0f;
+                var videoDecodeUsage = 0.0f;
 
                 foreach (string counterName in instanceNames)
                 {
@@ -366,15 +366,15 @@ namespace FenraNor
                 // once, a second before the value that is summed is read.
                 counters3D.ForEach(x => { var nextValue = x.NextValue(); });
                 System.Threading.Thread.Sleep(1000);
-                counters3D.ForEach(x => { forgraphics += x.NextValue(); });
+                counters3D.ForEach(x => { graphicsUsage += x.NextValue(); });
 
                 countersVideoDecode.ForEach(x => { var nextValue = x.NextValue(); });
-                countersVideoDecode.ForEach(x => { forprocessing += x.NextValue(); });
+                countersVideoDecode.ForEach(x => { videoDecodeUsage += x.NextValue(); });
 
 
                 // Only the 3D total is returned. Because the readings are summed across engines,
                 // the result can be above 100.
-                return forgraphics;
+                return graphicsUsage;
             }
             catch
             {
