@@ -106,24 +106,24 @@ namespace FenraNor
                 Owner = MainWindow.Instance
             };
 
-            var dragWindow = new Rectangle();
+            var dragPreview = new Rectangle();
             FrameworkElement feDragElement = dragElement as FrameworkElement;
 
             // The copy is shown smaller than the source. For example, a 100 by 40 element gives an
             // 80 by 32 copy.
             float scalingDown = 1.25f;
 
-            dragWindow.Width = feDragElement.ActualWidth / scalingDown;
+            dragPreview.Width = feDragElement.ActualWidth / scalingDown;
             if (dragElement is Button)
             {
-                dragWindow.Height = feDragElement.ActualHeight / scalingDown;
+                dragPreview.Height = feDragElement.ActualHeight / scalingDown;
             }
             else
             {
-                dragWindow.Height = feDragElement.ActualHeight / scalingDown;
+                dragPreview.Height = feDragElement.ActualHeight / scalingDown;
             }
-            dragWindow.Fill = new VisualBrush(dragElement);
-            _dragdropWindow.Content = dragWindow;
+            dragPreview.Fill = new VisualBrush(dragElement);
+            _dragdropWindow.Content = dragPreview;
 
             // The window is placed at the mouse position before it is shown, so it does not appear
             // at a default spot first. Passing a null sender only moves the window and never
@@ -147,13 +147,13 @@ namespace FenraNor
         private NSConnectionType CheckIntersection(object sender, MouseButtonEventArgs e, ref Point relativeStart)
         {
             Point mouseDownPos = e.GetPosition((UIElement)sender);
-            var VisualHit = VisualTreeHelper.HitTest(sender as ListBoxItem, mouseDownPos);
+            var visualHit = VisualTreeHelper.HitTest(sender as ListBoxItem, mouseDownPos);
             var currDc = (sender as ListBoxItem).DataContext as DeviceControl;
-            if (VisualHit == null || currDc.Group == GroupControl.Unassigned || !currDc.Device.IsOnline)
+            if (visualHit == null || currDc.Group == GroupControl.Unassigned || !currDc.Device.IsOnline)
             {
                 return NSConnectionType.Basic;
             }
-            var currBtn = ((UIElement)VisualHit.VisualHit).FindParent<Button>();
+            var currBtn = ((UIElement)visualHit.VisualHit).FindParent<Button>();
             if (currBtn == null)
             {
                 return NSConnectionType.Basic;
