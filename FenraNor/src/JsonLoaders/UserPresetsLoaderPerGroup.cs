@@ -120,10 +120,9 @@ namespace FenraNor.JsonLoaders
                     return;
                 }
 
-                XmlSerializer serializer = DevicesSerializer;
                 using (XmlReader reader = devicesElement.CreateReader())
                 {
-                    var deserializedData = (ObservableCollection<FenraNorLib.MidaBexDevice>)serializer.Deserialize(reader);
+                    var deserializedData = (ObservableCollection<FenraNorLib.MidaBexDevice>)DevicesSerializer.Deserialize(reader);
 
                     // The list is cleared only after deserialization succeeded. If anything later
                     // throws, the catch clears it again, so it is never left half filled.
@@ -201,10 +200,9 @@ namespace FenraNor.JsonLoaders
             if (presets != null)
                 SaveData(groupElement, presets);
 
-            XmlSerializer serializer = DevicesSerializer;
             using (StringWriter stringWriter = new StringWriter())
             {
-                serializer.Serialize(stringWriter, DataManager.Instance.DeviceList);
+                DevicesSerializer.Serialize(stringWriter, DataManager.Instance.DeviceList);
                 XElement devicesElement = XElement.Parse(stringWriter.ToString());
                 // The devices element is replaced whole on every save, not merged.
                 if (groupElement.Element("devices") != null)
