@@ -56,16 +56,16 @@ namespace FenraNor.JsonLoaders
             }
             xmlDoc.LoadXml(outContent);
 
-            XmlNodeList nodesWithDLLPath = xmlDoc.SelectNodes("//software_keys/key");
-            foreach (XmlNode nodeWithDLLPath in nodesWithDLLPath)
+            XmlNodeList keyNodes = xmlDoc.SelectNodes("//software_keys/key");
+            foreach (XmlNode keyNode in keyNodes)
             {
                 // Entries belong to users. The id holds the value LoadProductKey returns for the
                 // current user's email, and keys for other users are ignored.
-                if (nodeWithDLLPath.Attributes["id"].Value != email)
+                if (keyNode.Attributes["id"].Value != email)
                 {
                     continue;
                 }
-                LoadPresets(xmlDoc, nodeWithDLLPath, listConnPresets);
+                LoadPresets(xmlDoc, keyNode, listConnPresets);
             }
             return true;
         }
@@ -92,14 +92,14 @@ namespace FenraNor.JsonLoaders
             }
             xmlDoc.LoadXml(outContent);
             
-            XmlNodeList nodesWithDLLPath = xmlDoc.SelectNodes("//software_keys/key");
-            foreach (XmlNode nodeWithDLLPath in nodesWithDLLPath)
+            XmlNodeList keyNodes = xmlDoc.SelectNodes("//software_keys/key");
+            foreach (XmlNode keyNode in keyNodes)
             {
-                if (nodeWithDLLPath.Attributes["id"].Value != email)
+                if (keyNode.Attributes["id"].Value != email)
                 {
                     continue;
                 }
-                LoadDeviceList(xmlDoc, nodeWithDLLPath);
+                LoadDeviceList(xmlDoc, keyNode);
                 // OnLoaded runs for the whole device list once per key whose id matches the user.
                 foreach (MidaBexDevice device in DataManager.Instance.DeviceList)
                 {
@@ -545,8 +545,8 @@ namespace FenraNor.JsonLoaders
             using (XmlWriter writer = keyNode.CreateNavigator().AppendChild())
             {
                 writer.WriteWhitespace("");
-                XmlSerializer dataSeralizer = new XmlSerializer(typeof(ObservableCollection<MidaBexDevice>));
-                dataSeralizer.Serialize(writer, DataManager.Instance.DeviceList);
+                XmlSerializer serializer = new XmlSerializer(typeof(ObservableCollection<MidaBexDevice>));
+                serializer.Serialize(writer, DataManager.Instance.DeviceList);
             }
         }
 
@@ -555,8 +555,8 @@ namespace FenraNor.JsonLoaders
             var settConger = new CSSettingsConfigurator("<settings-encryption-key>");
             string email = settConger.LoadProductKey(MainWindow.Instance.CurrentUserEmail);
 
-            XmlNodeList nodesWithDLLPath = xmlDoc.SelectNodes("//software_keys/key");
-            foreach(XmlNode nodeKey in nodesWithDLLPath)
+            XmlNodeList keyNodes = xmlDoc.SelectNodes("//software_keys/key");
+            foreach(XmlNode nodeKey in keyNodes)
             {
                 if(nodeKey.Attributes["id"].Value != email)
                 {
@@ -588,8 +588,8 @@ namespace FenraNor.JsonLoaders
                 using (XmlWriter writer = nodeKey.CreateNavigator().AppendChild())
                 {
                     writer.WriteWhitespace("");
-                    XmlSerializer dataSeralizer = new XmlSerializer(typeof(ObservableCollection<MidaBexDevice>));
-                    dataSeralizer.Serialize(writer, DataManager.Instance.DeviceList);
+                    XmlSerializer serializer = new XmlSerializer(typeof(ObservableCollection<MidaBexDevice>));
+                    serializer.Serialize(writer, DataManager.Instance.DeviceList);
                 }
                 // Only the first key whose id matches the current user is updated. A second match
                 // would be left as it is.
