@@ -111,9 +111,9 @@ namespace FenraNor {
             string dllPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)!;
             var data = args.Name.Split(',');
             string name = data[0];
-            string? strculture = (data.Length < 3) ? null : data[2].Substring(data[2].IndexOf('=') + 1);
+            string? culture = (data.Length < 3) ? null : data[2].Substring(data[2].IndexOf('=') + 1);
             string assemblyName = (name) + ".dll";
-            string assemblyPath = (name.EndsWith(".resources")) ? System.IO.Path.Combine(System.IO.Path.Combine(dllPath, strculture!), assemblyName) : System.IO.Path.Combine(dllPath, assemblyName);
+            string assemblyPath = (name.EndsWith(".resources")) ? System.IO.Path.Combine(System.IO.Path.Combine(dllPath, culture!), assemblyName) : System.IO.Path.Combine(dllPath, assemblyName);
             if (System.IO.File.Exists(assemblyPath) == true) {
                 return System.Reflection.Assembly.LoadFrom(assemblyPath);
             }
