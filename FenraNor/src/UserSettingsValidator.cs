@@ -99,7 +99,7 @@ namespace FenraNor
             observableCollection.Add("Day");
             for (int i = 1; i <= total; i++)
             {
-                observableCollection.Add(i.ToString() ?? "");
+                observableCollection.Add(i.ToString());
             }
         }
 
@@ -114,7 +114,7 @@ namespace FenraNor
             // after the placeholder.
             for (int i = year; i >= year - 150; i--)
             {
-                observableCollection.Add(i.ToString() ?? "");
+                observableCollection.Add(i.ToString());
             }
         }
 
@@ -365,11 +365,11 @@ namespace FenraNor
             {
                 return FieldErrorLength("Contact Number", 8, 16);
             }
-            PhoneNumberUtil instance = PhoneNumberUtil.GetInstance();
+            PhoneNumberUtil phoneUtil = PhoneNumberUtil.GetInstance();
             try
             {
-                PhoneNumber number = instance.Parse(text, null);
-                if (instance.IsValidNumber(number))
+                PhoneNumber number = phoneUtil.Parse(text, null);
+                if (phoneUtil.IsValidNumber(number))
                 {
                     return null;
                 }
