@@ -138,8 +138,7 @@ namespace FenraNor.DeviceList
                 SelectableMidaBexDevice selectableItem = collection.FirstOrDefault(searchItem => item.Serial == searchItem.Device.Serial);
                 if (selectableItem == null) //Not in collection, add
                 {
-                    SelectableMidaBexDevice selectableAsset = new SelectableMidaBexDevice() { Device = item };
-                    collection.Add(selectableAsset);
+                    collection.Add(new SelectableMidaBexDevice() { Device = item });
                     continue;
                 }
 
@@ -160,7 +159,7 @@ namespace FenraNor.DeviceList
             //Update UI
             noDevicesTextBlock.Visibility = (collection.Count == 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
             listBox.Visibility = (collection.Count == 0 ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible);
-            return (collection.Count == 0 ? false : true);
+            return collection.Count != 0;
         }
 
         /// <summary>
