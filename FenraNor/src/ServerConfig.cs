@@ -57,8 +57,7 @@ namespace FenraNor
 
 			// A key that matches no UserKey is tried as an email. Returns null when neither
 			// matches.
-			var localUser = Users.FirstOrDefault(u => u.UserKey == userKey) ?? Users.FirstOrDefault(u => u.Email == userKey);
-			return localUser;
+			return Users.FirstOrDefault(u => u.UserKey == userKey) ?? Users.FirstOrDefault(u => u.Email == userKey);
 		}
 
 		public bool HasProModeFeature()
