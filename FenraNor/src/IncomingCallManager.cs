@@ -385,7 +385,7 @@ namespace FenraNor
         {
             lock (_syncLock)
             {
-                return ConnectionsCreatedByMe.Any(item => { if (item.Equals(serial) && item.IsAudio) return true; return false; });
+                return ConnectionsCreatedByMe.Any(item => item.Equals(serial) && item.IsAudio);
             }
         }
 
@@ -397,7 +397,7 @@ namespace FenraNor
 
                 if (connected == null) continue;
 
-                if (DataManager.Instance.ConnectionsList.ToList().Any(item => { if ((item.Type == NSConnectionType.CONT_AUDIO) && (((item.Device1.Serial == connected.Serial) && (item.Device2.Serial == DataManager.Instance.Serial)) || ((item.Device1.Serial == DataManager.Instance.Serial) && (item.Device2.Serial == connected.Serial)))) return true; return false; }))
+                if (DataManager.Instance.ConnectionsList.ToList().Any(item => (item.Type == NSConnectionType.CONT_AUDIO) && (((item.Device1.Serial == connected.Serial) && (item.Device2.Serial == DataManager.Instance.Serial)) || ((item.Device1.Serial == DataManager.Instance.Serial) && (item.Device2.Serial == connected.Serial)))))
                     return true;                
             }
             return false;
