@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Policy;
 using System.Windows;
-using MessageBox = FenraNorLib.MessageBox;
+using MessageBox = System.Windows.MessageBox;
 
 namespace FenraNor
 {
